@@ -1,0 +1,87 @@
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using MelveVo.Plugin.Shipping.ShipStation.Services;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Nop.Core.Domain.ScheduleTasks;
+using Nop.Web.Framework.Controllers;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
+{
+    public partial class ShipStationConnectorController : BasePluginController
+    {
+        #region Methods       
+
+        public async Task ManageLicense()
+        {
+            var task =  await _scheduleTaskService.GetTaskByTypeAsync("MelveVo.Plugin.Misc.ShipStation.Services.LicenceTasks");
+            if (task == null)
+            {
+                await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
+                {
+                    Name = "License Manager for ShipStation Connector",
+                    Seconds = 24 * 60 * 60,
+                    Type = "MelveVo.Plugin.Misc.ShipStation.Services.LicenceTasks",
+                    Enabled = true,
+                    StopOnError = false
+                });
+            }
+            else
+            {
+                if (!task.Enabled)
+                {
+                    task.Enabled = true;
+                    await _scheduleTaskService.UpdateTaskAsync(task);
+                }
+            }
+        }
+
+        private async Task AddAllowedCountriesToItems(IList<SelectListItem> items, IEnumerable<string> selectedCodes)
+        {
+            var codes = selectedCodes.Where(code => !String.IsNullOrWhiteSpace(code)).Distinct(StringComparer.Ordinal).Where(code => !items.Any(item => item.Value == code)).ToList();
+            if (!codes.Any())
+                return;
+
+            var resources = (await _localizationService.GetResourceAsync("Plugins.MelveVo.ShipStation.Bulk.Country"));
+            foreach (var code in codes)
+                items.Add(new SelectListItem
+                {
+                    Text = code.Replace("||", "|") + " (*" + resources + ")",
+                    Value = code,
+                    Selected = true
+                });
+        }
+
+
+        private async Task AddService(string message)
+        {
+            if (_debugModeEnabled && _logger != null)
+                await _logger.LogMessageAsync(message);
+        }
+
+        private async Task<bool> IsCurrentVendorAsync()
+        {
+            var vendor = await _workContext.GetCurrentVendorAsync();
+
+            return (vendor != null);
+        }
+
+        private async Task CheckLicense()
+        {
+            var licenseStatusMsg = await _licenseTasks.GetMessageAboutLicenceAsync();
+            if (!string.IsNullOrEmpty(licenseStatusMsg))
+            {
+                var licenseStatus = await _licenseTasks.GetLicenseStatusAsync();
+
+                if (licenseStatus  == LicenseStatus.NotFound || licenseStatus  == LicenseStatus.Development)
+                        _notificationService.WarningNotification(licenseStatusMsg, true);
+                else
+                        ErrorNotification(licenseStatusMsg, true);
+            }
+        }
+       
+        #endregion Methods
+    }
+}

@@ -1,0 +1,198 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using MelveVo.Plugin.Shipping.ShipStation.Services;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Primitives;
+using Nop.Core;
+using Nop.Services.Logging;
+using Nop.Web.Framework.Controllers;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Controllers;
+
+[AutoValidateAntiforgeryToken]
+public partial class ShipStationConnectorController : BasePluginController
+{
+    public async Task<IActionResult> StoreConnectorAsync()
+    {
+        var currentStore = await _storeContext.GetCurrentStoreAsync();
+
+        var shipStationSettings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(currentStore.Id);
+        var (username, password) = GetAuthHeader();
+        GetQueryAuth();
+
+        if (!VerifyAuth(username, password, shipStationSettings))
+        {
+            if (_debugMode)
+            {
+                await DebugInfo($"Store {currentStore.Id}: AUTH FAILED - method={Request.Method}, query={_webHelper.QueryString<string>(Role.Action)}");
+            }
+
+            return Error(StatusCodes.Status401Unauthorized, "Authentication Failed");
+        }
+
+        if (await _licenseService.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
+        {
+            await _logger.WarningAsync(await _licenseService.GetMessageAboutLicenceAsync());
+            return Error(StatusCodes.Status503ServiceUnavailable, "License Expired");
+        }
+
+        string bodyJson = "";
+        string requestBodyParseError = "";
+
+        if (Request.Method == WebRequestMethods.Http.Post && !Request.HasFormContentType)
+        {
+            if (Request.ContentLength > 1048576)
+                return Error(StatusCodes.Status413PayloadTooLarge, "Request body too large");
+
+            try
+            {
+                bodyJson = await ReadRequestBody(1048576);
+                if (bodyJson is null)
+                    return Error(StatusCodes.Status413PayloadTooLarge, "Request body too large");
+            }
+            catch (Exception ex)
+            {
+                bodyJson = "";
+                requestBodyParseError = ex.Message;
+            }
+        }
+
+        if (_debugMode)
+        {
+            var sb = new StringBuilder();
+            try
+            {
+                sb.AppendLine($"Method: {Request.Method}");
+                sb.AppendLine("Headers:");
+                foreach (var header in Request.Headers)
+                {
+                    sb.AppendLine($"  {header.Key}: {MaskSensitiveData(header.Key, header.Value)}");
+                }
+
+                if (!string.IsNullOrEmpty(requestBodyParseError))
+                {
+                    sb.AppendLine($"Body Parse Error: {requestBodyParseError}");
+                }
+                else if (!string.IsNullOrEmpty(bodyJson))
+                {
+                    sb.AppendLine($"Request Body: {bodyJson}");
+                }
+
+                if (Request.Method == WebRequestMethods.Http.Post && Request.HasFormContentType)
+                {
+                    sb.AppendLine("Form Data:");
+                    foreach (var formItem in Request.Form)
+                    {
+                        sb.AppendLine($"  {formItem.Key}: {MaskSensitiveData(formItem.Key, formItem.Value)}");
+                    }
+                }
+
+                if (Request.Method == WebRequestMethods.Http.Get)
+                {
+                    sb.AppendLine("Query String:");
+                    foreach (var queryParam in Request.Query)
+                    {
+                        sb.AppendLine($"  {queryParam.Key}: {MaskSensitiveData(queryParam.Key, queryParam.Value)}");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                sb.AppendLine($"Unable to read body: {ex.Message}");
+            }
+
+            await DebugInfo(sb.ToString());
+        }
+
+        var actionName = _webHelper.QueryString<string>(Role.Action) ?? string.Empty;
+
+        if (_debugMode) await DebugInfo("action=" + actionName);
+
+        if (actionName.Equals(Role.Post, StringComparison.InvariantCultureIgnoreCase))
+        {
+            ShipNotice? shipNotice = null;
+
+            if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(bodyJson) && !_shipping.TryParseShipNotice(bodyJson, out shipNotice))
+            {
+                if (_debugMode) await DebugInfo("Store {currentStore.Id}: FAILED to parse shipnotice xml");
+
+                return Error(StatusCodes.Status400BadRequest, "Bad Request");
+            }
+
+            shipNotice ??= new ShipNotice { HasItemDetail = false };
+
+            if (string.IsNullOrWhiteSpace(shipNotice.OrderNumber))
+                shipNotice.OrderNumber = _webHelper.QueryString<string>("OrderID") ?? string.Empty;
+
+            if (string.IsNullOrWhiteSpace(shipNotice.Carrier))
+                shipNotice.Carrier = _webHelper.QueryString<string>("Carrier") ?? string.Empty;
+
+            if (string.IsNullOrWhiteSpace(shipNotice.Service))
+                shipNotice.Service = _webHelper.QueryString<string>("Service") ?? string.Empty;
+
+            if (string.IsNullOrWhiteSpace(shipNotice.TrackingNumber))
+                shipNotice.TrackingNumber = _webHelper.QueryString<string>("TrackingNumber") ?? string.Empty;
+
+            var result = await _shipping.ProcessShipNoticeAsync(currentStore.Id, shipNotice);
+
+            return result switch
+            {
+                ShipNotifyResult.Success or
+                    ShipNotifyResult.AlreadyProcessed => Content(string.Empty),
+                ShipNotifyResult.OrderNotFound => Error(StatusCodes.Status404NotFound, "Unknown Order"),
+                ShipNotifyResult.NothingShipped => Error(StatusCodes.Status400BadRequest, "Nothing Was Shipped"),
+                ShipNotifyResult.InvalidRequest => Error(StatusCodes.Status400BadRequest, "Invalid Request"),
+                _ => Error(StatusCodes.Status500InternalServerError, "Internal Error"),
+            };
+        }
+
+        if (!actionName.Equals(Role.Export, StringComparison.InvariantCultureIgnoreCase))
+        {
+            if (_debugMode) await DebugInfo("Store {currentStore.Id}: NOT_EXPORT_ACTION");
+
+            return Error(StatusCodes.Status400BadRequest, "Invalid Action");
+        }
+
+        //export orders and return to ShipStation
+        var startDateValue = _webHelper.QueryString<string>(Role.StartDate);
+        var endDateValue = _webHelper.QueryString<string>(Role.EndDate);
+        var page = _webHelper.QueryString<int>(Role.Page);
+
+        if (_debugMode)
+            await DebugInfo($"export startDateValue={startDateValue} endDateValue={endDateValue} page={page}");
+
+        //ship station export page 0 is same as page 1
+        //nopcommerce pages are set to zero based so we need to subtract 1
+        var pageIndex = page > 1 ? page - 1 : 0;
+
+        //make sure both are set
+        if (!ConvertDate(startDateValue, out var startDate) || !ConvertDate(endDateValue, out var endDate))
+        {
+            if (_debugMode) await DebugInfo("Device_error: cannot convert start or end date");
+
+            return Error(StatusCodes.Status400BadRequest, "Invalid Dates");
+        }
+
+        if (endDate.HasValue) endDate = endDate.Value.AddMinutes(1);
+
+        string response;
+        try
+        {
+            response = await _orderService.GetXmlOrdersAsync(currentStore.Id, startDate, endDate, pageIndex, 200);
+        }
+        catch (Exception ex)
+        {
+            await _logger.ErrorAsync($"Store {currentStore.Id}: OrderExporter.Export({pageIndex + 1}) error {ex.Message}", ex);
+
+            return Error(StatusCodes.Status500InternalServerError, "Internal Error");
+        }
+
+        if (_debugMode)
+            await DebugInfo("Response: " + response);
+
+        return Content(response, MimeTypes.ApplicationXhtmlXml, Encoding.UTF8);
+    }
+}

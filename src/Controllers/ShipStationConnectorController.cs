@@ -1,0 +1,629 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Xml;
+using System.Xml.Linq;
+using MelveVo.Plugin.Shipping.ShipStation.Services;
+using MelveVo.Plugin.Shipping.ShipStation.Infrastructure;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Infrastructure;
+using Nop.Services;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Seo;
+using Nop.Services.Stores;
+using Nop.Web.Framework;
+using Nop.Web.Framework.Controllers;
+using Nop.Services.Logging;
+using Nop.Services.Plugins;
+using Nop.Services.ScheduleTasks;
+using MelveVo.Plugin.Shipping.ShipStation;
+using Nop.Services.Shipping;
+using Nop.Services.Customers;
+using Nop.Services.Media;
+using MelveVo.Plugin.Shipping.ShipStation.Models;
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using Nop.Services.Payments;
+using Nop.Web.Framework.Mvc.Filters;
+using System.Net.Mime;
+using Microsoft.AspNetCore.Mvc.Rendering;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
+{
+    [AutoValidateAntiforgeryToken]    
+    public partial class ShipStationConnectorController : BasePluginController
+    {
+        private const int MaxExportLimit = 1048576;
+
+        private static readonly string[] SensitiveQueryKeys =
+            new[]
+            {
+                "authorization",
+                "apikey",
+                "api-key",
+                "api_key",
+                "password",
+                "token",
+                "serialnumber",
+                "PaypalApiPassword",
+                "PaypalApiUsername",
+                "PaypalApiSignature",
+                "PaypalAccessToken",
+                "SecretKey",
+                "PrivateKey",
+                "X-Api-Key",
+                "SubscriptionKey",
+                "Pwd",
+                "Sw",
+                "At",
+                "t_sig",
+                "l_sig",
+            };
+
+        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationOrderExportService _shipStationOrderExportService;
+        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationService _shipStationService;
+        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationShipNotifyService _shipStationShipNotifyService;
+        private readonly ILocalizationService _localizationService;
+        private readonly INopFileProvider _fileProvider;
+        private readonly INotificationService _notificationService;
+        private readonly IOrderService _orderService;
+        private readonly IPaymentPluginManager _paymentPluginManager;
+        private readonly NopVersionAdapter _nopVersionAdapter;
+        private readonly IScheduleTaskService _scheduleTaskService;
+        private readonly ISettingService _settingService;
+        private readonly IShippingPluginManager _shippingPluginManager;
+        private readonly IStaticCacheManager _staticCacheManager;
+        private readonly IStoreContext _storeContext;
+        private readonly IStoreService _storeService;
+        private readonly IWebHelper _webHelper;
+        private readonly IWorkContext _workContext;
+        private readonly ILogger _logger;
+
+        private bool _showDebugInfo;
+        private readonly TestDataPlugin _TestData;
+        private readonly ZENDATRALogger _ZENDATRALogger;
+
+        public ShipStationConnectorController(
+            IShippingPluginManager shippingPluginManager,
+            ILocalizationService localizationService,
+            INotificationService notificationService,
+            IOrderService orderService,
+            ISettingService settingService,
+            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationService shipStationService,
+            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationOrderExportService shipStationOrderExportService,
+            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationShipNotifyService shipStationShipNotifyService,
+            IScheduleTaskService scheduleTaskService,
+            IPaymentPluginManager paymentPluginManager,
+            NopVersionAdapter nopVersionAdapter,
+            IStoreService storeService,
+            IStoreContext storeContext,
+            IWebHelper webHelper,
+            IWorkContext workContext,
+            ILogger logger,
+            INopFileProvider fileProvider,
+            IStaticCacheManager staticCacheManager,
+            TestDataPlugin testData,
+            ZENDATRALogger zendatraLogger,
+            ShipStationConnectorSettings shipStationSettings)
+        {
+            _shippingPluginManager = shippingPluginManager;
+            _localizationService = localizationService;
+            _notificationService = notificationService;
+            _orderService = orderService;
+            _settingService = settingService;
+            _shipStationService = shipStationService;
+            _shipStationOrderExportService = shipStationOrderExportService;
+            _shipStationShipNotifyService = shipStationShipNotifyService;
+            _scheduleTaskService = scheduleTaskService;
+            _paymentPluginManager = paymentPluginManager;
+            _nopVersionAdapter = nopVersionAdapter;
+            _storeService = storeService;
+            _storeContext = storeContext;
+            _webHelper = webHelper;
+            _workContext = workContext;
+            _logger = logger;
+            _fileProvider = fileProvider;
+            _staticCacheManager = staticCacheManager;
+            _TestData = testData;
+            _showDebugInfo = shipStationSettings.showDebugInfo;
+            _ZENDATRALogger = zendatraLogger;
+        }
+
+        private async Task ManageSettingError(string message)
+        {
+            if (message != null)
+            {
+                this.ErrorNotification(message);
+            }
+        }
+
+        private string GetViewPath(string viewName)
+        {
+            return "~/Plugins/MelveVo.Shipping.ShipStation/Views/ShipStationConnector/" + viewName + ".cshtml";
+        }
+
+        private static string SanitizeQueryValue(string key, string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+
+            var requiresSanitization = SensitiveQueryKeys.Any(sensitiveKey => key.Contains(sensitiveKey, StringComparison.OrdinalIgnoreCase));
+            if (!requiresSanitization)
+            {
+                return value;
+            }
+
+            return "/token-removed";
+        }
+
+        private (string Username, string Password) ResolveCredentials()
+        {
+            var authorizationHeader = Request.Headers.Authorization.ToString();
+            if (authorizationHeader.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    var rawCredentials = Encoding.UTF8.GetString(Convert.FromBase64String(authorizationHeader["Basic ".Length..].Trim()));
+                    var separatorIndex = rawCredentials.IndexOf(':');
+                    if (separatorIndex > 0)
+                    {
+                        return (rawCredentials[..separatorIndex], rawCredentials[(separatorIndex + 1)..]);
+                    }
+                }
+                catch (FormatException)
+                {
+                }
+            }
+
+            return (_webHelper.QueryString<string>("username"), _webHelper.QueryString<string>("password"));
+        }
+
+        private static bool IsCredentialQueryKey(string key)
+        {
+            return key.Equals("username", StringComparison.OrdinalIgnoreCase)
+                || key.Equals("password", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private void RemoveCredentialGetParameters()
+        {
+            if (!Request.Query.Keys.Any(IsCredentialQueryKey))
+            {
+                return;
+            }
+
+            var filteredPairs = Request.Query
+                .Where(pair => !IsCredentialQueryKey(pair.Key))
+                .ToList();
+
+            Request.QueryString = QueryString.Create(filteredPairs);
+        }
+
+        private async Task AddWarehousesAsync(IList<SelectListItem> items, IEnumerable<string> selectedCodes)
+        {
+            var selectedSet = new HashSet<string>(selectedCodes ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                var warehouses = await _shipStationService.GetWarehousesAsync();
+                foreach (var warehouse in warehouses.Where(warehouse => !string.IsNullOrWhiteSpace(warehouse.Code)))
+                {
+                    items.Add(new SelectListItem
+                    {
+                        Value = warehouse.Code,
+                        Text = $"{warehouse.Code} - {warehouse.Name}",
+                        Selected = selectedSet.Contains(warehouse.Code)
+                    });
+                }
+            }
+            catch
+            {
+                foreach (var selectedCode in selectedSet)
+                {
+                    items.Add(new SelectListItem
+                    {
+                        Value = selectedCode,
+                        Text = $"{selectedCode} ({await _localizationService.GetResourceAsync("ZENDATRA.ShipStation.Admin.Warehouse.NotCached")})",
+                        Selected = true
+                    });
+                }
+            }
+        }
+
+        private static bool IsAuthorized(string username, string password, ShipStationConnectorSettings settings)
+        {
+            if (string.IsNullOrEmpty(settings.UserName) || string.IsNullOrEmpty(settings.Password))
+            {
+                return false;
+            }
+
+            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
+            {
+                return false;
+            }
+
+            var providedHash = SHA256.HashData(Encoding.UTF8.GetBytes($"{username}:{password}"));
+            var expectedHash = SHA256.HashData(Encoding.UTF8.GetBytes($"{settings.UserName}:{settings.Password}"));
+
+            return CryptographicOperations.FixedTimeEquals(providedHash, expectedHash);
+        }
+
+        private static ContentResult ApiContent(int statusCode, string content)
+        {
+            return new ContentResult
+            {
+                StatusCode = statusCode,
+                ContentType = "application/json",
+                Content = content
+            };
+        }
+
+        private async Task<string> ReadRequestBodyAsync(int maxLength)
+        {
+            Request.EnableBuffering();
+
+            using var memoryStream = new MemoryStream();
+            var buffer = new byte[8192];
+            var totalRead = 0;
+
+            while (true)
+            {
+                var bytesRead = await Request.Body.ReadAsync(buffer.AsMemory(0, buffer.Length));
+                if (bytesRead == 0)
+                {
+                    break;
+                }
+
+                totalRead += bytesRead;
+                if (totalRead > maxLength)
+                {
+                    throw new InvalidOperationException($"Request body exceeds the maximum allowed size of {maxLength} bytes.");
+                }
+
+                await memoryStream.WriteAsync(buffer.AsMemory(0, bytesRead));
+            }
+
+            return Encoding.UTF8.GetString(memoryStream.ToArray());
+        }
+
+        private async Task<bool> IsLicenseCheckFailedAsync()
+        {
+            if (await _TestData.RenewTrialPeriodAsync())
+            {
+                return false;
+            }
+
+            _ZENDATRALogger.Debug(_ZENDATRALogger.GetPrefix() + _TestData.GetDebug());
+            if (!_TestData.HasErrors())
+            {
+                return false;
+            }
+
+            foreach (var error in _TestData.GetErrors())
+            {
+                this.ErrorNotification(error);
+            }
+
+            return true;
+        }
+
+        private static bool TryParseDateBoundary(string value, out DateTime? result)
+        {
+            result = null;
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return true;
+            }
+
+            var formats = new[] { "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ss.fff" };
+            if (!DateTime.TryParseExact(value.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed))
+            {
+                return false;
+            }
+
+            result = parsed;
+            return true;
+        }
+
+        private static IList<int> ParseIds(string value)
+        {
+            return (value ?? string.Empty)
+                .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(part => int.TryParse(part, out var id) ? id : 0)
+                .Where(id => id > 0)
+                .Distinct()
+                .ToList();
+        }
+
+        private static IList<string> ParseValues(string value)
+        {
+            return (value ?? string.Empty)
+                .Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(part => part.Trim())
+                .Where(part => part.Length > 0)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+
+        private static string FormatIds(IEnumerable<int> ids)
+        {
+            return string.Join(", ", (ids ?? Enumerable.Empty<int>()).Where(id => id > 0).Distinct());
+        }
+
+        private static string FormatValues(IEnumerable<string> values)
+        {
+            return string.Join("\n", (values ?? Enumerable.Empty<string>())
+                .Where(value => !string.IsNullOrWhiteSpace(value))
+                .Select(value => value.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase));
+        }
+
+        private async Task SaveConfigureSettingsAsync(ConfigureModel model, ShipStationConnectorSettings settings, int storeScope)
+        {
+            settings.UserName = model.UserName.Trim();
+            settings.Password = model.Password?.Trim() ?? string.Empty;
+            settings.ShowNotes = model.ShowNotes;
+            settings.UseSsl = model.UseSsl;
+            settings.ConnectorEnabled = model.ConnectorEnabled;
+            settings.AllowInsecureConnections = model.AllowInsecureConnections;
+            settings.DebugLogging = model.DebugLogging;
+            settings.IncludePdfLabelLinks = model.IncludePdfLabelLinks;
+            settings.CacheUuidRequests = model.CacheUuidRequests;
+            settings.ExcludeDropShipping = model.ExcludeDropShipping;
+            settings.ExportOnlyShippableOrders = model.ExportOnlyShippableOrders;
+            settings.DisableBillNotify = model.DisableBillNotify;
+            settings.OrderModifiedDateBasedExport = model.OrderModifiedDateBasedExport;
+            settings.AllowShippingNotificationPush = model.AllowShippingNotificationPush;
+            settings.OrderLimit = model.OrderLimit;
+            settings.OrderPage = model.OrderPage;
+            settings.OrderPageSize = model.OrderPageSize;
+            settings.warehouses = model.warehouses;
+
+            await _settingService.SaveSettingAsync(settings, storeScope);
+            await _settingService.SaveSettingAsync(new AdvancedSettingsPluginSettings
+            {
+                MaxOrdersNumber = model.MaxOrdersNumber,
+                MinOrdersNumber = model.MinOrdersNumber,
+                MaxOrderValue = model.MaxOrderValue,
+                MinOrderValue = model.MinOrderValue,
+                StartDate = model.StartDate,
+                EndDate = model.EndDate,
+                IncludedIds = FormatIds(model.IncludedIds),
+                ExcludedIds = FormatIds(model.ExcludedIds),
+                IncludedCountryIds = FormatIds(model.IncludedCountryIds),
+                ExcludedCountryIds = FormatIds(model.ExcludedCountryIds),
+                IncludedCountries = FormatValues(model.IncludedCountries),
+                ExcludedCountries = FormatValues(model.ExcludedCountries),
+                IncludedAmountCurrency = model.IncludedAmountCurrency,
+                ExcludedAmountCurrency = model.ExcludedAmountCurrency
+            }, storeScope);
+            await _settingService.ClearCacheAsync();
+        }
+
+        private void ErrorNotification(string message, bool encode = true)
+        {
+            _notificationService.ErrorNotification(message, encode);
+        }
+
+        private void SuccessNotification(string message, bool encode = true)
+        {
+            _notificationService.SuccessNotification(message, encode);
+        }
+
+        // Configurations
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> Configure()
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+                return AccessDeniedView();
+
+            await CheckShippingPluginInstall();
+
+            var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>();
+            var advancedSettings = await _settingService.LoadSettingAsync<AdvancedSettingsPluginSettings>();
+
+            var model = new ConfigureModel
+            {
+                UserName = settings.UserName,
+                Password = settings.Password,
+                ShowNotes = settings.ShowNotes,
+                UseSsl = settings.UseSsl,
+                ConnectorEnabled = settings.ConnectorEnabled,
+                AllowInsecureConnections = settings.AllowInsecureConnections,
+                DebugLogging = settings.DebugLogging,
+                IncludePdfLabelLinks = settings.IncludePdfLabelLinks,
+                CacheUuidRequests = settings.CacheUuidRequests,
+                MaxOrdersNumber = advancedSettings.MaxOrdersNumber,
+                MinOrdersNumber = advancedSettings.MinOrdersNumber,
+                MaxOrderValue = advancedSettings.MaxOrderValue,
+                MinOrderValue = advancedSettings.MinOrderValue,
+                ExcludeDropShipping = settings.ExcludeDropShipping,
+                ExportOnlyShippableOrders = settings.ExportOnlyShippableOrders,
+                StartDate = advancedSettings.StartDate,
+                EndDate = advancedSettings.EndDate,
+                DisableBillNotify = settings.DisableBillNotify,
+                OrderModifiedDateBasedExport = settings.OrderModifiedDateBasedExport,
+                AllowShippingNotificationPush = settings.AllowShippingNotificationPush,
+                OrderLimit = settings.OrderLimit,
+                OrderPage = settings.OrderPage,
+                OrderPageSize = settings.OrderPageSize,
+                IncludedIds = ParseIds(advancedSettings.IncludedIds),
+                ExcludedIds = ParseIds(advancedSettings.ExcludedIds),
+                IncludedCountryIds = ParseIds(advancedSettings.IncludedCountryIds),
+                ExcludedCountryIds = ParseIds(advancedSettings.ExcludedCountryIds),
+                IncludedCountries = ParseValues(advancedSettings.IncludedCountries),
+                ExcludedCountries = ParseValues(advancedSettings.ExcludedCountries),
+                IncludedAmountCurrency = advancedSettings.IncludedAmountCurrency,
+                ExcludedAmountCurrency = advancedSettings.ExcludedAmountCurrency
+            };
+
+            _ZENDATRALogger.Debug("DebugLogging = " + model.DebugLogging);
+
+            await AddWarehousesAsync(model.warehouses, settings.warehouses.Where(value => !string.IsNullOrWhiteSpace(value)));
+
+            await ManageSettingError(_TestData.GetDebug());
+
+            return View("~/Plugins/MelveVo.Shipping.ShipStation/Views/ShipStationConnector/Configure.cshtml", model);
+        }
+
+        // Configurations
+        [HttpPost]
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> Configure(ConfigureModel model)
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+                return AccessDeniedView();
+
+            if (ModelState.IsValid == false)
+            {
+                return await Configure();
+            }
+
+            ArgumentNullException.ThrowIfNull(model);
+
+            //load settings for a chosen store scope
+            var storeScope = _storeContext.GetCurrentStore().Id;
+            var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeScope);
+
+            model.IncludedIds = ParseIds(model.IncludedIdsText);
+            model.ExcludedIds = ParseIds(model.ExcludedIdsText);
+            model.IncludedCountryIds = ParseIds(model.IncludedCountryIdsText);
+            model.ExcludedCountryIds = ParseIds(model.ExcludedCountryIdsText);
+            model.IncludedCountries = (model.SelectedIncludedCountries ?? Array.Empty<string>())
+                .Where(value => !string.IsNullOrWhiteSpace(value))
+                .Select(value => value.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+            model.ExcludedCountries = (model.SelectedExcludedCountries ?? Array.Empty<string>())
+                .Where(value => !string.IsNullOrWhiteSpace(value))
+                .Select(value => value.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+
+            await SaveConfigureSettingsAsync(model, settings, storeScope);
+            this.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
+
+            await CheckShippingPluginInstall();
+
+            await AddWarehousesAsync(model.warehouses, settings.warehouses.Where(value => !string.IsNullOrWhiteSpace(value)));
+
+            return View("~/Plugins/MelveVo.Shipping.ShipStation/Views/ShipStationConnector/Configure.cshtml", model);
+        }
+
+        // Action method to clear log file
+        [HttpPost]
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> ClearLogFile()
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+                return AccessDeniedView();
+
+            _ZENDATRALogger.ClearLogFile();
+
+            // Redirect to refresh the page after clearing the log file
+            return RedirectToAction(nameof(Configure), "ShipStationConnector", new { area = AreaNames.ADMIN });
+        }
+
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> GetLogFile()
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+                return AccessDeniedView();
+
+            var data = await _ZENDATRALogger.ReadAllBytesAsync();
+
+            if (data is not null)
+            {
+                var filename = _fileProvider.GetFileName(_ZENDATRALogger.GetLogFilePath());
+                return File(data, MediaTypeNames.Text.Plain, filename);
+            }
+            else
+            {
+                return RedirectToAction(nameof(Configure), "ShipStationConnector", new { area = AreaNames.ADMIN });
+            }
+        }
+        
+        [HttpPost]
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> ExtendTrial()
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+                return AccessDeniedView();
+            
+            if (await _TestData.RenewTrialPeriodAsync())
+            {
+                this.SuccessNotification(await _localizationService.GetResourceAsync("ZENDATRA.ShipStation.Admin.TrialPeriodExtended"));
+            }
+            else
+            {
+                await ManageSettingError(_TestData.GetDebug());
+                if (_TestData.HasErrors())
+                {
+                    foreach (var ex in _TestData.GetErrors())
+                    {
+                        this.ErrorNotification(ex);
+                    }
+                }
+                else
+                {
+                    this.ErrorNotification(await _localizationService.GetResourceAsync("ZENDATRA.ShipStation.Admin.TrialPeriodExtensionFailed"));
+                }
+            }
+
+            return RedirectToAction(nameof(Configure), "ShipStationConnector", new { area = AreaNames.ADMIN });
+        }
+
+        [AuthorizeAdmin(false)]
+        [Area(AreaNames.ADMIN)]
+        public async Task<IActionResult> Preview(int orderId)
+        {
+            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ViewOrders) || await IsLicenseCheckFailedAsync())
+                return AccessDeniedView();
+
+            var order = await _orderService.GetOrderByIdAsync(orderId);
+            if (order == null || order.Deleted)
+            {
+                return RedirectToAction(nameof(Configure), "ShipStationConnector", new { area = AreaNames.ADMIN });
+            }
+
+            var preview = await _shipStationOrderExportService.GetExportPreviewAsync(order);
+            var model = new ExportPreviewModel
+            {
+                OrderId = order.Id,
+                OrderNumber = order.CustomOrderNumber,
+                Include = preview.Decision.Include,
+                Reason = preview.Decision.Reason,
+                Status = $"{preview.Order.XmlOrderStatus} / {preview.Order.ApiOrderStatus}",
+                Xml = preview.Xml,
+                Json = preview.Json
+            };
+
+            return View(GetViewPath("Preview"), model);
+        }
+
+    }
+}

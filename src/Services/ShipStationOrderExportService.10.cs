@@ -1,0 +1,204 @@
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Services
+{
+    /// <summary>
+    /// Order Export Service implementation
+    /// </summary>
+    public partial class ShipStationOrderExportService : IShipStationOrderExportService
+    {
+        /// <summary>
+        /// Convert NopCommerce Resource Orders to lite weight ShipStation orders
+        /// </summary>
+        /// <param name="orders">NopCommerce Orders</param>
+        /// <param name="settings"></param>
+        /// <param name="allowOrderCurrency"></param>
+        /// <returns>the OrdersResponse formatted orders</returns>
+        public async Task<IList<ShipStationOrderData>> ConvertOrders(IList<Order> orders,
+            ShipStationConnectorSettings settings, bool allowOrderCurrency)
+        {
+            var ordersData = new List<ShipStationOrderData>();
+
+            if (!orders.Any())
+                return ordersData;
+
+            var convertedOrders = await GetConvertedOrdersAsync(orders, settings);
+
+            foreach (var o in orders)
+            {
+                var store = await GetStoreAsync(convertedOrders, o.StoreId);
+                var storeUrl = convertedOrders.StoreUrls[o.StoreId];
+
+                convertedOrders.Addresses.TryGetValue(o.BillingAddressId, out var billingAddress);
+                convertedOrders.Addresses.TryGetValue(o.ShippingAddressId ?? o.BillingAddressId, out var shippingAddress);
+                convertedOrders.Customers.TryGetValue(o.CustomerId, out var customer);
+
+                var shipTo = await PrepareShipToAddressAsync(shippingAddress);
+
+                if (o.PickupInStore && o.PickupAddressId.HasValue &&
+                    convertedOrders.Addresses.TryGetValue(o.PickupAddressId.Value, out var pickupAddress))
+                {
+                    var pickupAddressData = await PrepareShipToAddressAsync(pickupAddress);
+                    pickupAddressData.Name = shipTo.Name;
+                    pickupAddressData.Phone = shipTo.Phone;
+                    pickupAddressData.Email = shipTo.Email;
+
+                    if (string.IsNullOrEmpty(pickupAddressData.Company))
+                        pickupAddressData.Company = shipTo.Company;
+
+                    shipTo = pickupAddressData;
+                }
+
+                var customerEmail = customer?.Email;
+                if (string.IsNullOrWhiteSpace(customerEmail))
+                    customerEmail = billingAddress?.Email;
+                var paid = o.PaymentStatus == PaymentStatus.Paid || o.PaymentStatus == PaymentStatus.PartiallyRefunded;
+                var useOrderCurrency = allowOrderCurrency && settings.ExportAmountsInOrderCurrency && o.CurrencyRate > 0.00M && !String.IsNullOrEmpty(o.CustomerCurrencyCode);
+
+                var currencyRate = useOrderCurrency
+                    ? o.CurrencyRate
+                    : 1M;
+
+                var paymentMethod = await GetPaymentMethodNameBySystemNameAsync(convertedOrders, o.PaymentMethodSystemName);
+
+                var internalNotes = convertedOrders.OrderNotes[o.Id].ToList();
+
+                var newOrder = new ShipStationOrderData
+                {
+                    OrderId = o.Id,
+                    StoreId = o.StoreId,
+                    OrderNumber = o.CustomOrderNumber,
+                    OrderDateUtc = o.CreatedOnUtc,
+                    LastModifiedUtc = convertedOrders.OrderLastModifiedDate[o.Id],
+                    Status = this.ResolveStatus(o, settings),
+                    ShippingMethod = DataShorten(o.ShippingMethod, 100),
+                    PaymentMethod = DataShorten(paymentMethod, 50),
+                    CurrencyCode = useOrderCurrency ? o.CustomerCurrencyCode : convertedOrders.PrimaryStoreCurrencyCode,
+                    OrderTotal = ConvertToPrimaryExchangeRate(o.OrderTotal, ref currencyRate),
+                    TaxAmount = ConvertToPrimaryExchangeRate(o.OrderTax, ref currencyRate),
+                    ShippingAmount = ConvertToPrimaryExchangeRate(o.OrderShippingExclTax, ref currencyRate),
+                    AmountPaid = paid ? ConvertToPrimaryExchangeRate(o.OrderTotal - o.RefundedAmount, ref currencyRate) : 0M,
+                    PaymentDateUtc = paid ? o.PaidDateUtc : null,
+                    CustomerEmail = customerEmail,
+                    BillTo = await PrepareShipToAddressAsync(billingAddress),
+                    ShipTo = shipTo,
+                    WeightUnits = convertedOrders.ShippingBaseWeightIn,
+                    Source = DataShorten($"MelveVo.ShipStation.NopCommerce {store?.Name}".Trim(), 50)
+                };
+
+                newOrder.CustomerNotes = settings.CustomerNotesSource switch
+                {
+                    CustomerNotesSource.CustomerVisibleOrderNotes => BuildNotes(GetNoteTexts(internalNotes.Where(n => n.DisplayToCustomer))),
+                    CustomerNotesSource.CheckoutAttribute => DataShorten(await GetCheckoutAttributeValueAsync(o.CheckoutAttributesXml, settings.CustomerNotesCheckoutAttributeId), 1000),
+                    _ => string.Empty,
+                };
+
+                var notes = new List<string>();
+                if (settings.IncludePaymentInfoInInternalNotes)
+                {
+                    var paymentTransactionInfo = o.CaptureTransactionId ?? o.AuthorizationTransactionId;
+
+                    notes.Add($"Payment method: {paymentMethod}, status: {o.PaymentStatus}" +
+                              $"{(string.IsNullOrEmpty(paymentTransactionInfo) ? string.Empty : $" (transaction: {paymentTransactionInfo}")}");
+                }
+
+                if (settings.IncludeAdminNotesInInternalNotes)
+                {
+                    notes.AddRange(GetNoteTexts(internalNotes.Where(n => !n.DisplayToCustomer)));
+                }
+
+                newOrder.InternalNotes = BuildNotes(notes);
+
+                if (settings.GiftMessageCheckoutAttributeId > 0)
+                {
+                    var giftMessage = await GetCheckoutAttributeValueAsync(o.CheckoutAttributesXml, settings.GiftMessageCheckoutAttributeId);
+
+                    newOrder.GiftMessage = DataShorten(giftMessage, 1000);
+                    newOrder.Gift = !string.IsNullOrEmpty(newOrder.GiftMessage);
+                }
+
+                newOrder.CustomField1 = await GetCustomValueAsync(settings.CustomField1Source, o, customer,
+                    store, convertedOrders, paymentMethod);
+                newOrder.CustomField2 = await GetCustomValueAsync(settings.CustomField2Source, o, customer,
+                    store, convertedOrders, paymentMethod);
+                newOrder.CustomField3 = await GetCustomValueAsync(settings.CustomField3Source, o, customer,
+                    store, convertedOrders, paymentMethod);
+
+                var requestedWarehouse = string.Empty;
+
+                foreach (var item in convertedOrders.OrderItems[o.Id])
+                {
+                    if (!convertedOrders.Products.TryGetValue(item.ProductId, out var product) || !product.IsShipEnabled)
+                        continue;
+
+                    var productAttributeCombination = await GetProductAttributeCombinationAsync(item, product);
+                    var itemWeight = item.ItemWeight ?? product.Weight;
+
+                    var options = settings.IncludeItemOptions || settings.AppendAttributesToItemName
+                        ? await PrepareItemOptionsAsync(product, item, customer, store)
+                        : new List<ShipStationOrderItemOption>();
+
+                    var name = product.Name;
+
+                    if (settings.AppendAttributesToItemName && options.Any())
+                    {
+                        name += $" ({string.Join(", ", options.Select(o => $"{o.Name}:{o.Value}"))})";
+                    }
+
+                    string warehouseName = string.Empty;
+
+                    if (settings.IncludeWarehouseLocation || settings.RequestedWarehouseSource == RequestedWarehouseSource.ProductWarehouse)
+                    {
+                        if (!product.UseMultipleWarehouses && product.WarehouseId > 0)
+                        {
+                            _ = convertedOrders.Warehouses.TryGetValue(product.WarehouseId, out warehouseName);
+                        }
+                    }
+
+                    requestedWarehouse = !string.IsNullOrEmpty(requestedWarehouse) ? requestedWarehouse : warehouseName ?? string.Empty;
+
+                    var newItem = new ShipStationOrderItemData
+                    {
+                        LineItemId = item.Id,
+                        Sku = GetSku(item, product, productAttributeCombination, settings.SkuSource),
+                        Name = DataShorten(name, 200),
+                        ImageUrl = await PrepareProductUrlAsync(product, item.AttributesXml, o.StoreId,
+                            storeUrl),
+                        Quantity = item.Quantity,
+                        UnitPrice = ConvertToPrimaryExchangeRate(item.UnitPriceExclTax, ref currencyRate),
+                        Weight = itemWeight > 0 ? Math.Round(itemWeight * convertedOrders.ShippingBaseWeightOut, 2, MidpointRounding.AwayFromZero) : 0,
+                        Upc = settings.IncludeUpc ? DataShorten(productAttributeCombination?.Gtin ?? product.Gtin, 50) : string.Empty,
+                        Location = settings.IncludeWarehouseLocation ? DataShorten(warehouseName, 50) : string.Empty,
+                        Options = settings.IncludeItemOptions == true ? options : new List<ShipStationOrderItemOption>()
+                    };
+
+                    newOrder.Items.Add(newItem);
+                }
+
+                var orderEdits = await GetOrderEditsAsync(o, convertedOrders, currencyRate);
+
+                foreach (var orderEdit in orderEdits)
+                {
+                    newOrder.Adjustments.Add(orderEdit);
+                }
+
+                newOrder.RequestedWarehouse = settings.RequestedWarehouseSource switch
+                {
+                    RequestedWarehouseSource.ProductWarehouse => DataShorten(requestedWarehouse, 50),
+                    RequestedWarehouseSource.FixedName => DataShorten(settings.RequestedWarehouseName, 50),
+                    _ => string.Empty,
+                };
+
+                ordersData.Add(newOrder);
+            }
+
+            return ordersData;
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using System.Text;
+using System.Xml;
+using MelveVo.Plugin.Shipping.ShipStation.API;
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Messages;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
+using Nop.Data;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Directory;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Shipping;
+using Nop.Services.Shipping.Date;
+using Nop.Services.Stores;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Services;
+
+public partial class ShipStationOrderExportService : IShipStationOrderExportService
+{
+    #region Public methods
+
+    #region Export orders
+
+    /// <summary>
+    /// Export an order to ShipStation by API
+    /// </summary>
+    async Task<string> IShipStationOrderExportService.ExportOrderAsync(Order order)
+    {
+        if (order is null)
+            return "Order was null";
+
+        //get connector settings
+        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order.StoreId);
+        if (string.IsNullOrEmpty(settings.ApiKey) || string.IsNullOrEmpty(settings.ApiSecret))
+        {
+            return "ShipStation API key or secret is not configured";
+        }
+
+        StringBuilder sbLogs = new StringBuilder();
+        sbLogs.AppendLine($"Exporting to {"ShipStation API: "}{"/orders/createorder"}, order #{order.Id}");
+
+        try
+        {
+            var shipStationOrdersData = await CreateShipStationOrdersListAsAsync(new List<Order> { order }, settings, false);
+
+            var payload = CreatePayload(shipStationOrdersData.ToList().First(), await GetStoreIdAsync(order.StoreId, settings));
+
+            var apiResponse = await _shipStationApiService.SendAsync(HttpMethod.Post, ShipStationApiVersion.V1,
+                "/orders/createorder", payload, settings, ShipStationApiCallPriority.Interactive);
+
+            sbLogs.AppendLine("Sending data to api");
+            sbLogs.AppendLine(payload);
+
+            sbLogs.AppendLine("Response from api:");
+            sbLogs.AppendLine(apiResponse.Body);
+
+            if (!apiResponse.Success)
+            {
+                sbLogs.AppendLine($"Error: {apiResponse.ErrorMessage}");
+                await SaveExportLogAsync(settings, sbLogs.ToString());
+                return apiResponse.ErrorMessage;
+            }
+
+            await SaveExportLogAsync(settings, sbLogs.ToString());
+            return string.Empty;
+
+        }
+        catch (Exception e)
+        {
+            var message = e.Message;
+
+            sbLogs.AppendLine($"Error: {e.Message}");
+            await SaveExportLogAsync(settings, sbLogs.ToString());
+
+            await _logger.ErrorAsync($"Failed to export order #{order.Id} to ShipStation by API: {e.Message}", e);
+
+            return message;
+        }
+
+    }
+
+    private static async Task WriteAddress(XmlWriter writer, string name, ShipStationAddressData address, bool isBillingAddress)
+    {
+        await WriteElementAsync(writer, "Name", address.Name);
+        await WriteElementAsync(writer, "Company", address.Company);
+        await WriteElementAsync(writer, "Phone", address.Phone);
+
+        if (isBillingAddress)
+        {
+            await WriteElementAsync(writer, "Email", address.Email);
+        }
+        else
+        {
+            await WriteElementAsync(writer, "Address1", address.Address1);
+            await WriteElementAsync(writer, "Address2", address.Address2);
+            await WriteElementAsync(writer, "City", address.City);
+            await WriteElementAsync(writer, "State", address.State);
+            await WriteElementAsync(writer, "PostalCode", address.PostalCode);
+            await WriteElementAsync(writer, "Country", address.Country);
+        }
+    }
+
+    #endregion
+
+    #endregion
+}

@@ -1,0 +1,209 @@
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using MelveVo.Plugin.Shipping.ShipStation.Infrastructure;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Attributes;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Discounts;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
+using Nop.Data;
+using Nop.Services.Attributes;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Discounts;
+using Nop.Services.Logging;
+using Nop.Services.Media;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Seo;
+using Nop.Services.Stores;
+using Nop.Web.Framework;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Models.Extensions;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Services;
+
+/// <summary>
+/// Represents the ShipStation order exporter plugin
+/// </summary>
+public partial class ShipStationOrderExportService : IShipStationOrderExportService
+{
+    #region Utilities
+
+    /// <summary>
+    /// Determines whether the order should be exported and returns a decision containing the resolved status and export flag.
+    /// </summary>
+    /// <param name="order">The order to evaluate.</param>
+    /// <param name="settings">Shipstation settings.</param>
+    /// <returns>
+    /// A <see cref="ShipStationExportDecision"/> indicating whether the order passes all filter checks
+    /// and the resolved ShipStation status to export with.
+    /// </returns>
+    /// <remarks>
+    /// Deleted orders are rejected first.
+    /// After that, each filter is checked in order: 
+    /// by default order status, payment status, custom payment method rule override (bypasses both previous checks),
+    /// pickup in store, zero-total orders, and shippable items.
+    /// </remarks>
+    private async Task<ShipStationExportDecision> ShouldExportOrderAsync(Order order, ShipStationConnectorSettings settings)
+    {
+        var decision = new ShipStationExportDecision
+        {
+            Include = true,
+            Status = ResolveStatus(order, settings)
+        };
+
+        if (order.Deleted)
+        {
+            Reject("Order deleted");
+            return decision;
+        }
+
+        var forceExport = MatchesCustomPaymentRule(order, settings);
+
+        var allowedOrderStatusIds = ParseIntList(settings.ExportOrderStatusIds);
+        if (allowedOrderStatusIds.Any() && !allowedOrderStatusIds.Contains(order.OrderStatusId) && !forceExport)
+        {
+            Reject($"Order status '{order.OrderStatus}' not in export list");
+            return decision;
+        }
+
+        var allowedPaymentStatusIds = ParseIntList(settings.ExportPaymentStatusIds);
+        if (allowedPaymentStatusIds.Any() && !allowedPaymentStatusIds.Contains(order.PaymentStatusId)
+            && !IsCustomPaymentRuleApplicable(order, settings) && !forceExport)
+        {
+            Reject($"Payment status '{order.PaymentStatus}/{order.PaymentMethodSystemName}' not in export list");
+            return decision;
+        }
+
+        if (settings.ExcludePickupInStore && order.PickupInStore)
+        {
+            Reject("Excluded pickup in store order");
+            return decision;
+        }
+
+        if (settings.ExcludeZeroTotalOrders && order.OrderTotal == decimal.Zero)
+        {
+            Reject("Excluded zero total order");
+            return decision;
+        }
+
+        if (settings.ExcludeOrdersWithoutShippableItems)
+        {
+            var productIds = await _orderItemRepository.Table
+                .Where(item => item.OrderId == order.Id)
+                .Select(item => item.ProductId)
+                .ToListAsync();
+            var hasShippableItems = await _productRepository.Table
+                .AnyAsync(product => productIds.Contains(product.Id) && product.IsShipEnabled);
+            if (!hasShippableItems)
+            {
+                Reject("Order has no shippable items");
+                return decision;
+            }
+        }
+
+        return decision;
+
+        // Rejects the order with the given reason.
+        void Reject(string reason)
+        {
+            decision.Include = false;
+            decision.RejectionReason = reason;
+        }
+    }
+
+    /// <summary>
+    /// Gets order items data
+    /// </summary>
+    /// <param name="context">Export context</param>
+    /// <param name="order">Order</param>
+    /// <param name="currencyRate">Currency rate</param>
+    /// <returns>
+    /// A task that represents the asynchronous operation
+    /// The task result contains the list of order items
+    /// </returns>
+    private async Task<IList<ShipStationOrderItemData>> GetOrderItemsDataAsync(ShipStationOrderExportContext context, Order order,
+        decimal currencyRate)
+    {
+        var items = new List<ShipStationOrderItemData>();
+        var settings = context.Settings;
+
+        if (settings.IncludeAdjustments)
+        {
+            if (order.OrderSubTotalDiscountExclTax > decimal.Zero)
+            {
+                items.Add(GetOrderItemData("Subtotal-Discount", GetDiscountDescription("Discount type: order sub total", DiscountType.AssignedToOrderSubTotal),
+                    -order.OrderSubTotalDiscountExclTax, currencyRate));
+            }
+
+            if (order.OrderDiscount > decimal.Zero)
+            {
+                items.Add(GetOrderItemData("Order-Discount", GetDiscountDescription("Discount type: assigned to order total", DiscountType.AssignedToOrderTotal),
+                    -order.OrderDiscount, currencyRate));
+            }
+
+            foreach (var (giftCardUsageHistory, giftCard) in context.GiftCardUsageHistoriesByOrder[order.Id])
+            {
+                if (giftCardUsageHistory.UsedValue <= decimal.Zero)
+                    continue;
+
+                var couponCode = giftCard?.GiftCardCouponCode ?? string.Empty;
+                var couponCodeShow = couponCode.Length > 4 ? "#" + couponCode[^4..] : couponCode;
+                items.Add(GetOrderItemData("GiftCard-Credit", $"Gift Card - {couponCodeShow}".Trim(), -giftCardUsageHistory.UsedValue, currencyRate));
+            }
+
+            if (order.RedeemedRewardPointsEntryId is not null && context.RewardPointsHistoryToOrders.TryGetValue(order.RedeemedRewardPointsEntryId.Value, out var rewardPointEntry) && rewardPointEntry.UsedAmount > decimal.Zero)
+            {
+                items.Add(GetOrderItemData("Reward-Points", $"Redeemed {Math.Abs(rewardPointEntry.Points)} points", -rewardPointEntry.UsedAmount, currencyRate));
+            }
+
+            if (order.PaymentMethodAdditionalFeeExclTax > decimal.Zero)
+            {
+                items.Add(GetOrderItemData("Handling", "Transaction Fees", order.PaymentMethodAdditionalFeeExclTax, currencyRate));
+            }
+        }
+
+        if (settings.IncludeCheckoutAttributes && !string.IsNullOrEmpty(order.CheckoutAttributesXml))
+        {
+            var selectedAttributes = await _checkoutAttributeParser.GetCheckoutAttributeSelectionsAsync(order.CheckoutAttributesXml);
+            foreach (var selectedAttribute in selectedAttributes)
+            {
+                items.Add(GetOrderItemData("ChargeAttributes", $"{selectedAttribute.AttributeName}: {selectedAttribute.Value}".Trim(new char[] { ':', ' ' }),
+                    selectedAttribute.PriceAdjustment, currencyRate));
+            }
+        }
+
+        return items;
+    }
+
+    /// <summary>
+    /// Get checkout attributes
+    /// </summary>
+    /// <param name="attributeId">Attribute identifier</param>
+    /// <param name="attributesXml">Attributes in XML format</param>
+    /// <returns>
+    /// A task that represents the asynchronous operation
+    /// The task result contains the checkout attributes
+    /// </returns>
+    private async Task<string> GetCheckoutAttributesAsync(int attributeId, string attributesXml)
+    {
+        if ((attributeId > 0) && !string.IsNullOrEmpty(attributesXml))
+        {
+            var rez = await _checkoutAttributeParser.GetCheckoutAttributeSelectionsAsync(attributesXml);
+            var selectedAttributes = rez.Where(selection => selection.AttributeId == attributeId).Select(selection => selection.Value.Trim());
+
+            return string.Join(",", selectedAttributes);
+        }
+
+        return string.Empty;
+    }
+
+    #endregion
+}

@@ -1,0 +1,192 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
+using Nop.Data;
+using Nop.Services.Attributes;
+using Nop.Services.Catalog;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Logging;
+using Nop.Services.Media;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Services.Security;
+using Nop.Services.Shipping;
+using Nop.Services.Stores;
+using System.Security.Cryptography;
+using System.Text;
+using MelveVo.Plugin.Shipping.ShipStation.API;
+using MelveVo.Plugin.Shipping.ShipStation.Data;
+using MelveVo.Plugin.Shipping.ShipStation.Domain;
+using MelveVo.Plugin.Shipping.ShipStation.Infrastructure.Cache;
+
+namespace MelveVo.Plugin.Shipping.ShipStation.Services
+{
+    /// <summary>
+    /// ShipStation order export service
+    /// </summary>
+    public partial class ShipStationOrderExportService : IShipStationOrderExportService
+    {
+        private async Task<string> GetProductImageUrlAsync(Product product, string attributesXml, string storeUrl, int storeId)
+        {
+            if (product == null)
+                return string.Empty;
+
+            var attributesKey = string.IsNullOrEmpty(attributesXml) ? "" : Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(attributesXml))).Substring(0, 16);
+            var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShipStation_ImageUrl_Key_CacheKey, storeId, product.Id, attributesKey);
+            cacheKey.CacheTime = 60;
+
+            return await _staticCacheManager.GetAsync(cacheKey, async () =>
+            {
+                //try to get product picture (with attributes)
+                var picture = await _pictureService.GetProductPictureAsync(product, attributesXml);
+                if (picture == null)
+                    return string.Empty;
+
+                const int imageWidth = 415;
+                var imageWidthFinal = _mediaSettings.ProductThumbPictureSize > 0 ? _mediaSettings.ProductThumbPictureSize :imageWidth;
+                var imgUrl = (await _pictureService.GetPictureUrlAsync(
+                    picture: picture,
+                    targetSize: imageWidthFinal,
+                    showDefaultPicture: false,
+                    storeLocation: storeUrl))
+                    .Url;
+
+                if (string.IsNullOrEmpty(imgUrl))
+                    return string.Empty;
+
+                if (!imgUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(storeUrl))
+                    imgUrl = storeUrl.TrimEnd('/') + '/' + imgUrl.TrimStart('/');
+
+                return imgUrl;
+            });
+        }
+
+        public virtual async Task<string?> GetPaymentMethodFriendlyNameAsync(string? systemName, OrderExportContext context)
+        {
+            if (string.IsNullOrEmpty(systemName))
+                return string.Empty;
+
+            if (context.PaymentMethodNames.TryGetValue(systemName, out var cached))
+                return cached;
+
+            var loaded = await _paymentPluginManager.LoadPluginBySystemNameAsync(systemName);
+            var friendly = loaded?.PluginDescriptor?.FriendlyName ?? systemName;
+            context.PaymentMethodNames[systemName] = friendly;
+            return friendly;
+        }
+
+        private async Task<int?> GetStoreIdAsync(ShipStationConnectorSettings settings, int nopStoreId)
+        {
+            if (string.IsNullOrEmpty(settings.ApiKey) || string.IsNullOrEmpty(settings.ApiSecret))
+                return null;
+
+            try
+            {
+                var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShipStation_StoreId_Key_CacheKey, ShipStationService.MaskString(settings), nopStoreId);
+
+                var cachedStoreId = await _shipStationCacheManager.GetCachedAsync<int?>(cacheKey);
+                if (cachedStoreId.HasValue)
+                    return (cachedStoreId.Value > 0) ? cachedStoreId : null;
+
+                var response = await _apiMain.SendAsync(HttpMethod.Get, ShipStationApiVersion.V1, "/stores", null, settings, false, ShipStationApiCallPriority.Interactive);
+                if (!response.Success)
+                    return null;
+
+                await _shipStationService.InsertApiLogAsync(settings, $"Response:\r\n{response.Body}");
+                var store = await _storeService.GetStoreByIdAsync(nopStoreId);
+                var storeDomains = NormalizeStoreDomains(store.Url);
+
+                var res = 0;
+
+                var stores = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response.Body);
+
+                if (stores != null)
+                    foreach (var item in stores)
+                    {
+                        if (item.TryGetValue("storeUrl", out var sUrl) && sUrl != null &&
+                            !string.IsNullOrWhiteSpace(sUrl.ToString()) && sUrl.ToString()!.IndexOf("http", StringComparison.OrdinalIgnoreCase) >= 0)
+                        {
+                            var httpsUri = sUrl.ToString();
+
+                            if (!Uri.TryCreate(httpsUri, UriKind.Absolute, out var uri))
+                                continue;
+
+                            var host = NormalizeHost(uri.Host) ;
+
+                            if (!storeDomains.Contains(host))
+                                continue;
+
+                            if (item.TryGetValue("storeId", out var sId) && sId != null && int.TryParse(sId.ToString(), out var intSId))
+                            {
+                                res = intSId;
+                                break;
+                            }
+                        }
+                    }
+
+                await _shipStationCacheManager.SetCachedAsync(cacheKey, res <= 0 ? null : (int?)res);
+                return res <= 0 ? null : res;
+            }
+            catch (Exception ex)
+            {
+                await  _logger.WarningAsync($"Error retrieving Store ID from ShipStation! {ex.Message}", ex);
+                return null;
+            }
+        }
+
+        private async Task<Store?> GetStoreAsync(int storeId, OrderExportContext context)
+        {
+            if (!context.Stores.TryGetValue(storeId, out var store))
+            {
+                store = await _storeService.GetStoreByIdAsync(storeId) ?? await _storeContext.GetCurrentStoreAsync();
+                context.Stores[storeId] = store;
+
+                context.StoreUrls[storeId] = await GetStoreUrlAsync(store);
+            }
+
+            return store;
+        }
+
+        private async Task<string> GetStoreUrlAsync(Store? store)
+        {
+            if (store == null)
+                store = await _storeContext.GetCurrentStoreAsync();
+
+            var res = store?.Url ?? string.Empty;
+
+            if (!string.IsNullOrEmpty(res) && !res.EndsWith("/"))
+                res += "/";
+
+            return res;
+        }
+
+        public async Task<(string measureSystemKeyword, decimal measureBaseWeightRatio)> GetMeasureWeightRatioAsync()
+        {
+            var baseMeasureWeight = await _measureService.GetMeasureWeightByIdAsync(_shippingSettings.BaseWeightId);
+            switch ((baseMeasureWeight?.SystemKeyword ?? string.Empty).ToLowerInvariant())
+            {
+                case "ounce":
+                    return (SYSTEM_KEYWORD_OZ, (decimal)1.0);
+                case "lb":
+                    return (SYSTEM_KEYWORD_LBS, (decimal)1.0);
+                case "grams":
+                    return ("grams", (decimal)1.0);
+                case "kg":
+                    return ("grams", (decimal)1000.0);
+                default:
+                    return ( SYSTEM_KEYWORD_OZ, (decimal)1.0);
+            }
+        }
+    }
+}
