@@ -11,7 +11,7 @@ public class RouteProvider : IRouteProvider
     {
         endpointRouteBuilder.MapControllerRoute(ShipStationConst.PUBLIC_STORE_ROUTE,
             ShipStationConst.ROUTE_PATH,
-            new { controller = "ShipStation", action = "Reception" });
+            new { controller = "ShipStationConnector", action = "StoreConnector" });
     }
 
     public int Priority => 0;

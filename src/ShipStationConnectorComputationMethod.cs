@@ -2,6 +2,7 @@ using MelveVo.Plugin.Shipping.ShipStation.Components;
 using MelveVo.Plugin.Shipping.ShipStation.Services;
 using Nop.Core;
 using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Infrastructure;
@@ -31,7 +32,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
     private readonly IStoreContext _storeContext;
 
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _customLogger;
+    private readonly ZENDATRALogger _customLogger;
 
     public ShipStationConnectorComputationMethod(ILogger logger,
         ISettingService settingService,
@@ -39,7 +40,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
         IScheduleTaskService scheduleTaskService,
         IWebHelper webHelper,
         IStoreContext storeContext,
-        FNSLogger fnsLogger,
+        ZENDATRALogger fnsLogger,
         ShipStationConnectorSettings shipStationSettings)
     {
         _logger = logger;
@@ -184,7 +185,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
     /// </returns>
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/ShipStation/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/ShipStationConnector/Configure";
     }
 
     /// <summary>
@@ -268,7 +269,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
             RatesCacheTime = 30,
             NotifyCustomerMode = NotifyCustomerMode.FollowShipStation,
             ExportOrderStatusIds = "",
-            ExportPaymentStatusIds = "Paid",
+            ExportPaymentStatusIds = ((int)PaymentStatus.Paid).ToString(),
             UnpaidExceptionPaymentMethodSystemNames = "",
             ExcludePickupInStore = true,
             ExcludeOrdersWithoutShippableItems = true,

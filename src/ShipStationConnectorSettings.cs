@@ -18,6 +18,7 @@ public class ShipStationConnectorSettings : ISettings
     public string Password { get; set; }
 
     public bool showDebugInfo { get; set; }
+    public bool UseStoreValues { get; set; }
     public string SerialNumber { get; set; }
     public int Version { get; set; }
 

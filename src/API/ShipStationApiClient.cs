@@ -51,7 +51,7 @@ public class ShipStationApiClient : IShipStationApiClient
     private static HttpRequestMessage CreateRequest(HttpMethod method, ShipStationApiVersion apiVersion, string path, string json, ShipStationConnectorSettings settings)
     {
         var prefix = apiVersion == ShipStationApiVersion.V2 ? "v2/" : "";
-        var request = new HttpRequestMessage(method, prefix + path);
+        var request = new HttpRequestMessage(method, new Uri(ShipStationApiDefaults.GetBaseAddress(apiVersion), prefix + path));
 
         request.Headers.Add(HeaderNames.UserAgent, ShipStationApiDefaults.UserAgent);
 

@@ -39,19 +39,19 @@ public partial class ShipStationConnectorController : BasePluginController
     [Area(AreaNames.Admin)]
     public async Task<IActionResult> UploadOrder(int orderId = 0)
     {
-        if (!await bdf.AuthorizeAsync(ShipStationPermission.ManageOrders) ||
-            await k())
+        if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageOrders) ||
+            await IsCurrentVendorAsync())
         {
-            var localizedText = await bcw.GetResourceAsync(LocalizationHelper.Failed);
+            var localizedText = await _localizationService.GetResourceAsync(LocalizationHelper.Failed);
 
             return Json(new { success = false, message = localizedText });
         }
 
-        var licenseStatus = await bdo.GetLicenseStatusAsync();
+        var licenseStatus = await _TestData.GetLicenseStatusAsync();
         if (licenseStatus == LicenseStatus.Expired ||
             licenseStatus == LicenseStatus.TrialExpired)
         {
-            var msg = await bdo.GetMessageAboutLicenceAsync();
+            var msg = await _TestData.GetMessageAboutLicenceAsync();
 
             return Json(new { success = false, message = msg });
         }
@@ -61,24 +61,24 @@ public partial class ShipStationConnectorController : BasePluginController
             return Json(new { success = false, message = "Invalid order Id" });
         }
 
-        var order = await bcy.GetOrderByIdAsync(orderId);
+        var order = await _orderService.GetOrderByIdAsync(orderId);
 
         if (order == null || order.Deleted)
         {
             return Json(new { success = false, message = "Order not found" });
         }
 
-        var errorMessage = await bdb.UploadOrderAsync(order);
+        var errorMessage = await _shipStationOrderExportService.UploadOrderAsync(order);
 
         if (string.IsNullOrWhiteSpace(errorMessage))
         {
-            var msg = await bcw.GetResourceAsync(LocalizationHelper.UploadCompleted);
-            s(msg, true);
+            var msg = await _localizationService.GetResourceAsync(LocalizationHelper.UploadCompleted);
+            SuccessNotification(msg, true);
         }
         else
         {
-            var msg = await bcw.GetResourceAsync(LocalizationHelper.UploadCompletedWithErrorMessage);
-            r(string.Format(msg, errorMessage), true);
+            var msg = await _localizationService.GetResourceAsync(LocalizationHelper.UploadCompletedWithErrorMessage);
+            ErrorNotification(string.Format(msg, errorMessage), true);
         }
 
         return Json(new { success = true, message = "" });

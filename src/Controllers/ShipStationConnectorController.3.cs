@@ -9,7 +9,6 @@ using MelveVo.Plugin.Shipping.ShipStation.Domain;
 using MelveVo.Plugin.Shipping.ShipStation.Infrastructure;
 using MelveVo.Plugin.Shipping.ShipStation.Models;
 using MelveVo.Plugin.Shipping.ShipStation.Services;
-using MelveVo.Plugin.Shipping.ShipStation.Web.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
@@ -28,15 +27,18 @@ using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Controllers;
 
 public partial class ShipStationConnectorController : BasePluginController
 {
+    [AuthorizeAdmin(false)]
+    [Area(AreaNames.ADMIN)]
     public async Task<IActionResult> Configure()
     {
         IActionResult result;
-        if (!await _permissionService.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+        if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
         {
             result = AccessDeniedView();
         }
@@ -51,10 +53,10 @@ public partial class ShipStationConnectorController : BasePluginController
             {
                 storeLocation = (await _storeService.GetStoreByIdAsync(activeStoreScopeConfigurationAsync)).Url.Trim();
             }
-            IShippingRateComputationMethod shippingRateComputationMethod = await _pluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
+            IShippingRateComputationMethod shippingRateComputationMethod = await _shippingPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
             ConfigureModel model = new ConfigureModel
             {
-                Enabled = _pluginManager.IsPluginActive(shippingRateComputationMethod),
+                Enabled = _shippingPluginManager.IsPluginActive(shippingRateComputationMethod),
                 ApiKey = settings.ApiKey,
                 ApiSecret = settings.ApiSecret,
                 ApiKeyV2 = settings.ApiKeyV2,
@@ -100,7 +102,7 @@ public partial class ShipStationConnectorController : BasePluginController
                 return idValue.Trim(new char[2] { '[', ']' });
             });
             List<string> availableSelectedCarrierPackages = enumerable?.ToList() ?? new List<string>();
-            foreach (CarrierService current in await _shipStationConnectorService.GetCarrierServicesAsync(activeStoreScopeConfigurationAsync))
+            foreach (CarrierService current in await _shipStationService.GetCarrierServicesAsync(activeStoreScopeConfigurationAsync))
             {
                 string value = current.CarrierCode + ".||.||.||." + current.Code;
                 string text = current.CarrierName + " - " + current.Name;
@@ -119,7 +121,7 @@ public partial class ShipStationConnectorController : BasePluginController
                     }));
                 }
             }
-            foreach (CarrierPackage current2 in await _shipStationConnectorService.GetCarrierPackagesAsync(activeStoreScopeConfigurationAsync))
+            foreach (CarrierPackage current2 in await _shipStationService.GetCarrierPackagesAsync(activeStoreScopeConfigurationAsync))
             {
                 string value2 = current2.CarrierCode + ".||.||.||." + current2.Code;
                 string text2 = current2.CarrierName + " - " + current2.Name;
@@ -161,12 +163,12 @@ public partial class ShipStationConnectorController : BasePluginController
                 configureModel4.RatesCacheTime_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.RatesCacheTime, activeStoreScopeConfigurationAsync);
                 configureModel4.CarrierNameInDescription_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.CarrierNameInDescription, activeStoreScopeConfigurationAsync);
             }
-            await PrepareConfigureModelAsync(configureModel4, settings, activeStoreScopeConfigurationAsync);
-            configureModel4.LicenseStatus = await _pluginService.GetLicenseStatusAsync();
-            configureModel4.TrialPeriodEnd = _pluginService.GetTrialPeriodEnd();
-            configureModel4.StoreUrl = await _pluginService.GetStoreUrlAsync();
-            await FinishConfigureAsync();
-            result = View(GetViewPath("Admin/ShipStationConnector/Configure"), configureModel4);
+            await GetBaseData(configureModel4, settings, activeStoreScopeConfigurationAsync);
+            configureModel4.LicenseStatus = await _TestData.GetLicenseStatusAsync();
+            configureModel4.TrialPeriodEnd = _TestData.GetTrialPeriodEnd();
+            configureModel4.StoreUrl = await _TestData.GetStoreUrlAsync();
+            await CheckLicense();
+            result = View(GetViewPath("Configure"), configureModel4);
         }
         return result;
     }

@@ -1,7 +1,5 @@
 using System.Linq.Expressions;
 using MelveVo.Plugin.Shipping.ShipStation.Domain;
-using MelveVo.Plugin.Shipping.ShipStation.Enums;
-using MelveVo.Plugin.Shipping.ShipStation.Extensions;
 using MelveVo.Plugin.Shipping.ShipStation.Infrastructure;
 using MelveVo.Plugin.Shipping.ShipStation.Models;
 using MelveVo.Plugin.Shipping.ShipStation.Services;
@@ -15,19 +13,22 @@ using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Controllers;
 
-[AutoValidateAntiforgeryToken]
 public partial class ShipStationConnectorController : BasePluginController
 {
     #region Reconfiguration
 
     [HttpPost]
+    [AuthorizeAdmin(false)]
+    [Area(AreaNames.ADMIN)]
     public async Task<IActionResult> Configure(ConfigureModel model)
     {
-        if (!await _permissionService.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
+        if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
             return AccessDeniedView();
 
         if (!ModelState.IsValid)
@@ -103,7 +104,7 @@ public partial class ShipStationConnectorController : BasePluginController
         await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.RatesCacheTime, model.RatesCacheTime_OverrideForStore, storeScope, false);
         await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.CarrierNameInDescription, model.CarrierNameInDescription_OverrideForStore, storeScope, false);
 
-        await SaveCarrierOffers(model, existedModel, storeScope);
+        await UpdateShipStationSettingsAsync(existedModel, model, storeScope);
 
         if (model.CheckedDomesticCarrierServices != null && model.CheckedDomesticCarrierServices.Any())
             existedModel.CarrierDomesticServicesOffered = string.Join(':', model.CheckedDomesticCarrierServices.Select(service => string.Concat("", service, "")));
@@ -139,7 +140,7 @@ public partial class ShipStationConnectorController : BasePluginController
             await RunCheckingDeliveryStatusAsync();
         }
 
-        await _shipStationServiceManager.RefreshRegisterAsync();
+        await _TestData.RefreshRegisterAsync();
 
         var resource = await _localizationService.GetResourceAsync("Admin.Configuration.Updated");
         SuccessNotification(resource, true);

@@ -38,7 +38,31 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             }
         }
 
-        private async Task AddAllowedCountriesToItems(IList<SelectListItem> items, IEnumerable<string> selectedCodes)
+        private async Task RunCheckingDeliveryStatusAsync()
+        {
+            var task = await _scheduleTaskService.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName);
+            if (task == null)
+            {
+                await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
+                {
+                    Name = ShipStationSyncShippingStatusTask.Name,
+                    Seconds = 24 * 60 * 60,
+                    Type = ShipStationSyncShippingStatusTask.TypeName,
+                    Enabled = true,
+                    StopOnError = false
+                });
+            }
+            else
+            {
+                if (!task.Enabled)
+                {
+                    task.Enabled = true;
+                    await _scheduleTaskService.UpdateTaskAsync(task);
+                }
+            }
+        }
+
+        private async Task PrepareSelectedCarrierItemsAsync(IList<SelectListItem> items, IEnumerable<string> selectedCodes)
         {
             var codes = selectedCodes.Where(code => !String.IsNullOrWhiteSpace(code)).Distinct(StringComparer.Ordinal).Where(code => !items.Any(item => item.Value == code)).ToList();
             if (!codes.Any())
@@ -55,10 +79,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
         }
 
 
-        private async Task AddService(string message)
+        private async Task DebugInfo(string message)
         {
-            if (_debugModeEnabled && _logger != null)
-                await _logger.LogMessageAsync(message);
+            if (_debugMode && _ZENDATRALogger != null)
+                await _ZENDATRALogger.LogMessageAsync(message);
         }
 
         private async Task<bool> IsCurrentVendorAsync()
@@ -70,10 +94,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 
         private async Task CheckLicense()
         {
-            var licenseStatusMsg = await _licenseTasks.GetMessageAboutLicenceAsync();
+            var licenseStatusMsg = await _TestData.GetMessageAboutLicenceAsync();
             if (!string.IsNullOrEmpty(licenseStatusMsg))
             {
-                var licenseStatus = await _licenseTasks.GetLicenseStatusAsync();
+                var licenseStatus = await _TestData.GetLicenseStatusAsync();
 
                 if (licenseStatus  == LicenseStatus.NotFound || licenseStatus  == LicenseStatus.Development)
                         _notificationService.WarningNotification(licenseStatusMsg, true);

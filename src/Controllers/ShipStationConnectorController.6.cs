@@ -25,16 +25,16 @@ public partial class ShipStationConnectorController : BasePluginController
     /// <param name="storeScope">storeScope</param>
     protected virtual async Task GetBaseData(ConfigureModel model, ShipStationConnectorSettings settings, int storeScope)
     {
-        model.ExportOrderStatusIds = ValuesToIntArray(settings.ExportOrderStatusIds);
+        model.ExportOrderStatusIds = ParseIds(settings.ExportOrderStatusIds);
         foreach (var item in await OrderStatus.Pending.ToSelectListAsync(false))
             model.AvailableOrderStatuses.Add(item);
 
 
-        model.ExportPaymentStatusIds = ValuesToIntArray(settings.ExportPaymentStatusIds);
+        model.ExportPaymentStatusIds = ParseIds(settings.ExportPaymentStatusIds);
         foreach (var item in await PaymentStatus.Pending.ToSelectListAsync(false))
             model.AvailablePaymentStatuses.Add(item);
 
-        model.UnpaidExceptionPaymentMethodSystemNames = ValuesToStringArray(settings.UnpaidExceptionPaymentMethodSystemNames);
+        model.UnpaidExceptionPaymentMethodSystemNames = ParseValues(settings.UnpaidExceptionPaymentMethodSystemNames);
         foreach (var item in await _paymentPluginManager.LoadAllPluginsAsync())
             model.AvailablePaymentMethods.Add(new SelectListItem { Text = item.PluginDescriptor.FriendlyName, Value = item.PluginDescriptor.SystemName });
 
@@ -60,7 +60,7 @@ public partial class ShipStationConnectorController : BasePluginController
         model.StatusForOther = (int)settings.StatusForOther;
 
         model.ShipStationOrderStatusValues = await settings.StatusForPending.ToSelectListAsync(false);
-        model.StatusStringsForShipStation = $"{ShipStationOrderStatus.AWAITING_PAYMENT};{ShipStationOrderStatus.AWAITING_SHIPMENT};{ShipStationOrderStatus.CANCELLED};{ShipStationOrderStatus.ON_HOLD};{ShipStationOrderStatus.SHIPPED}";
+        model.StatusStringsForShipStation = $"{ShipStationOrderStatus.Unpaid};{ShipStationOrderStatus.Paid};{ShipStationOrderStatus.Cancelled};{ShipStationOrderStatus.OnHold};{ShipStationOrderStatus.Shipped}";
 
         model.SkuSource = (int)settings.SkuSource;
         model.SkuSourceValues = await settings.SkuSource.ToSelectListAsync(false);
@@ -92,7 +92,7 @@ public partial class ShipStationConnectorController : BasePluginController
 
         model.AvailableCheckoutAttributes.Add(new SelectListItem { Text = "Admin.Plugins.MelveVo.Shipping.ShipStation.FromFile.Label", Value = "-1" });
 
-        foreach ((int Id, string Name) checkoutAttr in await _checkoutAttributeService.GetAllCheckoutAttributesAsync())
+        foreach ((int Id, string Name) checkoutAttr in await _nopVersionAdapter.GetAllCheckoutAttributesAsync())
         {
             model.AvailableCheckoutAttributes.Add(new SelectListItem { Text = checkoutAttr.Name, Value = $"{checkoutAttr.Id}" });
         }

@@ -24,14 +24,13 @@ using ViewModel = MelveVo.Plugin.Shipping.ShipStation.Models.ConfigureModel;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 {
-    [AutoValidateAntiforgeryToken]
     public partial class ShipStationConnectorController : BasePluginController
     {
         protected virtual async Task UpdateShipStationSettingsAsync(ShipStationConnectorSettings settings, ViewModel model, int storeScope)
         {
-            settings.ExportOrderStatusIds = JoinIds(model.ExportOrderStatusIds);
-            settings.ExportPaymentStatusIds = JoinIds(model.ExportPaymentStatusIds);
-            settings.UnpaidExceptionPaymentMethodSystemNames = JoinNames(model.UnpaidExceptionPaymentMethodSystemNames);
+            settings.ExportOrderStatusIds = FormatIds(model.ExportOrderStatusIds);
+            settings.ExportPaymentStatusIds = FormatIds(model.ExportPaymentStatusIds);
+            settings.UnpaidExceptionPaymentMethodSystemNames = FormatValues(model.UnpaidExceptionPaymentMethodSystemNames);
             settings.ExcludePickupInStore = model.ExcludePickupInStore;
             settings.ExcludeOrdersWithoutShippableItems = model.ExcludeOrdersWithoutShippableItems;
             settings.ExcludeZeroTotalOrders = model.ExcludeZeroTotalOrders;

@@ -12,31 +12,31 @@ using Nop.Web.Framework.Controllers;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Controllers;
 
-[AutoValidateAntiforgeryToken]
 public partial class ShipStationConnectorController : BasePluginController
 {
+    [IgnoreAntiforgeryToken]
     public async Task<IActionResult> StoreConnectorAsync()
     {
         var currentStore = await _storeContext.GetCurrentStoreAsync();
 
         var shipStationSettings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(currentStore.Id);
-        var (username, password) = GetAuthHeader();
-        GetQueryAuth();
+        var (username, password) = ResolveCredentials();
+        RemoveCredentialGetParameters();
 
-        if (!VerifyAuth(username, password, shipStationSettings))
+        if (!IsAuthorized(username, password, shipStationSettings))
         {
             if (_debugMode)
             {
                 await DebugInfo($"Store {currentStore.Id}: AUTH FAILED - method={Request.Method}, query={_webHelper.QueryString<string>(Role.Action)}");
             }
 
-            return Error(StatusCodes.Status401Unauthorized, "Authentication Failed");
+            return ApiContent(StatusCodes.Status401Unauthorized, "Authentication Failed");
         }
 
-        if (await _licenseService.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
+        if (await _TestData.GetLicenseStatusAsync() is LicenseStatus.Expired or LicenseStatus.TrialExpired)
         {
-            await _logger.WarningAsync(await _licenseService.GetMessageAboutLicenceAsync());
-            return Error(StatusCodes.Status503ServiceUnavailable, "License Expired");
+            await _logger.WarningAsync(await _TestData.GetMessageAboutLicenceAsync());
+            return ApiContent(StatusCodes.Status503ServiceUnavailable, "License Expired");
         }
 
         string bodyJson = "";
@@ -45,13 +45,13 @@ public partial class ShipStationConnectorController : BasePluginController
         if (Request.Method == WebRequestMethods.Http.Post && !Request.HasFormContentType)
         {
             if (Request.ContentLength > 1048576)
-                return Error(StatusCodes.Status413PayloadTooLarge, "Request body too large");
+                return ApiContent(StatusCodes.Status413PayloadTooLarge, "Request body too large");
 
             try
             {
-                bodyJson = await ReadRequestBody(1048576);
+                bodyJson = await ReadRequestBodyAsync(1048576);
                 if (bodyJson is null)
-                    return Error(StatusCodes.Status413PayloadTooLarge, "Request body too large");
+                    return ApiContent(StatusCodes.Status413PayloadTooLarge, "Request body too large");
             }
             catch (Exception ex)
             {
@@ -69,7 +69,7 @@ public partial class ShipStationConnectorController : BasePluginController
                 sb.AppendLine("Headers:");
                 foreach (var header in Request.Headers)
                 {
-                    sb.AppendLine($"  {header.Key}: {MaskSensitiveData(header.Key, header.Value)}");
+                    sb.AppendLine($"  {header.Key}: {SanitizeQueryValue(header.Key, header.Value)}");
                 }
 
                 if (!string.IsNullOrEmpty(requestBodyParseError))
@@ -86,7 +86,7 @@ public partial class ShipStationConnectorController : BasePluginController
                     sb.AppendLine("Form Data:");
                     foreach (var formItem in Request.Form)
                     {
-                        sb.AppendLine($"  {formItem.Key}: {MaskSensitiveData(formItem.Key, formItem.Value)}");
+                        sb.AppendLine($"  {formItem.Key}: {SanitizeQueryValue(formItem.Key, formItem.Value)}");
                     }
                 }
 
@@ -95,7 +95,7 @@ public partial class ShipStationConnectorController : BasePluginController
                     sb.AppendLine("Query String:");
                     foreach (var queryParam in Request.Query)
                     {
-                        sb.AppendLine($"  {queryParam.Key}: {MaskSensitiveData(queryParam.Key, queryParam.Value)}");
+                        sb.AppendLine($"  {queryParam.Key}: {SanitizeQueryValue(queryParam.Key, queryParam.Value)}");
                     }
                 }
             }
@@ -115,11 +115,11 @@ public partial class ShipStationConnectorController : BasePluginController
         {
             ShipNotice? shipNotice = null;
 
-            if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(bodyJson) && !_shipping.TryParseShipNotice(bodyJson, out shipNotice))
+            if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(bodyJson) && !_shipStationShipNotifyService.TryParseShipNotice(bodyJson, out shipNotice))
             {
                 if (_debugMode) await DebugInfo("Store {currentStore.Id}: FAILED to parse shipnotice xml");
 
-                return Error(StatusCodes.Status400BadRequest, "Bad Request");
+                return ApiContent(StatusCodes.Status400BadRequest, "Bad Request");
             }
 
             shipNotice ??= new ShipNotice { HasItemDetail = false };
@@ -136,16 +136,16 @@ public partial class ShipStationConnectorController : BasePluginController
             if (string.IsNullOrWhiteSpace(shipNotice.TrackingNumber))
                 shipNotice.TrackingNumber = _webHelper.QueryString<string>("TrackingNumber") ?? string.Empty;
 
-            var result = await _shipping.ProcessShipNoticeAsync(currentStore.Id, shipNotice);
+            var result = await _shipStationShipNotifyService.ProcessShipNoticeAsync(currentStore.Id, shipNotice);
 
             return result switch
             {
                 ShipNotifyResult.Success or
                     ShipNotifyResult.AlreadyProcessed => Content(string.Empty),
-                ShipNotifyResult.OrderNotFound => Error(StatusCodes.Status404NotFound, "Unknown Order"),
-                ShipNotifyResult.NothingShipped => Error(StatusCodes.Status400BadRequest, "Nothing Was Shipped"),
-                ShipNotifyResult.InvalidRequest => Error(StatusCodes.Status400BadRequest, "Invalid Request"),
-                _ => Error(StatusCodes.Status500InternalServerError, "Internal Error"),
+                ShipNotifyResult.OrderNotFound => ApiContent(StatusCodes.Status404NotFound, "Unknown Order"),
+                ShipNotifyResult.NothingShipped => ApiContent(StatusCodes.Status400BadRequest, "Nothing Was Shipped"),
+                ShipNotifyResult.InvalidRequest => ApiContent(StatusCodes.Status400BadRequest, "Invalid Request"),
+                _ => ApiContent(StatusCodes.Status500InternalServerError, "Internal Error"),
             };
         }
 
@@ -153,7 +153,7 @@ public partial class ShipStationConnectorController : BasePluginController
         {
             if (_debugMode) await DebugInfo("Store {currentStore.Id}: NOT_EXPORT_ACTION");
 
-            return Error(StatusCodes.Status400BadRequest, "Invalid Action");
+            return ApiContent(StatusCodes.Status400BadRequest, "Invalid Action");
         }
 
         //export orders and return to ShipStation
@@ -169,11 +169,11 @@ public partial class ShipStationConnectorController : BasePluginController
         var pageIndex = page > 1 ? page - 1 : 0;
 
         //make sure both are set
-        if (!ConvertDate(startDateValue, out var startDate) || !ConvertDate(endDateValue, out var endDate))
+        if (!TryParseDateBoundary(startDateValue, out var startDate) || !TryParseDateBoundary(endDateValue, out var endDate))
         {
             if (_debugMode) await DebugInfo("Device_error: cannot convert start or end date");
 
-            return Error(StatusCodes.Status400BadRequest, "Invalid Dates");
+            return ApiContent(StatusCodes.Status400BadRequest, "Invalid Dates");
         }
 
         if (endDate.HasValue) endDate = endDate.Value.AddMinutes(1);
@@ -181,13 +181,13 @@ public partial class ShipStationConnectorController : BasePluginController
         string response;
         try
         {
-            response = await _orderService.GetXmlOrdersAsync(currentStore.Id, startDate, endDate, pageIndex, 200);
+            response = await _shipStationOrderExportService.GetXmlOrdersAsync(currentStore.Id, startDate, endDate, pageIndex, 200);
         }
         catch (Exception ex)
         {
             await _logger.ErrorAsync($"Store {currentStore.Id}: OrderExporter.Export({pageIndex + 1}) error {ex.Message}", ex);
 
-            return Error(StatusCodes.Status500InternalServerError, "Internal Error");
+            return ApiContent(StatusCodes.Status500InternalServerError, "Internal Error");
         }
 
         if (_debugMode)

@@ -98,7 +98,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
         private readonly IWorkContext _workContext;
         private readonly ILogger _logger;
 
-        private bool _showDebugInfo;
+        private bool _debugMode;
         private readonly TestDataPlugin _TestData;
         private readonly ZENDATRALogger _ZENDATRALogger;
 
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             _fileProvider = fileProvider;
             _staticCacheManager = staticCacheManager;
             _TestData = testData;
-            _showDebugInfo = shipStationSettings.showDebugInfo;
+            _debugMode = shipStationSettings.showDebugInfo;
             _ZENDATRALogger = zendatraLogger;
         }
 
@@ -217,36 +217,6 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
                 .ToList();
 
             Request.QueryString = QueryString.Create(filteredPairs);
-        }
-
-        private async Task AddWarehousesAsync(IList<SelectListItem> items, IEnumerable<string> selectedCodes)
-        {
-            var selectedSet = new HashSet<string>(selectedCodes ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-            try
-            {
-                var warehouses = await _shipStationService.GetWarehousesAsync();
-                foreach (var warehouse in warehouses.Where(warehouse => !string.IsNullOrWhiteSpace(warehouse.Code)))
-                {
-                    items.Add(new SelectListItem
-                    {
-                        Value = warehouse.Code,
-                        Text = $"{warehouse.Code} - {warehouse.Name}",
-                        Selected = selectedSet.Contains(warehouse.Code)
-                    });
-                }
-            }
-            catch
-            {
-                foreach (var selectedCode in selectedSet)
-                {
-                    items.Add(new SelectListItem
-                    {
-                        Value = selectedCode,
-                        Text = $"{selectedCode} ({await _localizationService.GetResourceAsync("ZENDATRA.ShipStation.Admin.Warehouse.NotCached")})",
-                        Selected = true
-                    });
-                }
-            }
         }
 
         private static bool IsAuthorized(string username, string password, ShipStationConnectorSettings settings)
@@ -371,52 +341,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 
         private static string FormatValues(IEnumerable<string> values)
         {
-            return string.Join("\n", (values ?? Enumerable.Empty<string>())
+            return string.Join(",", (values ?? Enumerable.Empty<string>())
                 .Where(value => !string.IsNullOrWhiteSpace(value))
                 .Select(value => value.Trim())
                 .Distinct(StringComparer.OrdinalIgnoreCase));
-        }
-
-        private async Task SaveConfigureSettingsAsync(ConfigureModel model, ShipStationConnectorSettings settings, int storeScope)
-        {
-            settings.UserName = model.UserName.Trim();
-            settings.Password = model.Password?.Trim() ?? string.Empty;
-            settings.ShowNotes = model.ShowNotes;
-            settings.UseSsl = model.UseSsl;
-            settings.ConnectorEnabled = model.ConnectorEnabled;
-            settings.AllowInsecureConnections = model.AllowInsecureConnections;
-            settings.DebugLogging = model.DebugLogging;
-            settings.IncludePdfLabelLinks = model.IncludePdfLabelLinks;
-            settings.CacheUuidRequests = model.CacheUuidRequests;
-            settings.ExcludeDropShipping = model.ExcludeDropShipping;
-            settings.ExportOnlyShippableOrders = model.ExportOnlyShippableOrders;
-            settings.DisableBillNotify = model.DisableBillNotify;
-            settings.OrderModifiedDateBasedExport = model.OrderModifiedDateBasedExport;
-            settings.AllowShippingNotificationPush = model.AllowShippingNotificationPush;
-            settings.OrderLimit = model.OrderLimit;
-            settings.OrderPage = model.OrderPage;
-            settings.OrderPageSize = model.OrderPageSize;
-            settings.warehouses = model.warehouses;
-
-            await _settingService.SaveSettingAsync(settings, storeScope);
-            await _settingService.SaveSettingAsync(new AdvancedSettingsPluginSettings
-            {
-                MaxOrdersNumber = model.MaxOrdersNumber,
-                MinOrdersNumber = model.MinOrdersNumber,
-                MaxOrderValue = model.MaxOrderValue,
-                MinOrderValue = model.MinOrderValue,
-                StartDate = model.StartDate,
-                EndDate = model.EndDate,
-                IncludedIds = FormatIds(model.IncludedIds),
-                ExcludedIds = FormatIds(model.ExcludedIds),
-                IncludedCountryIds = FormatIds(model.IncludedCountryIds),
-                ExcludedCountryIds = FormatIds(model.ExcludedCountryIds),
-                IncludedCountries = FormatValues(model.IncludedCountries),
-                ExcludedCountries = FormatValues(model.ExcludedCountries),
-                IncludedAmountCurrency = model.IncludedAmountCurrency,
-                ExcludedAmountCurrency = model.ExcludedAmountCurrency
-            }, storeScope);
-            await _settingService.ClearCacheAsync();
         }
 
         private void ErrorNotification(string message, bool encode = true)
@@ -427,108 +355,6 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
         private void SuccessNotification(string message, bool encode = true)
         {
             _notificationService.SuccessNotification(message, encode);
-        }
-
-        // Configurations
-        [AuthorizeAdmin(false)]
-        [Area(AreaNames.ADMIN)]
-        public async Task<IActionResult> Configure()
-        {
-            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
-                return AccessDeniedView();
-
-            await CheckShippingPluginInstall();
-
-            var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>();
-            var advancedSettings = await _settingService.LoadSettingAsync<AdvancedSettingsPluginSettings>();
-
-            var model = new ConfigureModel
-            {
-                UserName = settings.UserName,
-                Password = settings.Password,
-                ShowNotes = settings.ShowNotes,
-                UseSsl = settings.UseSsl,
-                ConnectorEnabled = settings.ConnectorEnabled,
-                AllowInsecureConnections = settings.AllowInsecureConnections,
-                DebugLogging = settings.DebugLogging,
-                IncludePdfLabelLinks = settings.IncludePdfLabelLinks,
-                CacheUuidRequests = settings.CacheUuidRequests,
-                MaxOrdersNumber = advancedSettings.MaxOrdersNumber,
-                MinOrdersNumber = advancedSettings.MinOrdersNumber,
-                MaxOrderValue = advancedSettings.MaxOrderValue,
-                MinOrderValue = advancedSettings.MinOrderValue,
-                ExcludeDropShipping = settings.ExcludeDropShipping,
-                ExportOnlyShippableOrders = settings.ExportOnlyShippableOrders,
-                StartDate = advancedSettings.StartDate,
-                EndDate = advancedSettings.EndDate,
-                DisableBillNotify = settings.DisableBillNotify,
-                OrderModifiedDateBasedExport = settings.OrderModifiedDateBasedExport,
-                AllowShippingNotificationPush = settings.AllowShippingNotificationPush,
-                OrderLimit = settings.OrderLimit,
-                OrderPage = settings.OrderPage,
-                OrderPageSize = settings.OrderPageSize,
-                IncludedIds = ParseIds(advancedSettings.IncludedIds),
-                ExcludedIds = ParseIds(advancedSettings.ExcludedIds),
-                IncludedCountryIds = ParseIds(advancedSettings.IncludedCountryIds),
-                ExcludedCountryIds = ParseIds(advancedSettings.ExcludedCountryIds),
-                IncludedCountries = ParseValues(advancedSettings.IncludedCountries),
-                ExcludedCountries = ParseValues(advancedSettings.ExcludedCountries),
-                IncludedAmountCurrency = advancedSettings.IncludedAmountCurrency,
-                ExcludedAmountCurrency = advancedSettings.ExcludedAmountCurrency
-            };
-
-            _ZENDATRALogger.Debug("DebugLogging = " + model.DebugLogging);
-
-            await AddWarehousesAsync(model.warehouses, settings.warehouses.Where(value => !string.IsNullOrWhiteSpace(value)));
-
-            await ManageSettingError(_TestData.GetDebug());
-
-            return View("~/Plugins/MelveVo.Shipping.ShipStation/Views/ShipStationConnector/Configure.cshtml", model);
-        }
-
-        // Configurations
-        [HttpPost]
-        [AuthorizeAdmin(false)]
-        [Area(AreaNames.ADMIN)]
-        public async Task<IActionResult> Configure(ConfigureModel model)
-        {
-            if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
-                return AccessDeniedView();
-
-            if (ModelState.IsValid == false)
-            {
-                return await Configure();
-            }
-
-            ArgumentNullException.ThrowIfNull(model);
-
-            //load settings for a chosen store scope
-            var storeScope = _storeContext.GetCurrentStore().Id;
-            var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeScope);
-
-            model.IncludedIds = ParseIds(model.IncludedIdsText);
-            model.ExcludedIds = ParseIds(model.ExcludedIdsText);
-            model.IncludedCountryIds = ParseIds(model.IncludedCountryIdsText);
-            model.ExcludedCountryIds = ParseIds(model.ExcludedCountryIdsText);
-            model.IncludedCountries = (model.SelectedIncludedCountries ?? Array.Empty<string>())
-                .Where(value => !string.IsNullOrWhiteSpace(value))
-                .Select(value => value.Trim())
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
-            model.ExcludedCountries = (model.SelectedExcludedCountries ?? Array.Empty<string>())
-                .Where(value => !string.IsNullOrWhiteSpace(value))
-                .Select(value => value.Trim())
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
-
-            await SaveConfigureSettingsAsync(model, settings, storeScope);
-            this.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"));
-
-            await CheckShippingPluginInstall();
-
-            await AddWarehousesAsync(model.warehouses, settings.warehouses.Where(value => !string.IsNullOrWhiteSpace(value)));
-
-            return View("~/Plugins/MelveVo.Shipping.ShipStation/Views/ShipStationConnector/Configure.cshtml", model);
         }
 
         // Action method to clear log file

@@ -77,6 +77,8 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Domain
 
         public string Source { get; set; }
 
+        public string PackageCode { get; set; }
+
         public ShipStationAddressData BillTo { get; set; }
 
         public ShipStationAddressData ShipTo { get; set; }

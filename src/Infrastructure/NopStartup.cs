@@ -21,6 +21,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Infrastructure
         /// <param name="configuration">Configuration root of the application</param>
         public void ConfigureServices(IServiceCollection services, IConfiguration configuration)
         {
+            ShipStationApiDefaults.Configure(configuration);
             services.AddScoped<NopVersionAdapter>();
             services.AddScoped<IShipStationApiClient, ShipStationApiClient>();
             services.AddScoped<IShipStationOrderExportService, ShipStationOrderExportService>();

@@ -28,23 +28,23 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             if (!orders.Any())
                 return ordersData;
 
-            var convertedOrders = await GetConvertedOrdersAsync(orders, settings);
+            var convertedOrders = await PrepareOrderExportDataAsync(orders, settings);
 
             foreach (var o in orders)
             {
-                var store = await GetStoreAsync(convertedOrders, o.StoreId);
+                var store = await GetStoreAsync(o.StoreId, convertedOrders);
                 var storeUrl = convertedOrders.StoreUrls[o.StoreId];
 
                 convertedOrders.Addresses.TryGetValue(o.BillingAddressId, out var billingAddress);
                 convertedOrders.Addresses.TryGetValue(o.ShippingAddressId ?? o.BillingAddressId, out var shippingAddress);
                 convertedOrders.Customers.TryGetValue(o.CustomerId, out var customer);
 
-                var shipTo = await PrepareShipToAddressAsync(shippingAddress);
+                var shipTo = await GetAddressDataAsync(shippingAddress);
 
                 if (o.PickupInStore && o.PickupAddressId.HasValue &&
                     convertedOrders.Addresses.TryGetValue(o.PickupAddressId.Value, out var pickupAddress))
                 {
-                    var pickupAddressData = await PrepareShipToAddressAsync(pickupAddress);
+                    var pickupAddressData = await GetAddressDataAsync(pickupAddress);
                     pickupAddressData.Name = shipTo.Name;
                     pickupAddressData.Phone = shipTo.Phone;
                     pickupAddressData.Email = shipTo.Email;
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     ? o.CurrencyRate
                     : 1M;
 
-                var paymentMethod = await GetPaymentMethodNameBySystemNameAsync(convertedOrders, o.PaymentMethodSystemName);
+                var paymentMethod = await GetPaymentMethodFriendlyNameAsync(o.PaymentMethodSystemName, convertedOrders);
 
                 var internalNotes = convertedOrders.OrderNotes[o.Id].ToList();
 
@@ -77,8 +77,8 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     OrderDateUtc = o.CreatedOnUtc,
                     LastModifiedUtc = convertedOrders.OrderLastModifiedDate[o.Id],
                     Status = this.ResolveStatus(o, settings),
-                    ShippingMethod = DataShorten(o.ShippingMethod, 100),
-                    PaymentMethod = DataShorten(paymentMethod, 50),
+                    ShippingMethod = Truncate(o.ShippingMethod, 100),
+                    PaymentMethod = Truncate(paymentMethod, 50),
                     CurrencyCode = useOrderCurrency ? o.CustomerCurrencyCode : convertedOrders.PrimaryStoreCurrencyCode,
                     OrderTotal = ConvertToPrimaryExchangeRate(o.OrderTotal, ref currencyRate),
                     TaxAmount = ConvertToPrimaryExchangeRate(o.OrderTax, ref currencyRate),
@@ -86,16 +86,16 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     AmountPaid = paid ? ConvertToPrimaryExchangeRate(o.OrderTotal - o.RefundedAmount, ref currencyRate) : 0M,
                     PaymentDateUtc = paid ? o.PaidDateUtc : null,
                     CustomerEmail = customerEmail,
-                    BillTo = await PrepareShipToAddressAsync(billingAddress),
+                    BillTo = await GetAddressDataAsync(billingAddress),
                     ShipTo = shipTo,
                     WeightUnits = convertedOrders.ShippingBaseWeightIn,
-                    Source = DataShorten($"MelveVo.ShipStation.NopCommerce {store?.Name}".Trim(), 50)
+                    Source = Truncate($"MelveVo.ShipStation.NopCommerce {store?.Name}".Trim(), 50)
                 };
 
                 newOrder.CustomerNotes = settings.CustomerNotesSource switch
                 {
-                    CustomerNotesSource.CustomerVisibleOrderNotes => BuildNotes(GetNoteTexts(internalNotes.Where(n => n.DisplayToCustomer))),
-                    CustomerNotesSource.CheckoutAttribute => DataShorten(await GetCheckoutAttributeValueAsync(o.CheckoutAttributesXml, settings.CustomerNotesCheckoutAttributeId), 1000),
+                    CustomerNotesSource.CustomerVisibleOrderNotes => GetCombinedOrderNotes(GetNotValidatedOrderNotes(internalNotes.Where(n => n.DisplayToCustomer))),
+                    CustomerNotesSource.CheckoutAttribute => Truncate(await GetCheckoutAttributesAsync(settings.CustomerNotesCheckoutAttributeId, o.CheckoutAttributesXml), 1000),
                     _ => string.Empty,
                 };
 
@@ -110,24 +110,24 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
                 if (settings.IncludeAdminNotesInInternalNotes)
                 {
-                    notes.AddRange(GetNoteTexts(internalNotes.Where(n => !n.DisplayToCustomer)));
+                    notes.AddRange(GetNotValidatedOrderNotes(internalNotes.Where(n => !n.DisplayToCustomer)));
                 }
 
-                newOrder.InternalNotes = BuildNotes(notes);
+                newOrder.InternalNotes = GetCombinedOrderNotes(notes);
 
                 if (settings.GiftMessageCheckoutAttributeId > 0)
                 {
-                    var giftMessage = await GetCheckoutAttributeValueAsync(o.CheckoutAttributesXml, settings.GiftMessageCheckoutAttributeId);
+                    var giftMessage = await GetCheckoutAttributesAsync(settings.GiftMessageCheckoutAttributeId, o.CheckoutAttributesXml);
 
-                    newOrder.GiftMessage = DataShorten(giftMessage, 1000);
+                    newOrder.GiftMessage = Truncate(giftMessage, 1000);
                     newOrder.Gift = !string.IsNullOrEmpty(newOrder.GiftMessage);
                 }
 
-                newOrder.CustomField1 = await GetCustomValueAsync(settings.CustomField1Source, o, customer,
+                newOrder.CustomField1 = await ExportCustomFieldAsync(settings.CustomField1Source, o, customer,
                     store, convertedOrders, paymentMethod);
-                newOrder.CustomField2 = await GetCustomValueAsync(settings.CustomField2Source, o, customer,
+                newOrder.CustomField2 = await ExportCustomFieldAsync(settings.CustomField2Source, o, customer,
                     store, convertedOrders, paymentMethod);
-                newOrder.CustomField3 = await GetCustomValueAsync(settings.CustomField3Source, o, customer,
+                newOrder.CustomField3 = await ExportCustomFieldAsync(settings.CustomField3Source, o, customer,
                     store, convertedOrders, paymentMethod);
 
                 var requestedWarehouse = string.Empty;
@@ -137,11 +137,11 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     if (!convertedOrders.Products.TryGetValue(item.ProductId, out var product) || !product.IsShipEnabled)
                         continue;
 
-                    var productAttributeCombination = await GetProductAttributeCombinationAsync(item, product);
+                    var productAttributeCombination = await FindProductAttributeCombinationAsync(item, product);
                     var itemWeight = item.ItemWeight ?? product.Weight;
 
                     var options = settings.IncludeItemOptions || settings.AppendAttributesToItemName
-                        ? await PrepareItemOptionsAsync(product, item, customer, store)
+                        ? await GetOrderItemOptionsAsync(product, item, customer, store)
                         : new List<ShipStationOrderItemOption>();
 
                     var name = product.Name;
@@ -166,22 +166,22 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     var newItem = new ShipStationOrderItemData
                     {
                         LineItemId = item.Id,
-                        Sku = GetSku(item, product, productAttributeCombination, settings.SkuSource),
-                        Name = DataShorten(name, 200),
-                        ImageUrl = await PrepareProductUrlAsync(product, item.AttributesXml, o.StoreId,
+                        Sku = GetOrderItemSku(item, product, productAttributeCombination, settings.SkuSource),
+                        Name = Truncate(name, 200),
+                        ImageUrl = await GetProductImageUrlAsync(product, item.AttributesXml, o.StoreId,
                             storeUrl),
                         Quantity = item.Quantity,
                         UnitPrice = ConvertToPrimaryExchangeRate(item.UnitPriceExclTax, ref currencyRate),
                         Weight = itemWeight > 0 ? Math.Round(itemWeight * convertedOrders.ShippingBaseWeightOut, 2, MidpointRounding.AwayFromZero) : 0,
-                        Upc = settings.IncludeUpc ? DataShorten(productAttributeCombination?.Gtin ?? product.Gtin, 50) : string.Empty,
-                        Location = settings.IncludeWarehouseLocation ? DataShorten(warehouseName, 50) : string.Empty,
+                        Upc = settings.IncludeUpc ? Truncate(productAttributeCombination?.Gtin ?? product.Gtin, 50) : string.Empty,
+                        Location = settings.IncludeWarehouseLocation ? Truncate(warehouseName, 50) : string.Empty,
                         Options = settings.IncludeItemOptions == true ? options : new List<ShipStationOrderItemOption>()
                     };
 
                     newOrder.Items.Add(newItem);
                 }
 
-                var orderEdits = await GetOrderEditsAsync(o, convertedOrders, currencyRate);
+                var orderEdits = await GetOrderItemsDataAsync(convertedOrders, o, currencyRate);
 
                 foreach (var orderEdit in orderEdits)
                 {
@@ -190,8 +190,8 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
                 newOrder.RequestedWarehouse = settings.RequestedWarehouseSource switch
                 {
-                    RequestedWarehouseSource.ProductWarehouse => DataShorten(requestedWarehouse, 50),
-                    RequestedWarehouseSource.FixedName => DataShorten(settings.RequestedWarehouseName, 50),
+                    RequestedWarehouseSource.ProductWarehouse => Truncate(requestedWarehouse, 50),
+                    RequestedWarehouseSource.FixedName => Truncate(settings.RequestedWarehouseName, 50),
                     _ => string.Empty,
                 };
 

@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                         || (shipment.DeliveryDateUtc >= from && shipment.DeliveryDateUtc < to))));
             }
 
-            query = FilterByFoxCountries(query, settings);
+            query = ApplyFilters(query, settings);
             query = query.OrderByDescending(order => order.CreatedOnUtc).ThenByDescending(order => order.Id);
 
             return await query.ToPagedListAsync(pageIndex, pageSize);

@@ -47,11 +47,11 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         try
         {
-            var shipStationOrdersData = await CreateShipStationOrdersListAsAsync(new List<Order> { order }, settings, false);
+            var shipStationOrdersData = await ConvertOrders(new List<Order> { order }, settings, false);
 
-            var payload = CreatePayload(shipStationOrdersData.ToList().First(), await GetStoreIdAsync(order.StoreId, settings));
+            var payload = GetOrderJson(shipStationOrdersData.ToList().First(), await GetStoreIdAsync(settings, order.StoreId));
 
-            var apiResponse = await _shipStationApiService.SendAsync(HttpMethod.Post, ShipStationApiVersion.V1,
+            var apiResponse = await _shipStationApiClient.SendAsync(HttpMethod.Post, ShipStationApiVersion.V1,
                 "/orders/createorder", payload, settings, ShipStationApiCallPriority.Interactive);
 
             sbLogs.AppendLine("Sending data to api");
@@ -63,11 +63,11 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             if (!apiResponse.Success)
             {
                 sbLogs.AppendLine($"Error: {apiResponse.ErrorMessage}");
-                await SaveExportLogAsync(settings, sbLogs.ToString());
+                await LogStepAsync(settings, sbLogs.ToString());
                 return apiResponse.ErrorMessage;
             }
 
-            await SaveExportLogAsync(settings, sbLogs.ToString());
+            await LogStepAsync(settings, sbLogs.ToString());
             return string.Empty;
 
         }
@@ -76,7 +76,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             var message = e.Message;
 
             sbLogs.AppendLine($"Error: {e.Message}");
-            await SaveExportLogAsync(settings, sbLogs.ToString());
+            await LogStepAsync(settings, sbLogs.ToString());
 
             await _logger.ErrorAsync($"Failed to export order #{order.Id} to ShipStation by API: {e.Message}", e);
 
@@ -87,22 +87,22 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
     private static async Task WriteAddress(XmlWriter writer, string name, ShipStationAddressData address, bool isBillingAddress)
     {
-        await WriteElementAsync(writer, "Name", address.Name);
-        await WriteElementAsync(writer, "Company", address.Company);
-        await WriteElementAsync(writer, "Phone", address.Phone);
+        await WriteElementValueAsync(writer, "Name", address.Name);
+        await WriteElementValueAsync(writer, "Company", address.Company);
+        await WriteElementValueAsync(writer, "Phone", address.Phone);
 
         if (isBillingAddress)
         {
-            await WriteElementAsync(writer, "Email", address.Email);
+            await WriteElementValueAsync(writer, "Email", address.Email);
         }
         else
         {
-            await WriteElementAsync(writer, "Address1", address.Address1);
-            await WriteElementAsync(writer, "Address2", address.Address2);
-            await WriteElementAsync(writer, "City", address.City);
-            await WriteElementAsync(writer, "State", address.State);
-            await WriteElementAsync(writer, "PostalCode", address.PostalCode);
-            await WriteElementAsync(writer, "Country", address.Country);
+            await WriteElementValueAsync(writer, "Address1", address.Address1);
+            await WriteElementValueAsync(writer, "Address2", address.Address2);
+            await WriteElementValueAsync(writer, "City", address.City);
+            await WriteElementValueAsync(writer, "State", address.State);
+            await WriteElementValueAsync(writer, "PostalCode", address.PostalCode);
+            await WriteElementValueAsync(writer, "Country", address.Country);
         }
     }
 

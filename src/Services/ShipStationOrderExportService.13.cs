@@ -27,22 +27,22 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             var weightUnitShortName = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(order.WeightUnits ?? "N/A");
 
             await writer.WriteStartElementAsync(null, "Order", null);
-            await WriteElementString(writer, "OrderID", order.OrderId.ToString(CultureInfo.InvariantCulture));
-            await WriteElementString(writer, "OrderNumber", order.OrderNumber);
-            await WriteElementString(writer, "OrderDate", order.OrderDateUtc.ToString("MM/dd/yyyy HH:mm:ss", ci));
-            await WriteElementString(writer, "OrderStatus", order.XmlOrderStatus);
-            await WriteElementString(writer, "LastModified", order.LastModifiedUtc.ToString("MM/dd/yyyy HH:mm:ss", ci));
-            await WriteElementString(writer, "ShippingMethod", order.ShippingMethod);
+            await WriteElementValueAsync(writer, "OrderID", order.OrderId.ToString(CultureInfo.InvariantCulture));
+            await WriteElementValueAsync(writer, "OrderNumber", order.OrderNumber);
+            await WriteElementValueAsync(writer, "OrderDate", order.OrderDateUtc.ToString("MM/dd/yyyy HH:mm:ss", ci));
+            await WriteElementValueAsync(writer, "OrderStatus", order.XmlOrderStatus);
+            await WriteElementValueAsync(writer, "LastModified", order.LastModifiedUtc.ToString("MM/dd/yyyy HH:mm:ss", ci));
+            await WriteElementValueAsync(writer, "ShippingMethod", order.ShippingMethod);
             await WriteCDataElement(writer, "PaymentMethod", order.PaymentMethod);
             await WriteCDataElement(writer, "CurrencyCode", order.CurrencyCode);
-            await WriteElementString(writer, "OrderTotal", order.OrderTotal.ToString(CultureInfo.InvariantCulture));
-            await WriteElementString(writer, "TaxAmount", order.TaxAmount.ToString(CultureInfo.InvariantCulture));
-            await WriteElementString(writer, "ShippingAmount", order.ShippingAmount.ToString(CultureInfo.InvariantCulture));
+            await WriteElementValueAsync(writer, "OrderTotal", order.OrderTotal.ToString(CultureInfo.InvariantCulture));
+            await WriteElementValueAsync(writer, "TaxAmount", order.TaxAmount.ToString(CultureInfo.InvariantCulture));
+            await WriteElementValueAsync(writer, "ShippingAmount", order.ShippingAmount.ToString(CultureInfo.InvariantCulture));
             await WriteCDataElement(writer, "CustomerNotes", order.CustomerNotes);
             await WriteCDataElement(writer, "InternalNotes", order.InternalNotes);
             if (order.Gift)
             {
-                await WriteElementString(writer, "Gift", "true");
+                await WriteElementValueAsync(writer, "Gift", "true");
                 await WriteCDataElement(writer, "GiftMessage", order.GiftMessage);
             }
             await WriteCDataElement(writer, "CustomField1", order.CustomField1);
@@ -51,25 +51,57 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             await WriteCDataElement(writer, "RequestedWarehouse", order.RequestedWarehouse);
             await WriteCDataElement(writer, "Source", order.Source);
             await writer.WriteStartElementAsync(null, "Customer", null);
-            await WriteElementString(writer, "CustomerCode", order.CustomerEmail);
+            await WriteElementValueAsync(writer, "CustomerCode", order.CustomerEmail);
             await writer.WriteStartElementAsync(null, "BillTo", null);
-            await WriteAddress(writer, true, order.BillTo);
+            await WriteAddress(writer, "BillTo", order.BillTo, true);
             await writer.WriteEndElementAsync();
             await writer.WriteStartElementAsync(null, "ShipTo", null);
-            await WriteAddress(writer, false, order.ShipTo);
+            await WriteAddress(writer, "ShipTo", order.ShipTo, false);
             await writer.WriteEndElementAsync();
             await writer.WriteEndElementAsync();
             await writer.WriteStartElementAsync(null, "Items", null);
             foreach (var item in order.Items)
             {
-                await WriteItemElement(writer, item, weightUnitShortName);
+                await WriteElementValueAsync(writer, item, weightUnitShortName);
             }
             foreach (var item in order.Adjustments)
             {
-                await WriteItemElement(writer, item, weightUnitShortName);
+                await WriteElementValueAsync(writer, item, weightUnitShortName);
             }
             await writer.WriteEndElementAsync();
             await writer.WriteEndElementAsync();
+        }
+
+        private static async Task WriteCDataElement(XmlWriter writer, string name, string value)
+        {
+            await writer.WriteStartElementAsync(null, name, null);
+            await writer.WriteCDataAsync(RemoveInvalidXmlLoadChars(value));
+            await writer.WriteEndElementAsync();
+        }
+
+        /// <summary>
+        /// Writes the orders as one ShipStation XML document
+        /// </summary>
+        /// <param name="orders">Orders</param>
+        /// <param name="pages">Total number of pages</param>
+        /// <returns>The XML</returns>
+        private static async Task<string> GetXmlOrdersDataAsync(IList<ShipStationOrderData> orders, int pages)
+        {
+            using var stringWriter = new NoBomUtf8StringWriter();
+            await using (var writer = XmlWriter.Create(stringWriter, new XmlWriterSettings { Async = true }))
+            {
+                await writer.WriteStartDocumentAsync();
+                await writer.WriteStartElementAsync(null, "Orders", null);
+                await writer.WriteAttributeStringAsync(null, "pages", null, pages.ToString(CultureInfo.InvariantCulture));
+                foreach (var order in orders)
+                {
+                    await WriteOrderElement(writer, order);
+                }
+                await writer.WriteEndElementAsync();
+                await writer.WriteEndDocumentAsync();
+            }
+
+            return stringWriter.ToString();
         }
     }
 }

@@ -16,15 +16,15 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         var cancelledId = (int)OrderStatus.Cancelled;
         var voidedId = (int)PaymentStatus.Voided;
         var refundedId = (int)PaymentStatus.Refunded;
-        var authorisedOrPaidIds = sj;
+        var authorisedOrPaidIds = AuthorisedOrPaidStatusIds;
         var passCancelled = settings.AlwaysExportCancelledOrders;
-        var exceptionMethods = GetPaymentMethodSystemNames(settings.UnpaidExceptionPaymentMethodSystemNames);
+        var exceptionMethods = ParseNameList(settings.UnpaidExceptionPaymentMethodSystemNames);
 
-        var orderStatusIds = GetPaymentIds(settings.ExportOrderStatusIds);
+        var orderStatusIds = ParseIdList(settings.ExportOrderStatusIds);
         if (orderStatusIds.Any())
             query = query.Where(o => orderStatusIds.Contains(o.OrderStatusId) || (passCancelled && (o.OrderStatusId == cancelledId || o.PaymentStatusId == voidedId || o.PaymentStatusId == refundedId) && (o.PaidDateUtc != null || authorisedOrPaidIds.Contains(o.PaymentStatusId) || exceptionMethods.Contains(o.PaymentMethodSystemName))));
 
-        var paymentStatusIds = GetPaymentIds(settings.ExportPaymentStatusIds);
+        var paymentStatusIds = ParseIdList(settings.ExportPaymentStatusIds);
         if (paymentStatusIds.Any())
             query = query.Where(o => paymentStatusIds.Contains(o.PaymentStatusId) || exceptionMethods.Contains(o.PaymentMethodSystemName) || (passCancelled && (o.OrderStatusId == cancelledId || o.PaymentStatusId == voidedId || o.PaymentStatusId == refundedId) && (o.PaidDateUtc != null || authorisedOrPaidIds.Contains(o.PaymentStatusId))));
 
@@ -35,8 +35,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         if (settings.ExcludeOrdersWithoutShippableItems)
         {
-            var items = sl.Table;
-            var products = sq.Table;
+            var items = _orderItemRepository.Table;
+            var products = _productRepository.Table;
             query = query.Where(o =>
                 items.Any(oi => oi.OrderId == o.Id && products.Any(p => p.Id == oi.ProductId && p.IsShipEnabled))
             );

@@ -39,26 +39,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
     private async Task<IList<ShipStationOrderItemOption>> GetOrderItemOptionsAsync(Product product, OrderItem orderItem, Customer customer, Store store)
     {
-        var productAttributes = await GetProductAttributesAsync(orderItem.AttributesXml, customer?.Id, store.Id);
-        var focusedOptions = productAttributes.Where(attr => attr.Exportable);
-
-        var result = new List<ShipStationOrderItemOption>();
-
-        foreach (var customOption in focusedOptions)
-        {
-            if (customOption.Exportable)
-            {
-                var option = new ShipStationOrderItemOption
-                {
-                    Name = customOption.Name,
-                    Value = customOption.Value
-                };
-
-                result.Add(option);
-            }
-        }
-
-        return result;
+        return await GetOptionsAsync(orderItem, customer, store, product);
     }
 
     /// <summary>
@@ -72,13 +53,13 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     private static string GetOrderItemSku(OrderItem orderItem, Product product, ProductAttributeCombination combination, SkuSource skuSource)
     {
         // Default to the product SKU.
-        var defaultSku = GetPreferredValue(new[] { combination?.Sku, product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) });
+        var defaultSku = FirstNonEmpty(new[] { combination?.Sku, product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) });
 
         return skuSource switch
         {
-            SkuSource.ProductSku => GetPreferredValue(new[] { product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) }),
-            SkuSource.ManufacturerPartNumber => GetPreferredValue(new[] { combination?.ManufacturerPartNumber, product.ManufacturerPartNumber, defaultSku }),
-            SkuSource.Gtin => GetPreferredValue(new[] { combination?.Gtin, product.Gtin, defaultSku }),
+            SkuSource.ProductSku => FirstNonEmpty(new[] { product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) }),
+            SkuSource.ManufacturerPartNumber => FirstNonEmpty(new[] { combination?.ManufacturerPartNumber, product.ManufacturerPartNumber, defaultSku }),
+            SkuSource.Gtin => FirstNonEmpty(new[] { combination?.Gtin, product.Gtin, defaultSku }),
             SkuSource.OrderItemId => orderItem.Id.ToString(CultureInfo.InvariantCulture),
             _ => defaultSku
         };
@@ -116,225 +97,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// <returns>The order notes.</returns>
     private static IEnumerable<string> GetNotValidatedOrderNotes(IEnumerable<OrderNote> orderNotes)
     {
-        return orderNotes.Select(note => note.Note ?? string.Empty).Where(note => !sh.IsMatch(note));
-    }
-
-    private async Task<string> GetCustomFieldValueAsync(CustomFieldSource source, Order order, Customer customer, Store store, OrderExportContext context, string paymentMethodName)
-    {
-        return source switch
-        {
-            CustomFieldSource.NumericalAffiliateId => customer == null ? string.Empty : customer.AffiliateId.ToString(),
-            CustomFieldSource.AffiliateName => await GetAffiliateNameByCustomerAsync(customer),
-            CustomFieldSource.AffiliateLink => customer == null ? string.Empty : _webHelper.GetStoreLocation(store.SslEnabled) + "AffiliateLink/ApplyAffiliate?CustomerId=" + customer.Id,
-            CustomFieldSource.DisplayName => customer == null ? string.Empty : (await _customerService.GetCustomerFullNameAsync(customer)),
-            CustomFieldSource.PaymentMethodName => paymentMethodName ?? string.Empty,
-            CustomFieldSource.GoogleOrderNumber => context == null ? string.Empty : context.GoogleOrderNumber.ToString(),
-            _ => string.Empty
-        };
-    }
-
-    /// <summary>
-    /// Gets all export-ready order items.
-    /// </summary>
-    /// <param name="order">The order.</param>
-    /// <param name="context">The context.</param>
-    /// <param name="currencyRate">The currency rate.</param>
-    /// <returns>The export-ready order items.</returns>
-    private async Task<IList<ShipStationOrderItemData>> GetOrderItemsAsync(Order order, OrderExportContext context, decimal currencyRate)
-    {
-        var result = new List<ShipStationOrderItemData>();
-
-        if (context?.OrderItemsPrinted == true)
-        {
-            return result;
-        }
-
-        var orderItems = context == null ? await _orderService.GetOrderItemsAsync(order.Id) : (await context.Items.WhereAwait(async item => (await _orderService.GetOrderByIdAsync(item.OrderId)).StoreId == order.StoreId).ToListAsync());
-
-        foreach (var item in orderItems)
-        {
-            var product = await _productService.GetProductByIdAsync(item.ProductId) ?? new Product();
-
-            var productOption = await (await _productAttributeParser.ParseProductAttributeValuesAsync(item.AttributesXml)).SelectAwait(
-                async attributeValue =>
-                {
-                    if (attributeValue == null)
-                    {
-                        return string.Empty;
-                    }
-
-                    var productAttribute = await _productAttributeService.GetProductAttributeByIdAsync(attributeValue.ProductAttributeMappingId);
-                    return $"{productAttribute?.Name}: {attributeValue.Name}";
-                }).Select(o => o).ToArrayAsync();
-
-            var resultItem = new ShipStationOrderItemData
-            {
-                OrderItemId = item.Id,
-
-                Adjustment = false,
-
-                Sku = GetPreferredValue(new[] { product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) }),
-                Name = GetPreferredValue(new[] { product.Name, await _localizationService.GetLocalizedAsync(product, p => p.Name), productOption.Any() ? string.Join("; ", productOption) : string.Empty }) ?? string.Empty,
-                Quantity = item.Quantity,
-
-                UnitPrice = item.PriceInclTax / item.Quantity * currencyRate,
-
-                Options = await GetOrderItemOptionsAsync(product, item, await _customerService.GetCustomerByIdAsync(order.CustomerId), await _storeService.GetStoreByIdAsync(order.StoreId))
-            };
-
-            if (resultItem.UnitPrice <= (decimal)0.0 && item.PriceInclTax > decimal.Zero)
-            {
-                resultItem.UnitPrice = item.PriceInclTax;
-            }
-
-            var picture = await _productService.GetProductPicturesByProductIdAsync(product.Id);
-            if (picture.Any())
-            {
-                var pictureService = EngineContext.Current.Resolve<IPictureService>();
-                resultItem.ImageUrl = (await pictureService.GetPictureUrlAsync(picture.First().PictureId)).Url;
-            }
-
-            result.Add(resultItem);
-        }
-
-        return result;
-    }
-
-    private async Task<IList<ShipStationOrderData>> GetOrderDatasAsync(IList<Order> orders, ShipStationConnectorSettings settings, bool allowOrderCurrency = true)
-    {
-        var result = new List<ShipStationOrderData>();
-
-        foreach (var order in orders.Where(x => x.OrderStatus != OrderStatus.Cancelled))
-        {
-            var currency = (allowOrderCurrency ? await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) : null) ?? await _workContext.GetWorkingCurrencyAsync();
-            var currencyRate = _orderExportService.GetCurrencyRate(currency.Rate);
-
-            var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
-            var store = await _storeService.GetStoreByIdAsync(order.StoreId);
-            var measureSettings = await te.LoadSettingAsync<MeasureSettings>();
-            var context = new OrderExportContext();
-
-            if (_orderExportService.IsAmazonOrder(order.Id))
-            {
-                continue;
-            }
-
-            var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
-
-            var orderData = new ShipStationOrderData
-            {
-                OrderId = order.Id,
-                OrderNumber = order.CustomOrderNumber,
-                OrderDateUtc = order.CreatedOnUtc,
-                OrderStatus = order.OrderStatus,
-
-                ApiOrderStatus = _orderExportService.GetOrderStatus(order.OrderStatus),
-
-                CustomerEmail = billingAddress.Email,
-
-                BillTo = new ShipStationAddressData
-                {
-                    Name = CommonHelper.EnsureNotNull(billingAddress.FirstName + " " + billingAddress.LastName),
-                    Phone = CommonHelper.EnsureNotNull(billingAddress.PhoneNumber),
-                    Company = CommonHelper.EnsureNotNull(billingAddress.Company),
-                    Address1 = CommonHelper.EnsureNotNull(billingAddress.Address1),
-                    Address2 = CommonHelper.EnsureNotNull(billingAddress.Address2),
-                    City = CommonHelper.EnsureNotNull(billingAddress.City),
-                    State = CommonHelper.EnsureNotNull(billingAddress.StateProvinceId.HasValue ? (await _stateProvinceService.GetStateProvinceByIdAsync(billingAddress.StateProvinceId.Value))?.Abbreviation : string.Empty),
-                    PostalCode = CommonHelper.EnsureNotNull(billingAddress.ZipPostalCode),
-                    Country = CommonHelper.EnsureNotNull(billingAddress.CountryId.HasValue ? (await _countryService.GetCountryByIdAsync(billingAddress.CountryId.Value))?.TwoLetterIsoCode : string.Empty)
-                },
-
-                OrderTotal = string.Empty,
-                TaxAmount = string.Empty,
-                ShippingAmount = string.Empty,
-                AmountPaid = string.Empty,
-
-                InternalNotes = GetCombinedOrderNotes(GetNotValidatedOrderNotes(await _orderService.GetOrderNotesByOrderIdAsync(order.Id)))
-            };
-
-            var items = await GetOrderItemsAsync(order, context, currencyRate);
-
-            var shippingAddress = order.ShippingAddressId.HasValue ? await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value) : null;
-            if (shippingAddress != null)
-            {
-                orderData.ShipTo = new ShipStationAddressData
-                {
-                    Name = shippingAddress.FirstName + " " + shippingAddress.LastName,
-                    Phone = shippingAddress.PhoneNumber,
-                    Company = shippingAddress.Company,
-                    Address1 = shippingAddress.Address1,
-                    Address2 = shippingAddress.Address2,
-                    City = shippingAddress.City,
-                    State = shippingAddress.StateProvinceId.HasValue ? (await _stateProvinceService.GetStateProvinceByIdAsync(shippingAddress.StateProvinceId.Value))?.Abbreviation : string.Empty,
-                    PostalCode = shippingAddress.ZipPostalCode,
-                    Country = shippingAddress.CountryId.HasValue ? (await _countryService.GetCountryByIdAsync(shippingAddress.CountryId.Value))?.TwoLetterIsoCode : string.Empty
-                };
-
-                orderData.ShipDateUtc = shippingAddress.CreatedOnUtc;
-                orderData.ShippingMethod = order.ShippingMethod;
-                orderData.TrackingNumber = string.Empty;
-                orderData.WeightUnits = (await _measureService.GetMeasureWeightByIdAsync(measureSettings.BaseWeightId))?.Name;
-            }
-            else
-            {
-                var firstItem = (await _orderService.GetOrderItemsAsync(order.Id)).FirstOrDefault();
-                if (firstItem != null)
-                {
-                    var product = await _productService.GetProductByIdAsync(firstItem.ProductId);
-                    if (product != null && product.IsDownload)
-                    {
-                        orderData.TrackingNumber = await _localizationService.GetResourceAsync("AdminDownload");
-                    }
-                }
-            }
-
-            orderData.Items = items.Where(i => !i.Adjustment).ToList();
-            orderData.Adjustments = items.Where(i => i.Adjustment).ToList();
-
-            // Gift card.
-            orderData.Gift = (await _giftCardService.GetGiftCardUsageHistoryAsync(order)).Count > 0;
-
-            context.OrderItemsPrinted = true;
-            var discount = _orderExportService.CalculateDiscount(orderData.OrderTotal, orderData.TaxAmount, orderData.ShippingAmount, orderData.AmountPaid, out var updatedFields);
-            if (discount > decimal.Zero)
-            {
-                orderData.Adjustments.Add(new ShipStationOrderItemData
-                {
-                    OrderItemId = order.Id,
-
-                    Adjustment = true,
-
-                    Sku = settings.DiscountSku,
-                    Name = settings.DiscountNodeName,
-                    Quantity = 1,
-
-                    UnitPrice = discount * -1
-                });
-            }
-
-            orderData.OrderTotal = _orderExportService.FormatPrice(CommonHelper.EnsureNotNull(orderData.OrderTotal));
-            orderData.TaxAmount = _orderExportService.FormatPrice(CommonHelper.EnsureNotNull(orderData.TaxAmount));
-            orderData.ShippingAmount = _orderExportService.FormatPrice(CommonHelper.EnsureNotNull(orderData.ShippingAmount));
-            orderData.AmountPaid = _orderExportService.FormatPrice(CommonHelper.EnsureNotNull(orderData.AmountPaid));
-
-            orderData.CustomerNotes = string.IsNullOrEmpty(order.CustomerOrderComment) ? null : order.CustomerOrderComment.Replace(Environment.NewLine, " ").Trim();
-            orderData.Source = settings.Source;
-
-            foreach (var entry in settings.CustomFieldSources)
-            {
-                switch (entry.Key)
-                {
-                    case 1: orderData.CustomField1 = await GetCustomFieldValueAsync((CustomFieldSource)Convert.ToInt32(entry.Value), order, customer, store, context, orderData.PaymentMethod); break;
-                    case 2: orderData.CustomField2 = await GetCustomFieldValueAsync((CustomFieldSource)Convert.ToInt32(entry.Value), order, customer, store, context, orderData.PaymentMethod); break;
-                    case 3: orderData.CustomField3 = await GetCustomFieldValueAsync((CustomFieldSource)Convert.ToInt32(entry.Value), order, customer, store, context, orderData.PaymentMethod); break;
-                }
-            }
-
-            result.Add(orderData);
-        }
-
-        return result;
+        return orderNotes.Select(note => note.Note ?? string.Empty).Where(note => !ShipStationNoteRegex.IsMatch(note));
     }
 
     /// <summary>
@@ -346,7 +109,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// <returns>A task with the write operation.</returns>
     private static Task WriteElementValueAsync(XmlWriter writer, string name, string value)
     {
-        return writer.WriteElementStringAsync(null, name, null, EnsureElementValue(value));
+        return writer.WriteElementStringAsync(null, name, null, RemoveInvalidXmlLoadChars(value));
     }
 
     /// <summary>
@@ -370,6 +133,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         await writer.WriteEndElementAsync();
     }
+
+    private static object GetPropertyValue(object obj, System.Reflection.PropertyInfo property) => property.GetValue(obj);
 
     /// <summary>
     /// Adds a start tag for the specified order item to the XML.
@@ -461,10 +226,10 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         await writer.WriteEndElementAsync();
 
-        await WriteElementValueAsync(writer, "OrderTotal", order.OrderTotal);
-        await WriteElementValueAsync(writer, "TaxAmount", order.TaxAmount);
-        await WriteElementValueAsync(writer, "ShippingAmount", order.ShippingAmount);
-        await WriteElementValueAsync(writer, "AmountPaid", order.AmountPaid);
+        await WriteElementValueAsync(writer, "OrderTotal", order.OrderTotal.ToString(CultureInfo.InvariantCulture));
+        await WriteElementValueAsync(writer, "TaxAmount", order.TaxAmount.ToString(CultureInfo.InvariantCulture));
+        await WriteElementValueAsync(writer, "ShippingAmount", order.ShippingAmount.ToString(CultureInfo.InvariantCulture));
+        await WriteElementValueAsync(writer, "AmountPaid", order.AmountPaid.ToString(CultureInfo.InvariantCulture));
 
         if (order.PaymentDateUtc.HasValue)
         {
@@ -807,8 +572,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             throw new ArgumentNullException(nameof(product));
         }
 
-        var order = await sk.GetByIdAsync(orderItem.OrderId, null, true);
-        var settings = await te.LoadSettingAsync<ShipStationConnectorSettings>(order?.StoreId ?? 0);
+        var order = await _orderRepository.GetByIdAsync(orderItem.OrderId, null, true);
+        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order?.StoreId ?? 0);
         var combination = await FindProductAttributeCombinationAsync(orderItem, product);
 
         return GetOrderItemSku(orderItem, product, combination, settings.SkuSource);
@@ -826,8 +591,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             throw new ArgumentNullException(nameof(product));
         }
 
-        var order = await sk.GetByIdAsync(orderItem.OrderId, null, true);
-        var settings = await te.LoadSettingAsync<ShipStationConnectorSettings>(order?.StoreId ?? 0);
+        var order = await _orderRepository.GetByIdAsync(orderItem.OrderId, null, true);
+        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order?.StoreId ?? 0);
         var combination = await FindProductAttributeCombinationAsync(orderItem, product);
 
         return new[]
@@ -857,11 +622,11 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             pageSize = 200;
         }
 
-        var settings = await te.LoadSettingAsync<ShipStationConnectorSettings>(storeId);
+        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeId);
 
-        var orders = await GetOrdersAsync(storeId, settings, startDateUtc, endDateUtc, pageIndex, pageSize);
+        var orders = await GetOrdersAsync(storeId, startDateUtc, endDateUtc, settings, pageIndex, pageSize);
 
-        var orderData = await GetOrderDatasAsync(orders, settings, true);
+        var orderData = await ConvertOrders(orders, settings, true);
 
         return await GetXmlOrdersDataAsync(orderData, orders.TotalPages);
     }

@@ -46,8 +46,6 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 {
     #region Fields
 
-    private readonly ISettingService _settingService;
-
     #endregion
 
     #region Utilities
@@ -64,22 +62,22 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order.StoreId);
 
-        var orderDataList = await GenerateOrderData(new List<Order> { order }, settings, true);
+        var orderDataList = await ConvertOrders(new List<Order> { order }, settings, true);
 
         var orderData = orderDataList.First();
 
         var apiOrderData = settings.ExportAmountsInOrderCurrency
-            ? (await GenerateOrderData(new List<Order> { order }, settings, false)).First()
+            ? (await ConvertOrders(new List<Order> { order }, settings, false)).First()
             : orderData;
 
-        var shipStationStoreId = await ResolveShipStationStoreIdAsync(order.StoreId, settings);
+        var shipStationStoreId = await GetStoreIdAsync(settings, order.StoreId);
 
         var preview = new ShipStationExportPreview
         {
-            Decision = await DetermineExportDecisionAsync(order, settings),
+            Decision = await ShouldExportOrderAsync(order, settings),
             Order = orderData,
-            Xml = await BuildOrderExportXml(new List<ShipStationOrderData> { orderData }, 1),
-            Json = BuildApiOrderJson(apiOrderData, shipStationStoreId)
+            Xml = await GetXmlOrdersDataAsync(new List<ShipStationOrderData> { orderData }, 1),
+            Json = GetOrderJson(apiOrderData, shipStationStoreId)
         };
 
         return preview;
@@ -95,29 +93,15 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         if (order is null)
             throw new ArgumentNullException("order");
 
-        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order.StoreId);
-
-        var orderDataList = await GenerateOrderData(new List<Order> { order }, settings);
-
-        var orderData = orderDataList.First();
-
         //Transmit via webservice
-        var shipStationStoreId = await ResolveShipStationStoreIdAsync(order.StoreId, settings);
-
-        var orderDataApi = settings.ExportAmountsInOrderCurrency
-            ? (await GenerateOrderData(new List<Order> { order }, settings, false)).First()
-            : orderData;
-
-        var orderJson = BuildApiOrderJson(orderDataApi, shipStationStoreId);
-        var responseMessage = !string.IsNullOrEmpty(settings.RestApiKey)
-            ? await _shipStationClient.UploadOrderAsync(orderJson, settings.RestApiKey, settings.TestMode)
-            : string.Empty;
-
-        return responseMessage;
+        return await ((IShipStationOrderExportService)this).ExportOrderAsync(order);
     }
     private static readonly Regex VariantNameInParenthesesRegex = new(@"\(([^)]*)\)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex UrlRegex = new(@"https?://[^\s<>""']+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly int[] SplitThresholds = { 20, 30, 35, 40, 50 };
+    private static readonly Regex HtmlTagRegex = new("<[^>]+>", RegexOptions.Compiled);
+    private static readonly Regex ShipStationNoteRegex = new("^ShipStation", RegexOptions.Compiled);
+    private static readonly int[] AuthorisedOrPaidStatusIds = { (int)PaymentStatus.Authorized, (int)PaymentStatus.Paid, (int)PaymentStatus.PartiallyRefunded };
 
     private sealed class NoBomUtf8StringWriter : StringWriter
     {
@@ -141,7 +125,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         {
             Adjustment = true,
             Sku = sku,
-            Name = TransliterateToAscii(name, 200),
+            Name = Truncate(name, 200),
             Quantity = 1,
             UnitPrice = Math.Round(amount * context.currencyRate, 2, MidpointRounding.AwayFromZero)
         };
@@ -152,7 +136,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// </summary>
     private static string AppendDiscountUsageNames(string name, DiscountType discountType, ref OrderBuildContext context)
     {
-        var usageNames = context.context.discountHistory[context.order.Id]
+        var usageNames = context.context.OrderDiscounts[context.order.Id]
             .Where(d => d.Item1.DiscountType == discountType)
             .Select(d => !string.IsNullOrEmpty(d.Item1.CouponCode) ? d.Item1.CouponCode : d.Item1.Name)
             .Where(code => !string.IsNullOrEmpty(code))
@@ -172,27 +156,48 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         => Math.Round(amount * context.currencyRate, 2, MidpointRounding.AwayFromZero);
 
     /// <summary>
+    /// Converts an amount from the primary currency to the order currency at the given rate.
+    /// </summary>
+    private static decimal ConvertToPrimaryExchangeRate(decimal amount, ref decimal currencyRate)
+        => Math.Round(amount * currencyRate, 2, MidpointRounding.AwayFromZero);
+
+    /// <summary>
     /// Bulk-preloaded data used when generating order data.
     /// </summary>
-    private sealed class OrderDataContext
+    public sealed class OrderExportContext
     {
-        public ShipStationConnectorSettings settings { get; init; }
-        public ILookup<int, OrderItem> orderItemList { get; init; }
-        public Dictionary<int, Product> productList { get; init; }
-        public Dictionary<int, Address> addressList { get; init; }
-        public Dictionary<int, Customer> customerList { get; init; }
-        public Dictionary<int, DateTime> orderLatestPaidDate { get; init; }
-        public ILookup<int, OrderNote> orderNoteList { get; init; }
-        public ILookup<int, (Discount, int)> discountHistory { get; init; }
-        public ILookup<int, (GiftCardUsageHistory, GiftCard)> giftCardHistory { get; init; }
-        public Dictionary<int, RewardPointsHistory> rewardPointsHistory { get; init; }
+        public ShipStationConnectorSettings Settings { get; init; }
+        public ILookup<int, OrderItem> OrderItems { get; init; }
+        public Dictionary<int, Product> Products { get; init; }
+        public Dictionary<int, Address> Addresses { get; init; }
+        public Dictionary<int, Customer> Customers { get; init; }
+        public Dictionary<int, DateTime> OrderLastModifiedDate { get; init; }
+        public ILookup<int, OrderNote> OrderNotes { get; init; }
+        public ILookup<int, (Discount, int)> OrderDiscounts { get; init; }
+        public ILookup<int, (GiftCardUsageHistory, GiftCard)> GiftCardUsageHistoriesByOrder { get; init; }
+        public Dictionary<int, RewardPointsHistory> RewardPointsHistoryToOrders { get; init; }
         public Dictionary<int, string> productTags { get; init; }
-        public Dictionary<int, Store> storeList { get; } = new();
-        public Dictionary<int, string> warehouseList { get; } = new();
+        public Dictionary<int, Store> Stores { get; } = new();
+        public Dictionary<int, string> Warehouses { get; init; } = new();
         public Dictionary<string, string> detailedProductImages { get; } = new(StringComparer.OrdinalIgnoreCase);
         public string mediaBaseUrl { get; init; }
         public string placeholderImagePath { get; init; }
         public decimal currencyRate { get; init; }
+        public Dictionary<int, string> StoreUrls { get; } = new();
+        public Dictionary<string, string> PaymentMethodNames { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public string PrimaryStoreCurrencyCode { get; init; }
+        public string ShippingBaseWeightIn { get; init; }
+        public decimal ShippingBaseWeightOut { get; init; }
+    }
+
+    /// <summary>
+    /// Per-order data used when building adjustment items.
+    /// </summary>
+    private struct OrderBuildContext
+    {
+        public OrderExportContext context;
+        public Order order;
+        public decimal currencyRate;
     }
     #endregion
 }

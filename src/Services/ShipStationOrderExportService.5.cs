@@ -65,18 +65,18 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             return decision;
         }
 
-        var forceExport = MatchesCustomPaymentRule(order, settings);
+        var forceExport = WantsCancelledExport(order, settings);
 
-        var allowedOrderStatusIds = ParseIntList(settings.ExportOrderStatusIds);
+        var allowedOrderStatusIds = ParseIdList(settings.ExportOrderStatusIds);
         if (allowedOrderStatusIds.Any() && !allowedOrderStatusIds.Contains(order.OrderStatusId) && !forceExport)
         {
             Reject($"Order status '{order.OrderStatus}' not in export list");
             return decision;
         }
 
-        var allowedPaymentStatusIds = ParseIntList(settings.ExportPaymentStatusIds);
+        var allowedPaymentStatusIds = ParseIdList(settings.ExportPaymentStatusIds);
         if (allowedPaymentStatusIds.Any() && !allowedPaymentStatusIds.Contains(order.PaymentStatusId)
-            && !IsCustomPaymentRuleApplicable(order, settings) && !forceExport)
+            && !IsExceptionPayment(order, settings) && !forceExport)
         {
             Reject($"Payment status '{order.PaymentStatus}/{order.PaymentMethodSystemName}' not in export list");
             return decision;
@@ -115,7 +115,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         void Reject(string reason)
         {
             decision.Include = false;
-            decision.RejectionReason = reason;
+            decision.Reason = reason;
         }
     }
 
@@ -129,24 +129,25 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// A task that represents the asynchronous operation
     /// The task result contains the list of order items
     /// </returns>
-    private async Task<IList<ShipStationOrderItemData>> GetOrderItemsDataAsync(ShipStationOrderExportContext context, Order order,
+    private async Task<IList<ShipStationOrderItemData>> GetOrderItemsDataAsync(OrderExportContext context, Order order,
         decimal currencyRate)
     {
         var items = new List<ShipStationOrderItemData>();
         var settings = context.Settings;
+        var buildContext = new OrderBuildContext { context = context, order = order, currencyRate = currencyRate };
 
         if (settings.IncludeAdjustments)
         {
             if (order.OrderSubTotalDiscountExclTax > decimal.Zero)
             {
-                items.Add(GetOrderItemData("Subtotal-Discount", GetDiscountDescription("Discount type: order sub total", DiscountType.AssignedToOrderSubTotal),
-                    -order.OrderSubTotalDiscountExclTax, currencyRate));
+                items.Add(CreateAdjustmentItem("Subtotal-Discount", AppendDiscountUsageNames("Discount type: order sub total", DiscountType.AssignedToOrderSubTotal, ref buildContext),
+                    -order.OrderSubTotalDiscountExclTax, ref buildContext));
             }
 
             if (order.OrderDiscount > decimal.Zero)
             {
-                items.Add(GetOrderItemData("Order-Discount", GetDiscountDescription("Discount type: assigned to order total", DiscountType.AssignedToOrderTotal),
-                    -order.OrderDiscount, currencyRate));
+                items.Add(CreateAdjustmentItem("Order-Discount", AppendDiscountUsageNames("Discount type: assigned to order total", DiscountType.AssignedToOrderTotal, ref buildContext),
+                    -order.OrderDiscount, ref buildContext));
             }
 
             foreach (var (giftCardUsageHistory, giftCard) in context.GiftCardUsageHistoriesByOrder[order.Id])
@@ -156,27 +157,27 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
                 var couponCode = giftCard?.GiftCardCouponCode ?? string.Empty;
                 var couponCodeShow = couponCode.Length > 4 ? "#" + couponCode[^4..] : couponCode;
-                items.Add(GetOrderItemData("GiftCard-Credit", $"Gift Card - {couponCodeShow}".Trim(), -giftCardUsageHistory.UsedValue, currencyRate));
+                items.Add(CreateAdjustmentItem("GiftCard-Credit", $"Gift Card - {couponCodeShow}".Trim(), -giftCardUsageHistory.UsedValue, ref buildContext));
             }
 
             if (order.RedeemedRewardPointsEntryId is not null && context.RewardPointsHistoryToOrders.TryGetValue(order.RedeemedRewardPointsEntryId.Value, out var rewardPointEntry) && rewardPointEntry.UsedAmount > decimal.Zero)
             {
-                items.Add(GetOrderItemData("Reward-Points", $"Redeemed {Math.Abs(rewardPointEntry.Points)} points", -rewardPointEntry.UsedAmount, currencyRate));
+                items.Add(CreateAdjustmentItem("Reward-Points", $"Redeemed {Math.Abs(rewardPointEntry.Points)} points", -rewardPointEntry.UsedAmount, ref buildContext));
             }
 
             if (order.PaymentMethodAdditionalFeeExclTax > decimal.Zero)
             {
-                items.Add(GetOrderItemData("Handling", "Transaction Fees", order.PaymentMethodAdditionalFeeExclTax, currencyRate));
+                items.Add(CreateAdjustmentItem("Handling", "Transaction Fees", order.PaymentMethodAdditionalFeeExclTax, ref buildContext));
             }
         }
 
         if (settings.IncludeCheckoutAttributes && !string.IsNullOrEmpty(order.CheckoutAttributesXml))
         {
-            var selectedAttributes = await _checkoutAttributeParser.GetCheckoutAttributeSelectionsAsync(order.CheckoutAttributesXml);
+            var selectedAttributes = await _nopVersionAdapter.GetCheckoutAttributeSelectionsAsync(order.CheckoutAttributesXml);
             foreach (var selectedAttribute in selectedAttributes)
             {
-                items.Add(GetOrderItemData("ChargeAttributes", $"{selectedAttribute.AttributeName}: {selectedAttribute.Value}".Trim(new char[] { ':', ' ' }),
-                    selectedAttribute.PriceAdjustment, currencyRate));
+                items.Add(CreateAdjustmentItem("ChargeAttributes", $"{selectedAttribute.AttributeName}: {selectedAttribute.Value}".Trim(new char[] { ':', ' ' }),
+                    selectedAttribute.PriceAdjustment, ref buildContext));
             }
         }
 
@@ -196,7 +197,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     {
         if ((attributeId > 0) && !string.IsNullOrEmpty(attributesXml))
         {
-            var rez = await _checkoutAttributeParser.GetCheckoutAttributeSelectionsAsync(attributesXml);
+            var rez = await _nopVersionAdapter.GetCheckoutAttributeSelectionsAsync(attributesXml);
             var selectedAttributes = rez.Where(selection => selection.AttributeId == attributeId).Select(selection => selection.Value.Trim());
 
             return string.Join(",", selectedAttributes);

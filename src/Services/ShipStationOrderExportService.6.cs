@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using MelveVo.Plugin.Shipping.ShipStation.Domain;
-using MelveVo.Plugin.Shipping.ShipStation.Domain.ExportOrders;
 using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -29,48 +28,43 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services;
 
 public partial class ShipStationOrderExportService : IShipStationOrderExportService
 {
-    private async Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(OrderItem orderItem, Product product)
-    {
-        return string.IsNullOrEmpty(orderItem.AttributesXml) ? null : await _productAttributeService.FindProductAttributeCombinationAsync(product, orderItem.AttributesXml, true);
-    }
-
-    private async Task<string> ExportCustomFieldAsync(Order order, string paymentMethodName, Customer customer, Store store, CustomFieldSource source, ExportContext context)
+    private async Task<string> ExportCustomFieldAsync(CustomFieldSource source, Order order, Customer customer, Store store, OrderExportContext context, string paymentMethodName)
     {
         switch (source)
         {
             case CustomFieldSource.CouponCodes:
-                return SanitizeCustomField(string.Join(", ",
+                return Truncate(string.Join(", ",
                         context.OrderDiscounts[order.Id]
                         .Select(d => string.IsNullOrEmpty(d.Item1.CouponCode) ? d.Item1.Name : d.Item1.CouponCode)
                         .Where(code => !string.IsNullOrEmpty(code))
                         .Distinct()), 100);
 
             case CustomFieldSource.PaymentMethod:
-                return SanitizeCustomField(paymentMethodName, 100);
+                return Truncate(paymentMethodName, 100);
             case CustomFieldSource.PaymentTransactionId:
-                return SanitizeCustomField(order.CaptureTransactionId ?? order.AuthorizationTransactionId ?? string.Empty, 100);
+                return Truncate(order.CaptureTransactionId ?? order.AuthorizationTransactionId ?? string.Empty, 100);
             case CustomFieldSource.ShippingMethod:
-                return SanitizeCustomField(order.ShippingMethod, 100);
+                return Truncate(order.ShippingMethod, 100);
             case CustomFieldSource.CustomerId:
                 return order.CustomerId.ToString(CultureInfo.InvariantCulture);
             case CustomFieldSource.CustomerEmail:
-                return SanitizeCustomField(customer?.Email ?? string.Empty, 100);
+                return Truncate(customer?.Email ?? string.Empty, 100);
             case CustomFieldSource.CustomerRoles:
                 if (customer != null)
                 {
                     var roles = await _customerService.GetCustomerRolesAsync(customer);
-                    return SanitizeCustomField(string.Join(", ", roles.Select(role => role.Name)), 100);
+                    return Truncate(string.Join(", ", roles.Select(role => role.Name)), 100);
                 }
                 return string.Empty;
 
             case CustomFieldSource.StoreName:
-                return SanitizeCustomField(store?.Name ?? string.Empty, 100);
+                return Truncate(store?.Name ?? string.Empty, 100);
             case CustomFieldSource.OrderGuid:
                 return order.OrderGuid.ToString();
             case CustomFieldSource.CheckoutAttributes:
-                return string.IsNullOrEmpty(order.CheckoutAttributesXml) ? string.Empty : SanitizeCustomField(CleanFormattedText(await _attributeFormatter.FormatCheckoutAttributesAsync(order.CheckoutAttributesXml, customer, ", ")), 100);
+                return string.IsNullOrEmpty(order.CheckoutAttributesXml) ? string.Empty : Truncate(CleanText(await _nopVersionAdapter.FormatCheckoutAttributesAsync(order.CheckoutAttributesXml, customer, ", ")), 100);
             case CustomFieldSource.VatNumber:
-                return SanitizeCustomField(order.VatNumber, 100);
+                return Truncate(order.VatNumber, 100);
             case CustomFieldSource.AffiliateId:
                 return order.AffiliateId > 0 ? order.AffiliateId.ToString(CultureInfo.InvariantCulture) : string.Empty;
             default:
@@ -84,7 +78,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         if (!string.IsNullOrEmpty(orderItem.AttributesXml) && customer != null && store != null) //order line item with attributes
         {
-            var formattedAttributesString = await _attributeFormatter.FormatProductAttributesAsync(product, orderItem.AttributesXml, customer, store, ", ");
+            var formattedAttributesString = await _nopVersionAdapter.FormatProductAttributesAsync(product, orderItem.AttributesXml, customer, store, "\n");
             var productAttributeString = formattedAttributesString ?? string.Empty;
             var lines = productAttributeString.Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
@@ -93,13 +87,13 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
                 var delimiterLocation = line.IndexOf(": ", StringComparison.Ordinal);
                 var option = delimiterLocation > 0 ? new ShipStationOrderItemOption
                 {
-                    Name = CleanFormattedText(line[..delimiterLocation]),
-                    Value = CleanFormattedText(line[(delimiterLocation + 2)..])
+                    Name = CleanText(line[..delimiterLocation]),
+                    Value = CleanText(line[(delimiterLocation + 2)..])
                 }
                 : new ShipStationOrderItemOption
                 {
                     Name = "attribute empty name",
-                    Value = CleanFormattedText(line)
+                    Value = CleanText(line)
                 };
 
                 if (!string.IsNullOrEmpty(option.Value)) //option must have value

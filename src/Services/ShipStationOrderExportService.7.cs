@@ -26,7 +26,6 @@ using Nop.Services.Stores;
 using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Shipping.ShipStation.API;
-using MelveVo.Plugin.Shipping.ShipStation.Data;
 using MelveVo.Plugin.Shipping.ShipStation.Domain;
 using MelveVo.Plugin.Shipping.ShipStation.Infrastructure.Cache;
 
@@ -37,7 +36,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
     /// </summary>
     public partial class ShipStationOrderExportService : IShipStationOrderExportService
     {
-        private async Task<string> GetProductImageUrlAsync(Product product, string attributesXml, string storeUrl, int storeId)
+        private async Task<string> GetProductImageUrlAsync(Product product, string attributesXml, int storeId, string storeUrl)
         {
             if (product == null)
                 return string.Empty;
@@ -93,19 +92,19 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
             try
             {
-                var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShipStation_StoreId_Key_CacheKey, ShipStationService.MaskString(settings), nopStoreId);
+                var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(ModelCacheEventConsumer.ShipStation_StoreId_Key_CacheKey, ShipStationService.PrepareAuthorityApiHash(settings), nopStoreId);
 
-                var cachedStoreId = await _shipStationCacheManager.GetCachedAsync<int?>(cacheKey);
+                var cachedStoreId = await _nopVersionAdapter.GetCachedAsync<int?>(cacheKey);
                 if (cachedStoreId.HasValue)
                     return (cachedStoreId.Value > 0) ? cachedStoreId : null;
 
-                var response = await _apiMain.SendAsync(HttpMethod.Get, ShipStationApiVersion.V1, "/stores", null, settings, false, ShipStationApiCallPriority.Interactive);
+                var response = await _shipStationApiClient.SendAsync(HttpMethod.Get, ShipStationApiVersion.V1, "/stores", null, settings, ShipStationApiCallPriority.Interactive);
                 if (!response.Success)
                     return null;
 
-                await _shipStationService.InsertApiLogAsync(settings, $"Response:\r\n{response.Body}");
+                await LogToFileAsync(settings, $"Response:\r\n{response.Body}");
                 var store = await _storeService.GetStoreByIdAsync(nopStoreId);
-                var storeDomains = NormalizeStoreDomains(store.Url);
+                var storeDomains = GetStoreHosts(store);
 
                 var res = 0;
 
@@ -122,7 +121,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                             if (!Uri.TryCreate(httpsUri, UriKind.Absolute, out var uri))
                                 continue;
 
-                            var host = NormalizeHost(uri.Host) ;
+                            var host = NormalizeStoreHost(uri.Host) ;
 
                             if (!storeDomains.Contains(host))
                                 continue;
@@ -135,7 +134,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                         }
                     }
 
-                await _shipStationCacheManager.SetCachedAsync(cacheKey, res <= 0 ? null : (int?)res);
+                await _nopVersionAdapter.SetCachedAsync(cacheKey, res <= 0 ? null : (int?)res);
                 return res <= 0 ? null : res;
             }
             catch (Exception ex)
@@ -173,7 +172,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
         public async Task<(string measureSystemKeyword, decimal measureBaseWeightRatio)> GetMeasureWeightRatioAsync()
         {
-            var baseMeasureWeight = await _measureService.GetMeasureWeightByIdAsync(_shippingSettings.BaseWeightId);
+            var baseMeasureWeight = await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId);
             switch ((baseMeasureWeight?.SystemKeyword ?? string.Empty).ToLowerInvariant())
             {
                 case "ounce":

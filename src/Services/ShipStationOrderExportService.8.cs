@@ -34,7 +34,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// <param name="orders">Orders.</param>
     /// <param name="settings">Settings.</param>
     /// <returns>All necessary data for ShipStation orders export</returns>
-    private async Task<OrderExportData> PrepareOrderExportDataAsync(IList<Order> orders, ShipStationConnectorSettings settings)
+    private async Task<OrderExportContext> PrepareOrderExportDataAsync(IList<Order> orders, ShipStationConnectorSettings settings)
     {
         //pre-load all necessary data to avoid multiple database calls
         var orderIds = orders.Select(o => o.Id).ToArray();
@@ -90,29 +90,29 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         var warehouses = new Dictionary<int, string>();
         if (settings.IncludeWarehouseLocation || settings.RequestedWarehouseSource == RequestedWarehouseSource.ProductWarehouse)
         {
-            var allWarehouses = await _shippingService.GetAllWarehousesAsync();
+            var allWarehouses = await _nopVersionAdapter.GetAllWarehousesAsync();
             warehouses = allWarehouses.ToDictionary(w => w.Id, w => w.Name);
         }
 
-        var (defaultCode, defaultValue) = await GetExportDefaultsAsync();
+        var (defaultCode, defaultValue) = await GetMeasureWeightRatioAsync();
         var primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
-        return new OrderExportData
+        return new OrderExportContext
         {
             Settings = settings,
-            OrdersItemLookup = ordersItemLookup,
-            ProductsList = productsList,
+            OrderItems = ordersItemLookup,
+            Products = productsList,
             Addresses = addresses,
-            CustomersList = customersList,
-            OrdersCreatedDate = await GetCreatedDtForOrdersByIdsAsync(orders),
-            OrderNotesLookup = orderNotesLookup,
-            OrderDiscountsLookup = orderDiscountsLookup,
-            OrderGiftCardsLookup = orderGiftCardsLookup,
-            RewardPointsList = rewardPointsList,
+            Customers = customersList,
+            OrderLastModifiedDate = await GetProductOrderDatesAsync(orders),
+            OrderNotes = orderNotesLookup,
+            OrderDiscounts = orderDiscountsLookup,
+            GiftCardUsageHistoriesByOrder = orderGiftCardsLookup,
+            RewardPointsHistoryToOrders = rewardPointsList,
             Warehouses = warehouses,
             PrimaryStoreCurrencyCode = primaryStoreCurrency?.CurrencyCode ?? string.Empty,
-            DefaultCode = defaultCode,
-            DefaultValue = defaultValue
+            ShippingBaseWeightIn = defaultCode,
+            ShippingBaseWeightOut = defaultValue
         };
     }
 }

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Shipping.ShipStation.Domain;
-using MelveVo.Plugin.Shipping.ShipStation.Domain.ClientApi;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;

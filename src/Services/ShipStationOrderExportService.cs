@@ -46,6 +46,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     private const int InternalNoteCustomerMax = 100;
     private const int GiftMessageMax = 50;
     private const int InstructionsMax = 100;
+    private const string SYSTEM_KEYWORD_OZ = "ounces";
+    private const string SYSTEM_KEYWORD_LBS = "pounds";
 
     #endregion
 
@@ -82,6 +84,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     private readonly MeasureSettings _measureSettings;
     private readonly MediaSettings _mediaSettings;
     private readonly ZENDATRALogger _zendatraLogger;
+    private ZENDATRALogger _loggerFactory => _zendatraLogger;
 
     #endregion
 
@@ -207,7 +210,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         if (string.IsNullOrEmpty(value))
             return value ?? string.Empty;
 
-        return WebUtility.HtmlDecode(si.Replace(value, "")).Trim();
+        return WebUtility.HtmlDecode(HtmlTagRegex.Replace(value, "")).Trim();
     }
 
     private static List<int> ParseIdList(string value)
@@ -308,7 +311,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             return false;
 
         return order.PaidDateUtc.HasValue
-               || sj.Contains(order.PaymentStatusId)
+               || AuthorisedOrPaidStatusIds.Contains(order.PaymentStatusId)
                || IsExceptionPayment(order, settings);
     }
 

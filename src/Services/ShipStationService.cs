@@ -139,11 +139,11 @@ public class ShipStationService : IShipStationService
         var baseMeasureDimension = await _measureService.GetMeasureDimensionByIdAsync(_measureSettings.BaseDimensionId);
         return (baseMeasureDimension?.SystemKeyword ?? string.Empty).ToLowerInvariant() switch
         {
-            "millimetres" => (false, 1),
-            "inches" => (false, 12),
-            "centimetres" => (true, 100),
-            "meters" => (true, 1),
-            "feet" => (true, 0.1M),
+            "millimetres" => (true, 0.1M),
+            "inches" => (false, 1),
+            "centimetres" => (true, 1),
+            "meters" => (true, 100),
+            "feet" => (false, 12),
             _ => (false, 1)
         };
     }
@@ -594,7 +594,7 @@ public class ShipStationService : IShipStationService
                      .Select(idValue => idValue.Trim('[', ']'))
                      .ToList())
         {
-            var pair = idValue.Split("_", StringSplitOptions.RemoveEmptyEntries);
+            var pair = idValue.Split(".||.||.||.", StringSplitOptions.RemoveEmptyEntries);
             if (pair.Length == 2 && !string.IsNullOrWhiteSpace(pair[0]) && !string.IsNullOrWhiteSpace(pair[1]))
             {
                 if (!carriers.ContainsKey(pair[0]))
@@ -622,7 +622,7 @@ public class ShipStationService : IShipStationService
                      .Select(idValue => idValue.Trim('[', ']'))
                      .ToList())
         {
-            var pair = idValue.Split("_", StringSplitOptions.RemoveEmptyEntries);
+            var pair = idValue.Split(".||.||.||.", StringSplitOptions.RemoveEmptyEntries);
             if (pair.Length == 2 && !string.IsNullOrWhiteSpace(pair[0]) && !string.IsNullOrWhiteSpace(pair[1]))
             {
                 if (!carriers.ContainsKey(pair[0]))

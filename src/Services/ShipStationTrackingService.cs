@@ -112,7 +112,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             switch (settings.NotifyCustomerMode)
             {
                 case NotifyCustomerMode.FollowShipStation:
-                    var notifyAttribute = await _genericAttributeService.GetAttributeAsync<bool?>(shipment, "ShipStation.NotifyCustomer", 0, default(bool?));
+                    var notifyAttribute = await _genericAttributeService.GetAttributeAsync<bool?>(shipment, ShipStationShipNotifyService.ShipmentNotifyCustomerAttribute, 0, default(bool?));
                     notifyCustomer = notifyAttribute.GetValueOrDefault(true);
                     break;
                 case NotifyCustomerMode.Never:

@@ -1,0 +1,2 @@
+// Licence server stand-in: entry point (see LicenceServerApp).
+LicenceServer.LicenceServerApp.Create(args).Run();

@@ -1,0 +1,82 @@
+// Stand-in for nopCommerce's Nop.Core helpers the plugin calls: CommonHelper, MimeTypes, IPagedList<T>/PagedList<T>.
+using System.ComponentModel;
+using System.Globalization;
+using Nop.Core.Infrastructure;
+
+namespace Nop.Core;
+
+public static class CommonHelper
+{
+    // the file provider of the host (root set by the host); the plugin's debug log maps its path through it
+    public static INopFileProvider DefaultFileProvider { get; set; } = new NopFileProvider(AppContext.BaseDirectory);
+
+    public static string EnsureNotNull(string str)
+    {
+        return str ?? string.Empty;
+    }
+
+    public static T To<T>(object value)
+    {
+        if (value == null)
+            return default;
+
+        var targetType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        if (targetType.IsInstanceOfType(value))
+            return (T)value;
+
+        var converter = TypeDescriptor.GetConverter(targetType);
+        if (value is string text && converter.CanConvertFrom(typeof(string)))
+            return (T)converter.ConvertFromInvariantString(text);
+
+        return (T)Convert.ChangeType(value, targetType, CultureInfo.InvariantCulture);
+    }
+}
+
+public static class MimeTypes
+{
+    public const string ApplicationXhtmlXml = "application/xhtml+xml";
+}
+
+public interface IPagedList<T> : IList<T>
+{
+    int PageIndex { get; }
+    int PageSize { get; }
+    int TotalCount { get; }
+    int TotalPages { get; }
+    bool HasPreviousPage { get; }
+    bool HasNextPage { get; }
+}
+
+public class PagedList<T> : List<T>, IPagedList<T>
+{
+    // source holds every item when totalCount is null, or the page's items when the count is given
+    public PagedList(IEnumerable<T> source, int pageIndex, int pageSize, int? totalCount = null)
+    {
+        pageSize = Math.Max(pageSize, 1);
+        pageIndex = Math.Max(pageIndex, 0);
+
+        if (totalCount.HasValue)
+        {
+            TotalCount = totalCount.Value;
+            AddRange(source);
+        }
+        else
+        {
+            var all = source.ToList();
+            TotalCount = all.Count;
+            var skip = (long)pageIndex * pageSize;
+            AddRange(skip >= all.Count ? [] : all.Skip((int)skip).Take(pageSize));
+        }
+
+        PageIndex = pageIndex;
+        PageSize = pageSize;
+        TotalPages = (int)(((long)TotalCount + pageSize - 1) / pageSize);
+    }
+
+    public int PageIndex { get; }
+    public int PageSize { get; }
+    public int TotalCount { get; }
+    public int TotalPages { get; }
+    public bool HasPreviousPage => PageIndex > 0;
+    public bool HasNextPage => PageIndex + 1 < TotalPages;
+}
