@@ -99,7 +99,6 @@ public static class InstallLocaleResources
 
             ["ZENDATRA.ShipStation.Admin.TrialPeriodExtended"] = "Trial period extended",
             ["ZENDATRA.ShipStation.Admin.TrialPeriodExtensionFailed"] = "Trial period extension failed",
-            ["ZENDATRA.ShipStation.Admin.Warehouse.NotCached"] = "not cached"
         };
     }
 

@@ -93,8 +93,7 @@ public enum LicenseStatus
     TrialExpired = 1,
     NotFound = 2,
     Development = 3,
-    Trial = 4,
-    Valid = 5
+    Valid = 4
 }
 
 /// <summary>

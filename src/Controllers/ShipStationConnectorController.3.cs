@@ -68,7 +68,7 @@ public partial class ShipStationConnectorController : BasePluginController
                 ActiveStoreScopeConfiguration = activeStoreScopeConfigurationAsync,
                 UserName = settings.UserName,
                 Password = settings.Password,
-                WebhookURL = storeLocation + "/Plugins/ShipStationConnector/Webhook"
+                WebhookURL = storeLocation.TrimEnd('/') + "/Plugins/ShipStationConnector/Webhook"
             };
             ConfigureModel configureModel4 = model;
             configureModel4.showDebugInfo = settings.showDebugInfo;

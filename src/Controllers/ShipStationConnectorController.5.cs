@@ -41,24 +41,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
         private async Task RunCheckingDeliveryStatusAsync()
         {
             var task = await _scheduleTaskService.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName);
-            if (task == null)
+            if (task != null && !task.Enabled)
             {
-                await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
-                {
-                    Name = ShipStationSyncShippingStatusTask.Name,
-                    Seconds = 24 * 60 * 60,
-                    Type = ShipStationSyncShippingStatusTask.TypeName,
-                    Enabled = true,
-                    StopOnError = false
-                });
-            }
-            else
-            {
-                if (!task.Enabled)
-                {
-                    task.Enabled = true;
-                    await _scheduleTaskService.UpdateTaskAsync(task);
-                }
+                task.Enabled = true;
+                await _scheduleTaskService.UpdateTaskAsync(task);
             }
         }
 
