@@ -1,6 +1,3 @@
-using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-
 namespace MelveVo.Plugin.Shipping.ShipStation.Services;
 
 /// <summary>
@@ -8,11 +5,6 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services;
 /// </summary>
 public interface IShipStationTrackingService
 {
-    /// <summary>
-    /// Checks the delivery status of a shipment and marks it delivered (or ready for pickup).
-    /// </summary>
-    Task<bool> CheckingDeliveryStatusShipmentAsync(Shipment shipment, Order order = null);
-
     /// <summary>
     /// Checks the shipments of every store with delivery checking on.
     /// </summary>
