@@ -1,37 +1,29 @@
-using System.Text;
-using Xunit;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
-/// <summary>
-/// The debug log on the service side (its HTTP download and clear are tested with the configure page).
-/// </summary>
 [Collection(nameof(HostCollection))]
 public class DebugLogTests(HostFixture fixture)
 {
+    // a refused store call writes its action to the debug log when debug info is on
     [Fact]
-    public async Task RatesCallWritesTheLogOnlyWithDebugInfoOn()
+    public async Task J4_DebugLogIsWrittenOnlyWithDebugInfoRedactedAndCleared()
     {
-        var logger = await fixture.InScopeAsync(sp => Task.FromResult(fixture.Get<ZENDATRALogger>(sp)));
-        logger.ClearLogFile();
+        var marker = "t4" + Guid.NewGuid().ToString("N");
+        Task RefusedCallAsync(string action) => fixture.Client.GetAsync($"Plugins/ShipStationConnector/Webhook?action={action}&username=nobody&password=wrong");
 
-        // origin zips of this test only, so the rates are not taken from the cache
-        await RatesTests.WithSettingsAsync<ShipStationConnectorSettings>(fixture, RatesTests.Carriers, () => RatesTests.RatesAsync(fixture, 2, "10011"));
-        Assert.Empty(await logger.ReadAllBytesAsync() ?? []);
+        await RefusedCallAsync(marker + "off");
+        await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => s.showDebugInfo = true, _ => RefusedCallAsync(marker + "on API-Key: s3cret"));
 
-        await RatesTests.WithSettingsAsync<ShipStationConnectorSettings>(fixture, s => { RatesTests.Carriers(s); s.showDebugInfo = true; },
-            () => RatesTests.RatesAsync(fixture, 2, "10012"));
-        var log = Encoding.UTF8.GetString(await logger.ReadAllBytesAsync());
-        Assert.Contains("ShipStation GetCarrierRates CarrierCode: stamps_com", log);
-        Assert.Contains("\"fromPostalCode\":\"10012\"", log);
-        Assert.Contains("USPS Priority Mail", log);
+        var log = await fixture.Client.GetStringAsync("Admin/ShipStationConnector/GetLogFile");
+        Assert.Contains(marker + "on API-Key: <redacted>", log);
+        Assert.DoesNotContain(marker + "off", log);
 
-        logger.ClearLogFile();
-        Assert.Empty(await logger.ReadAllBytesAsync());
+        Assert.True((await fixture.PostFormAsync("ClearLogFile")).IsSuccessStatusCode);
+        Assert.DoesNotContain(marker, await fixture.Client.GetStringAsync("Admin/ShipStationConnector/GetLogFile"));
     }
 
+    // secrets are redacted on the job's path (above); addresses here
     [Theory]
-    [InlineData("GET labels API-Key: demo-api-key-v2", "GET labels API-Key: <redacted>")]
     [InlineData("{\"shipTo\": {\"name\":\"John Smith\",\"street1\":\"9400 Wilshire Blvd\",\"postalCode\":\"90212\"}}",
         "{\"shipTo\": {\"name\":\"John Smith\",\"street1\":\"94************\",\"postalCode\":\"90***\"}}")]
     [InlineData("<ShipTo><Name>John Smith</Name><Phone>555</Phone></ShipTo><Name>Trail map</Name>",

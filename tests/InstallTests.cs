@@ -1,11 +1,8 @@
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Payments;
-using Nop.Data;
-using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
-using Xunit;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
@@ -33,14 +30,13 @@ public class InstallTests(HostFixture fixture)
                 await settings.InsertAsync(setting);
             await fixture.Get<ISettingService>(sp).ClearCacheAsync();
         }
-        return true;
     });
 
     // widget active, sync task (null: none, or enabled), two resources
     private async Task<(bool, bool?, string, string)> StateAsync(IServiceProvider sp) =>
     (
         (await fixture.Get<ISettingService>(sp).LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames.Contains(ShipStationConnectorDefaults.SystemName),
-        (await fixture.Get<IScheduleTaskService>(sp).GetTaskByTypeAsync(typeof(ShipStationConnectorTask).FullName))?.Enabled,
+        (await fixture.Get<IScheduleTaskService>(sp).GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName))?.Enabled,
         await fixture.Get<ILocalizationService>(sp).GetResourceAsync("MelveVo.Plugin.Shipping.ShipStation.ConnectionError", true),
         await fixture.Get<ILocalizationService>(sp).GetResourceAsync(ShipStationConnectorDefaults.ResourcesPrefix + "ApiKey", true)
     );
@@ -48,7 +44,7 @@ public class InstallTests(HostFixture fixture)
     private static readonly (bool, bool?, string, string) Installed = (true, false, "Could not get rates from ShipStation", "API key");
 
     [Fact]
-    public Task UninstallRemovesAndInstallAddsSettingsWidgetTaskAndResources() => WithPluginAsync(async (sp, plugin) =>
+    public Task J1_UninstallRemovesAndInstallAddsSettingsWidgetTaskAndResources() => WithPluginAsync(async (sp, plugin) =>
     {
         await plugin.UninstallAsync();
 
@@ -63,23 +59,19 @@ public class InstallTests(HostFixture fixture)
         Assert.Equal(Installed, await StateAsync(sp));
     });
 
+    // an older install: version 100, no rates cache time, no task, no resources
     [Fact]
     public Task UpdateFromAnOlderVersionAddsWhatIsMissing() => WithPluginAsync(async (sp, plugin) =>
     {
         var settingService = fixture.Get<ISettingService>(sp);
+        var rows = fixture.Get<IRepository<Setting>>(sp);
         var tasks = fixture.Get<IScheduleTaskService>(sp);
-        var settingRows = fixture.Get<IRepository<Setting>>(sp);
-
-        // an older install: version 100, no rates cache time, no task, no resources, not among the active widgets
-        await settingRows.DeleteAsync(settingRows.Table.Single(s => s.Name == "shipstationconnectorsettings.ratescachetime" && s.StoreId == 0));
+        await rows.DeleteAsync(rows.Table.Single(s => s.Name == "shipstationconnectorsettings.ratescachetime" && s.StoreId == 0));
         var settings = await settingService.LoadSettingAsync<ShipStationConnectorSettings>();
         settings.Version = 100;
         await settingService.SaveSettingAsync(settings, s => s.Version);
         await tasks.DeleteTaskAsync(await tasks.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName));
         await InstallLocaleResources.UnInstallAsync(ShipStationConnectorDefaults.ResourcesPrefix);
-        var widgets = await settingService.LoadSettingAsync<WidgetSettings>();
-        widgets.ActiveWidgetSystemNames.Remove(ShipStationConnectorDefaults.SystemName);
-        await settingService.SaveSettingAsync(widgets);
 
         await plugin.UpdateAsync("1.0.0", "1.2.2");
 

@@ -1,19 +1,14 @@
 using System.Net;
 using System.Net.Http.Headers;
 using MelveVo.Plugin.Shipping.ShipStation.API;
-using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Orders;
-using Nop.Data;
 using Nop.Services.Common;
-using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Logging;
 using Nop.Services.Shipping;
-using Xunit;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
@@ -23,28 +18,15 @@ public class RatesTests(HostFixture fixture)
     private const string Packages = "stamps_com.||.||.||.package:ups.||.||.||.package";
 
     // carrier services and packages as the configure page stores them
-    internal static void Carriers(ShipStationConnectorSettings settings)
+    private static void Carriers(ShipStationConnectorSettings settings)
     {
         settings.CarrierDomesticServicesOffered = "stamps_com.||.||.||.usps_priority_mail:ups.||.||.||.ups_ground";
         settings.CarrierInternationalServicesOffered = "stamps_com.||.||.||.usps_priority_mail_international:ups.||.||.||.ups_worldwide_expedited";
         settings.CarrierDomesticPackagesOffered = settings.CarrierInternationalPackagesOffered = Packages;
     }
 
-    // work with changed settings (store 0), then the settings saved back as they were
-    internal static async Task WithSettingsAsync<T>(HostFixture fixture, Action<T> change, Func<Task> work) where T : ISettings, new()
-    {
-        var original = await fixture.InScopeAsync(sp => fixture.Get<ISettingService>(sp).LoadSettingAsync<T>());
-        var changed = await fixture.InScopeAsync(sp => fixture.Get<ISettingService>(sp).LoadSettingAsync<T>());
-        change(changed);
-        Task<bool> SaveAsync(T settings) => fixture.InScopeAsync(async sp => { await fixture.Get<ISettingService>(sp).SaveSettingAsync(settings); return true; });
-        await SaveAsync(changed);
-        try { await work(); }
-        finally { await SaveAsync(original); }
-    }
-
     // the checkout's call to the rate method the host loads: one product (the shoes, 1.8 lb) to a seeded address, from the US
-    internal static Task<GetShippingOptionResponse> RatesAsync(HostFixture fixture, int addressId, string zipFrom = "10001",
-        Product product = null, Action<GetShippingOptionRequest> change = null) => fixture.InScopeAsync(async sp =>
+    private Task<GetShippingOptionResponse> RatesAsync(int addressId, Product product = null, Action<GetShippingOptionRequest> change = null) => fixture.InScopeAsync(async sp =>
     {
         var method = await fixture.Get<IShippingPluginManager>(sp).LoadPluginBySystemNameAsync(ShipStationConnectorDefaults.SystemName);
         var request = new GetShippingOptionRequest
@@ -52,7 +34,7 @@ public class RatesTests(HostFixture fixture)
             Items = { new(new ShoppingCartItem(), product ?? await fixture.Get<IRepository<Product>>(sp).GetByIdAsync(1)) },
             ShippingAddress = await fixture.Get<IAddressService>(sp).GetAddressByIdAsync(addressId),
             CountryFrom = await fixture.Get<ICountryService>(sp).GetCountryByIdAsync(1),
-            ZipPostalCodeFrom = zipFrom,
+            ZipPostalCodeFrom = "10001",
             StoreId = 1
         };
         change?.Invoke(request);
@@ -64,16 +46,16 @@ public class RatesTests(HostFixture fixture)
 
     // 29 oz billed; only the configured services of each carrier
     [Fact]
-    public Task RatesComeFromShipStationWithCarrierInDescription() =>
-        WithSettingsAsync<ShipStationConnectorSettings>(fixture, s => { Carriers(s); s.CarrierNameInDescription = true; }, async () =>
-            Assert.Equal(new[] { ("USPS Priority Mail", 11.38m, "Stamps.com"), ("UPS Ground", 12.15m, "UPS") }, Options(await RatesAsync(fixture, 2))));
+    public Task J2_RatesComeFromShipStationWithCarrierInDescription() =>
+        fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.CarrierNameInDescription = true; }, async _ =>
+            Assert.Equal(new[] { ("USPS Priority Mail", 11.38m, "Stamps.com"), ("UPS Ground", 12.15m, "UPS") }, Options(await RatesAsync(2))));
 
     [Fact]
     public Task RatesAreCachedPerRequest() =>
-        WithSettingsAsync<ShipStationConnectorSettings>(fixture, Carriers, async () =>
+        fixture.WithSettingsAsync<ShipStationConnectorSettings>(Carriers, async _ =>
         {
-            var domestic = await RatesAsync(fixture, 2);
-            var international = await RatesAsync(fixture, 3);
+            var domestic = await RatesAsync(2);
+            var international = await RatesAsync(3);
             Assert.Equal(new[] { ("USPS Priority Mail Intl", 40.10m, (string)null), ("UPS Worldwide Expedited", 60.95m, null) }, Options(international));
 
             // ShipStation out of reach: the same request is answered from the cache
@@ -81,7 +63,7 @@ public class RatesTests(HostFixture fixture)
             ShipStationApiDefaults.BaseUrls[ShipStationApiVersion.V1] = "http://127.0.0.1:9/";
             try
             {
-                var again = await RatesAsync(fixture, 2);
+                var again = await RatesAsync(2);
                 Assert.NotEmpty(again.ShippingOptions);
                 Assert.Equal(Options(domestic), Options(again));
             }
@@ -99,7 +81,7 @@ public class RatesTests(HostFixture fixture)
     [InlineData("zip", "GetShippingOptionRequestFromZipPostalEmpty")]
     public async Task IncompleteRequestIsRefused(string missing, string error)
     {
-        var response = await RatesAsync(fixture, 2, change: request =>
+        var response = await RatesAsync(2, change: request =>
         {
             if (missing == "items") request.Items = null;
             if (missing == "address") request.ShippingAddress = null;
@@ -115,10 +97,10 @@ public class RatesTests(HostFixture fixture)
     [Fact]
     public async Task WrongCredentialsGiveNoRatesAndLogTheAuthenticationError()
     {
-        var logs = fixture.Host.Services.GetRequiredService<IRepository<LogRecord>>();
+        var logs = fixture.Get<IRepository<LogRecord>>(fixture.Host.Services);
         var before = logs.Table.Count();
-        await WithSettingsAsync<ShipStationConnectorSettings>(fixture, s => { Carriers(s); s.ApiKey = "wrong-key"; },
-            async () => Assert.Empty((await RatesAsync(fixture, 2)).ShippingOptions));
+        await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.ApiKey = "wrong-key"; },
+            async _ => Assert.Empty((await RatesAsync(2)).ShippingOptions));
 
         Assert.Contains(logs.Table.Skip(before), log => log.Level == "Warning" && log.ShortMessage.StartsWith(
             "ShipStation: Unable to get rates for CarrierCode=stamps_com and PackadgeCode=package. ShipStation authentication failed."));
@@ -146,9 +128,9 @@ public class RatesTests(HostFixture fixture)
     {
         var cube = new Product { IsShipEnabled = true, Weight = 0.1m, Length = (decimal)side, Width = (decimal)side, Height = (decimal)side };
         // billed by dimensional weight (the stand-in's divisor 139)
-        await WithSettingsAsync<MeasureSettings>(fixture, m => m.BaseDimensionId = baseDimensionId, () =>
-            WithSettingsAsync<ShipStationConnectorSettings>(fixture, s => { Carriers(s); s.PassDimensions = true; }, async () =>
-                Assert.Equal((decimal)priorityMailRate, (await RatesAsync(fixture, 2, product: cube)).ShippingOptions.Single(o => o.Name == "USPS Priority Mail").Rate)));
+        await fixture.WithSettingsAsync<MeasureSettings>(m => m.BaseDimensionId = baseDimensionId, _ =>
+            fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.PassDimensions = true; }, async _ =>
+                Assert.Equal((decimal)priorityMailRate, (await RatesAsync(2, product: cube)).ShippingOptions.Single(o => o.Name == "USPS Priority Mail").Rate)));
     }
 
     private class RateLimitedOnce : HttpMessageHandler, IHttpClientFactory

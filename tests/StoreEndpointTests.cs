@@ -1,13 +1,33 @@
 using System.Net.Http.Headers;
 using System.Text;
-using Xunit;
+using System.Xml.Linq;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
-/// <summary>The store endpoint up to the licence gate (the date checks run behind it).</summary>
+/// <summary>The store endpoint (J9): its feed behind the licence gate, its answers up to the gate (ship notices: ShipNotifyTests).</summary>
 [Collection(nameof(HostCollection))]
 public class StoreEndpointTests(HostFixture fixture)
 {
+    [Fact]
+    public Task J9_StoreFeedListsTheOrdersOfTheDateRange() => fixture.InScopeAsync(async sp =>
+    {
+        DateTime Day(int month, int day) => new(2005, month, day, 12, 0, 0, DateTimeKind.Utc);
+        var inRange = await HostFixture.AddOrderAsync(sp, o => o.CreatedOnUtc = Day(6, 10), (1, 1));
+        await HostFixture.AddOrderAsync(sp, o => (o.CreatedOnUtc, o.PaidDateUtc) = (Day(5, 10), Day(5, 11)), (1, 1));
+        var paidInRange = await HostFixture.AddOrderAsync(sp, o => (o.CreatedOnUtc, o.PaidDateUtc) = (Day(5, 10), Day(6, 5)), (1, 1));
+        await HostFixture.AddOrderAsync(sp, o => (o.CreatedOnUtc, o.Deleted) = (Day(6, 12), true), (1, 1));
+
+        async Task<string> NumbersAsync(int page, int size)
+        {
+            var xml = await fixture.Get<IShipStationOrderExportService>(sp).GetXmlOrdersAsync(1, Day(6, 1), Day(7, 1), page, size);
+            var root = XDocument.Parse(xml).Root!;
+            return $"{(string)root.Attribute("pages")}: {string.Join(",", root.Elements("Order").Select(o => (string)o.Element("OrderNumber")))}";
+        }
+
+        Assert.Equal($"1: {inRange.CustomOrderNumber},{paidInRange.CustomOrderNumber}", await NumbersAsync(0, 0));
+        Assert.Equal($"2: {paidInRange.CustomOrderNumber}", await NumbersAsync(1, 1));
+    });
+
     [Theory]
     [InlineData(true, "wrong", 401)]
     [InlineData(false, "wrong", 401)]

@@ -1,17 +1,10 @@
 using System.Reflection;
 using LicenceServer;
-using MelveVo.Plugin.Shipping.ShipStation.Services;
-using Microsoft.Extensions.DependencyInjection;
-using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.Shipping;
-using Nop.Data;
 using Nop.Services.Common;
-using Nop.Services.Configuration;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
 using Nop.Services.ScheduleTasks;
 using NopHost;
-using Xunit;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
@@ -24,13 +17,10 @@ public class TrackingTests(HostFixture fixture)
     // an order of the test's own, two days old, its one item in a shipment not yet shipped
     private Task<(Order Order, Shipment Shipment)> AddOrderAsync(string trackingNumber, bool pickupInStore = false) => fixture.InScopeAsync(async sp =>
     {
-        var order = new Order { OrderGuid = Guid.NewGuid(), StoreId = 1, CustomerId = 2, PickupInStore = pickupInStore, OrderStatus = OrderStatus.Processing,
-            ShippingStatus = ShippingStatus.NotYetShipped, CreatedOnUtc = DateTime.UtcNow.AddDays(-2) };
-        await fixture.Get<IRepository<Order>>(sp).InsertAsync(order);
-        var item = new OrderItem { OrderItemGuid = Guid.NewGuid(), OrderId = order.Id, ProductId = 2, Quantity = 1 };
-        await fixture.Get<IRepository<OrderItem>>(sp).InsertAsync(item);
+        var order = await HostFixture.AddOrderAsync(sp, o => (o.CreatedOnUtc, o.PickupInStore) = (DateTime.UtcNow.AddDays(-2), pickupInStore), (2, 1));
         var shipment = new Shipment { OrderId = order.Id, TrackingNumber = trackingNumber, CreatedOnUtc = order.CreatedOnUtc };
         await fixture.Get<IRepository<Shipment>>(sp).InsertAsync(shipment);
+        var item = fixture.Get<IRepository<OrderItem>>(sp).Table.Single(i => i.OrderId == order.Id);
         await fixture.Get<IRepository<ShipmentItem>>(sp).InsertAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = item.Id, Quantity = 1 });
         return (order, shipment);
     });
@@ -61,14 +51,11 @@ public class TrackingTests(HostFixture fixture)
     public async Task SyncTaskStopsAtTheLicenceGate()
     {
         var (_, shipment) = await AddOrderAsync(Delivered);
-        var logs = fixture.Host.Services.GetRequiredService<IRepository<LogRecord>>();
+        var logs = fixture.Get<IRepository<LogRecord>>(fixture.Host.Services);
         var before = logs.Table.Count();
 
-        await RatesTests.WithSettingsAsync<ShipStationConnectorSettings>(fixture, s => s.EnableCheckingDeliveryStatus = true, async () =>
-        {
-            var task = await fixture.InScopeAsync(sp => fixture.Get<IScheduleTaskService>(sp).GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName));
-            await fixture.Host.Services.GetRequiredService<ScheduleTaskRunner>().RunTaskAsync(task);
-        });
+        await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => s.EnableCheckingDeliveryStatus = true, async sp =>
+            await fixture.Get<ScheduleTaskRunner>(sp).RunTaskAsync(await fixture.Get<IScheduleTaskService>(sp).GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName)));
 
         Assert.Contains(logs.Table.Skip(before), log => log.Level == "Warning" && log.ShortMessage == LicenceServerApp.RefusalMessage);
         Assert.Null(shipment.ShippedDateUtc ?? shipment.DeliveryDateUtc);
@@ -78,7 +65,7 @@ public class TrackingTests(HostFixture fixture)
     [InlineData(Delivered, false, "DE", "ShipStation: shipment was delivered.")]
     [InlineData(AtCollectionPoint, false, "SP", "ShipStation: shipment was delivered to a collection point.")]
     [InlineData(AtCollectionPoint, true, "SP", "ShipStation: shipment is ready for pickup.")]
-    public async Task LabelStatusMarksTheShipment(string trackingNumber, bool pickupInStore, string status, string note)
+    public async Task J10_LabelStatusMarksTheShipment(string trackingNumber, bool pickupInStore, string status, string note)
     {
         var (order, shipment) = await AddOrderAsync(trackingNumber, pickupInStore);
 
@@ -86,7 +73,7 @@ public class TrackingTests(HostFixture fixture)
         Assert.Equal((pickupInStore, !pickupInStore, !pickupInStore),
             (shipment.ReadyForPickupDateUtc.HasValue, shipment.DeliveryDateUtc.HasValue, order.ShippingStatus == ShippingStatus.Delivered));
         if (status == "DE") // the label's dates
-            Assert.Equal((new DateTime(2025, 1, 6, 15, 0, 0), new DateTime(2025, 1, 8, 17, 30, 0)), (shipment.ShippedDateUtc.Value, shipment.DeliveryDateUtc.Value));
+            Assert.Equal((new DateTime(2025, 1, 6, 15, 0, 0), new DateTime(2025, 1, 8, 17, 30, 0)), (shipment.ShippedDateUtc!.Value, shipment.DeliveryDateUtc!.Value));
     }
 
     [Theory]

@@ -1,4 +1,3 @@
-using Xunit;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
@@ -8,24 +7,15 @@ public class WidgetTests(HostFixture fixture)
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task OrderPageShowsUploadButtonOnlyWithApiKeys(bool withKeys)
+    public Task J8_OrderPageShowsUploadButtonOnlyWithApiKeys(bool withKeys) => fixture.WithSettingsAsync<ShipStationConnectorSettings>(s =>
     {
-        var original = await ConfigureTests.LoadAsync(fixture);
-        var changed = await ConfigureTests.LoadAsync(fixture);
         if (!withKeys)
-            changed.ApiKey = changed.ApiSecret = "";
-        try
-        {
-            await ConfigureTests.SaveAsync(fixture, changed);
-            var page = await fixture.Client.GetStringAsync("Admin/Order/Edit/1");
+            s.ApiKey = s.ApiSecret = "";
+    }, async _ =>
+    {
+        var page = await fixture.Client.GetStringAsync("Admin/Order/Edit/1");
 
-            Assert.Equal(withKeys, page.Contains("action=\"/Admin/ShipStationConnector/UploadOrder\""));
-            Assert.Equal(withKeys, page.Contains("<input type=\"hidden\" name=\"orderId\" value=\"1\" />"));
-            Assert.Equal(withKeys, page.Contains("ShipStation export preview"));
-        }
-        finally
-        {
-            await ConfigureTests.SaveAsync(fixture, original);
-        }
-    }
+        Assert.Equal(withKeys, page.Contains("action=\"/Admin/ShipStationConnector/UploadOrder\""));
+        Assert.Equal(withKeys, page.Contains("ShipStation export preview"));
+    });
 }

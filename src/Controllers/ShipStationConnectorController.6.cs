@@ -90,7 +90,7 @@ public partial class ShipStationConnectorController : BasePluginController
         model.RequestedWarehouseSourceValues = await settings.RequestedWarehouseSource.ToSelectListAsync(false);
         model.RequestedWarehouseName = settings.RequestedWarehouseName;
 
-        model.AvailableCheckoutAttributes.Add(new SelectListItem { Text = "Admin.Plugins.MelveVo.Shipping.ShipStation.FromFile.Label", Value = "-1" });
+        model.AvailableCheckoutAttributes.Add(new SelectListItem { Text = await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.Shipping.ShipStation.FromFile.Label"), Value = "-1" });
 
         foreach ((int Id, string Name) checkoutAttr in await _nopVersionAdapter.GetAllCheckoutAttributesAsync())
         {

@@ -1,7 +1,6 @@
 // Stand-in for nopCommerce's Nop.Core IWebHelper, IStoreContext and IWorkContext, over the current request and the in-memory repositories.
 using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Vendors;
 using Nop.Data;
@@ -10,15 +9,13 @@ namespace Nop.Core
 {
     public interface IWebHelper
     {
-        string GetStoreLocation(bool? useSsl = null);
+        string GetStoreLocation();
 
         T QueryString<T>(string name);
     }
 
     public interface IStoreContext
     {
-        Store GetCurrentStore();
-
         Task<Store> GetCurrentStoreAsync();
 
         Task<int> GetActiveStoreScopeConfigurationAsync();
@@ -31,8 +28,6 @@ namespace Nop.Core
         Task SetCurrentCustomerAsync(Customer customer = null);
 
         Task<Vendor> GetCurrentVendorAsync();
-
-        Task<Currency> GetWorkingCurrencyAsync();
     }
 
     public class WebHelper : IWebHelper
@@ -46,7 +41,7 @@ namespace Nop.Core
             _storeRepository = storeRepository;
         }
 
-        public string GetStoreLocation(bool? useSsl = null)
+        public string GetStoreLocation()
         {
             var request = _httpContextAccessor.HttpContext?.Request;
             if (request == null || !request.Host.HasValue)
@@ -55,14 +50,7 @@ namespace Nop.Core
                 return url.EndsWith('/') ? url : url + "/";
             }
 
-            var scheme = useSsl switch
-            {
-                true => Uri.UriSchemeHttps,
-                false => Uri.UriSchemeHttp,
-                _ => request.Scheme
-            };
-
-            return $"{scheme}://{request.Host}{request.PathBase}/";
+            return $"{request.Scheme}://{request.Host}{request.PathBase}/";
         }
 
         public T QueryString<T>(string name)
@@ -89,7 +77,7 @@ namespace Nop.Core
             _storeRepository = storeRepository;
         }
 
-        public Store GetCurrentStore()
+        public Task<Store> GetCurrentStoreAsync()
         {
             var stores = _storeRepository.Table.OrderBy(store => store.Id).ToList();
             var host = _httpContextAccessor.HttpContext?.Request.Host.Host;
@@ -101,15 +89,10 @@ namespace Nop.Core
                         .Contains(host, StringComparer.OrdinalIgnoreCase)
                     || (Uri.TryCreate(store.Url, UriKind.Absolute, out var url) && url.Host.Equals(host, StringComparison.OrdinalIgnoreCase)));
                 if (byHost != null)
-                    return byHost;
+                    return Task.FromResult(byHost);
             }
 
-            return stores.FirstOrDefault();
-        }
-
-        public Task<Store> GetCurrentStoreAsync()
-        {
-            return Task.FromResult(GetCurrentStore());
+            return Task.FromResult(stores.FirstOrDefault());
         }
 
         public Task<int> GetActiveStoreScopeConfigurationAsync()
@@ -126,24 +109,17 @@ namespace Nop.Core
 
     public class WorkContext : IWorkContext
     {
-        private readonly IRepository<Currency> _currencyRepository;
-
-        public WorkContext(IRepository<Currency> currencyRepository)
-        {
-            _currencyRepository = currencyRepository;
-        }
-
         // the customer the host signed in (its admin); one for the whole host
-        public Customer CurrentCustomer { get; set; }
+        private Customer _currentCustomer;
 
         public Task<Customer> GetCurrentCustomerAsync()
         {
-            return Task.FromResult(CurrentCustomer);
+            return Task.FromResult(_currentCustomer);
         }
 
         public Task SetCurrentCustomerAsync(Customer customer = null)
         {
-            CurrentCustomer = customer;
+            _currentCustomer = customer;
             return Task.CompletedTask;
         }
 
@@ -151,12 +127,6 @@ namespace Nop.Core
         public Task<Vendor> GetCurrentVendorAsync()
         {
             return Task.FromResult<Vendor>(null);
-        }
-
-        public Task<Currency> GetWorkingCurrencyAsync()
-        {
-            return Task.FromResult(_currencyRepository.Table.OrderBy(currency => currency.Id).FirstOrDefault()
-                                   ?? new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1 });
         }
     }
 }

@@ -10,11 +10,6 @@ public static class CommonHelper
     // the file provider of the host (root set by the host); the plugin's debug log maps its path through it
     public static INopFileProvider DefaultFileProvider { get; set; } = new NopFileProvider(AppContext.BaseDirectory);
 
-    public static string EnsureNotNull(string str)
-    {
-        return str ?? string.Empty;
-    }
-
     public static T To<T>(object value)
     {
         if (value == null)
@@ -39,44 +34,23 @@ public static class MimeTypes
 
 public interface IPagedList<T> : IList<T>
 {
-    int PageIndex { get; }
-    int PageSize { get; }
-    int TotalCount { get; }
     int TotalPages { get; }
-    bool HasPreviousPage { get; }
-    bool HasNextPage { get; }
 }
 
 public class PagedList<T> : List<T>, IPagedList<T>
 {
-    // source holds every item when totalCount is null, or the page's items when the count is given
-    public PagedList(IEnumerable<T> source, int pageIndex, int pageSize, int? totalCount = null)
+    // source holds every item; the page's items are kept
+    public PagedList(IEnumerable<T> source, int pageIndex, int pageSize)
     {
         pageSize = Math.Max(pageSize, 1);
         pageIndex = Math.Max(pageIndex, 0);
 
-        if (totalCount.HasValue)
-        {
-            TotalCount = totalCount.Value;
-            AddRange(source);
-        }
-        else
-        {
-            var all = source.ToList();
-            TotalCount = all.Count;
-            var skip = (long)pageIndex * pageSize;
-            AddRange(skip >= all.Count ? [] : all.Skip((int)skip).Take(pageSize));
-        }
+        var all = source.ToList();
+        var skip = (long)pageIndex * pageSize;
+        AddRange(skip >= all.Count ? [] : all.Skip((int)skip).Take(pageSize));
 
-        PageIndex = pageIndex;
-        PageSize = pageSize;
-        TotalPages = (int)(((long)TotalCount + pageSize - 1) / pageSize);
+        TotalPages = (int)(((long)all.Count + pageSize - 1) / pageSize);
     }
 
-    public int PageIndex { get; }
-    public int PageSize { get; }
-    public int TotalCount { get; }
     public int TotalPages { get; }
-    public bool HasPreviousPage => PageIndex > 0;
-    public bool HasNextPage => PageIndex + 1 < TotalPages;
 }

@@ -10,7 +10,7 @@ namespace Nop.Data
 
         Task<TEntity> GetByIdAsync(int? id, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true);
 
-        Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true);
+        Task<IList<TEntity>> GetByIdsAsync(IList<int> ids);
 
         Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null);
 
@@ -44,7 +44,7 @@ namespace Nop.Data
                 return Task.FromResult(_entities.FirstOrDefault(entity => entity.Id == id.Value));
         }
 
-        public Task<IList<TEntity>> GetByIdsAsync(IList<int> ids, Func<IStaticCacheManager, CacheKey> getCacheKey = null, bool includeDeleted = true)
+        public Task<IList<TEntity>> GetByIdsAsync(IList<int> ids)
         {
             lock (_entities)
                 return Task.FromResult<IList<TEntity>>(_entities.Where(entity => ids.Contains(entity.Id)).ToList());

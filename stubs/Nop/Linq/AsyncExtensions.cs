@@ -1,5 +1,4 @@
-// Stand-in for nopCommerce's async LINQ helpers the plugin calls (IQueryable ToListAsync/AnyAsync/ToPagedListAsync,
-// IEnumerable WhereAwait/SelectAwait), built on .NET 10's own System.Linq.AsyncEnumerable.
+// Stand-in for nopCommerce's async LINQ helpers the plugin calls (IQueryable ToListAsync/AnyAsync/ToPagedListAsync).
 using System.Linq.Expressions;
 using Nop.Core;
 
@@ -17,34 +16,8 @@ public static class AsyncIQueryableExtensions
         return Task.FromResult(predicate == null ? source.Any() : source.Any(predicate));
     }
 
-    public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize, bool getOnlyTotalCount = false)
+    public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize)
     {
-        if (getOnlyTotalCount)
-            return Task.FromResult<IPagedList<TSource>>(new PagedList<TSource>(new List<TSource>(), pageIndex, pageSize, source.Count()));
-
         return Task.FromResult<IPagedList<TSource>>(new PagedList<TSource>(source, pageIndex, pageSize));
-    }
-}
-
-public static class AsyncIEnumerableExtensions
-{
-    public static IAsyncEnumerable<TSource> WhereAwait<TSource>(this IEnumerable<TSource> source, Func<TSource, ValueTask<bool>> predicate)
-    {
-        return source.ToAsyncEnumerable().Where((TSource item, CancellationToken _) => predicate(item));
-    }
-
-    public static IAsyncEnumerable<TSource> WhereAwait<TSource>(this IAsyncEnumerable<TSource> source, Func<TSource, ValueTask<bool>> predicate)
-    {
-        return source.Where((TSource item, CancellationToken _) => predicate(item));
-    }
-
-    public static IAsyncEnumerable<TResult> SelectAwait<TSource, TResult>(this IEnumerable<TSource> source, Func<TSource, ValueTask<TResult>> selector)
-    {
-        return source.ToAsyncEnumerable().Select((TSource item, CancellationToken _) => selector(item));
-    }
-
-    public static IAsyncEnumerable<TResult> SelectAwait<TSource, TResult>(this IAsyncEnumerable<TSource> source, Func<TSource, ValueTask<TResult>> selector)
-    {
-        return source.Select((TSource item, CancellationToken _) => selector(item));
     }
 }

@@ -51,13 +51,11 @@ public static class NopServicesStandIn
         services.AddScoped<IMeasureService, MeasureService>();
         services.AddScoped<IStoreService, StoreService>();
         services.AddScoped<IProductService, ProductService>();
-        services.AddScoped<IProductAttributeService, ProductAttributeService>();
         services.AddScoped<IProductAttributeParser, ProductAttributeParser>();
         services.AddScoped<IProductAttributeFormatter, ProductAttributeFormatter>();
         services.AddScoped<IPictureService, PictureService>();
         services.AddScoped<IOrderService, OrderService>();
         services.AddScoped<IOrderProcessingService, OrderProcessingService>();
-        services.AddScoped<IGiftCardService, GiftCardService>();
         services.AddScoped<ICheckoutAttributeService, CheckoutAttributeService>();
         services.AddScoped<ICheckoutAttributeParser, CheckoutAttributeParser>();
         services.AddScoped<ICheckoutAttributeFormatter, CheckoutAttributeFormatter>();
@@ -123,21 +121,18 @@ public static class NopEnumExtensions
     /// The enum's values as a select list (value = the number, text = the resource "Enums.{full name}.{name}" or the
     /// name split at capitals), the receiver's value selected when asked.
     /// </summary>
-    public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true, int[] valuesToExclude = null, bool useLocalization = true) where TEnum : struct
+    public static async Task<SelectList> ToSelectListAsync<TEnum>(this TEnum enumObj, bool markCurrentAsSelected = true) where TEnum : struct
     {
         if (!typeof(TEnum).IsEnum)
             throw new ArgumentException("An Enumeration type is required.", nameof(enumObj));
 
-        var localizationService = useLocalization ? EngineContext.Current.Resolve<ILocalizationService>() : null;
+        var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
         var items = new List<SelectListItem>();
         foreach (var value in Enum.GetValues(typeof(TEnum)).Cast<TEnum>())
         {
             var id = Convert.ToInt32(value, CultureInfo.InvariantCulture);
-            if (valuesToExclude != null && valuesToExclude.Contains(id))
-                continue;
-
             var name = value.ToString();
-            var text = localizationService == null ? null : await localizationService.GetResourceAsync($"Enums.{typeof(TEnum).FullName}.{name}", returnEmptyIfNotFound: true);
+            var text = await localizationService.GetResourceAsync($"Enums.{typeof(TEnum).FullName}.{name}", returnEmptyIfNotFound: true);
             if (string.IsNullOrEmpty(text))
                 text = string.Concat(name.Select((c, i) => i > 0 && char.IsUpper(c) ? " " + c : c.ToString()));
 

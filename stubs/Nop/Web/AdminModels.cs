@@ -5,11 +5,7 @@ namespace Nop.Web.Areas.Admin.Models.Common
 {
     public enum SystemWarningLevel
     {
-        Pass,
-        Recommendation,
-        CopyrightRemovalKey,
-        Warning,
-        Fail
+        CopyrightRemovalKey
     }
 
     public record SystemWarningModel : BaseNopModel

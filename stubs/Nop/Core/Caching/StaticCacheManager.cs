@@ -18,8 +18,6 @@ public interface IStaticCacheManager
     Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
 
     Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-
-    Task ClearAsync();
 }
 
 public interface ILocker
@@ -126,12 +124,6 @@ public class MemoryStaticCacheManager : IStaticCacheManager, ILocker
                      || entry.Value.Prefixes.Any(p => p.Equals(formatted, StringComparison.OrdinalIgnoreCase))))
             _entries.TryRemove(entry.Key, out _);
 
-        return Task.CompletedTask;
-    }
-
-    public Task ClearAsync()
-    {
-        _entries.Clear();
         return Task.CompletedTask;
     }
 

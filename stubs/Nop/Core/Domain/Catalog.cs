@@ -1,19 +1,14 @@
 // Stand-in for nopCommerce's Nop.Core.Domain.Catalog entities and enums the plugin reads.
-using Nop.Core.Domain.Localization;
-
 namespace Nop.Core.Domain.Catalog;
 
 public enum AttributeControlType
 {
-    DropdownList = 1,
-    RadioList = 2,
-    Checkboxes = 3,
     TextBox = 4,
     MultilineTextbox = 10,
     Datepicker = 20
 }
 
-public class Product : BaseEntity, ILocalizedEntity
+public class Product : BaseEntity
 {
     public string Name { get; set; }
     public string Sku { get; set; }

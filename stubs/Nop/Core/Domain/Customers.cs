@@ -6,7 +6,6 @@ public class Customer : BaseEntity
     public Guid CustomerGuid { get; set; }
     public string Username { get; set; }
     public string Email { get; set; }
-    public int AffiliateId { get; set; }
 }
 
 public class CustomerRole : BaseEntity

@@ -4,10 +4,6 @@ namespace Nop.Core.Domain.Discounts;
 public enum DiscountType
 {
     AssignedToOrderTotal = 1,
-    AssignedToSkus = 2,
-    AssignedToCategories = 5,
-    AssignedToManufacturers = 6,
-    AssignedToShipping = 10,
     AssignedToOrderSubTotal = 20
 }
 
@@ -15,13 +11,7 @@ public class Discount : BaseEntity
 {
     public string Name { get; set; }
     public string CouponCode { get; set; }
-    public int DiscountTypeId { get; set; }
-
-    public DiscountType DiscountType
-    {
-        get => (DiscountType)DiscountTypeId;
-        set => DiscountTypeId = (int)value;
-    }
+    public DiscountType DiscountType { get; set; }
 }
 
 public class DiscountUsageHistory : BaseEntity

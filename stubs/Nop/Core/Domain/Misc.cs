@@ -1,5 +1,5 @@
 // Stand-in for the small nopCommerce Nop.Core.Domain.* types the plugin uses (media, payments, schedule tasks,
-// security, stores, vendors, widgets, localization) and the namespaces it only imports (one placeholder type each).
+// security, stores, vendors, widgets) and the namespaces it only imports (one placeholder type each).
 using Nop.Core.Configuration;
 
 namespace Nop.Core.Domain.Cms
@@ -56,9 +56,7 @@ namespace Nop.Core.Domain.Security
 {
     public class PermissionRecord : BaseEntity
     {
-        public string Name { get; set; }
         public string SystemName { get; set; }
-        public string Category { get; set; }
     }
 }
 
@@ -77,14 +75,6 @@ namespace Nop.Core.Domain.Vendors
 {
     public class Vendor : BaseEntity
     {
-        public string Name { get; set; }
-    }
-}
-
-namespace Nop.Core.Domain.Localization
-{
-    public interface ILocalizedEntity
-    {
     }
 }
 
@@ -92,6 +82,11 @@ namespace Nop.Core.Domain.Localization
 namespace Nop.Core.Domain.Attributes
 {
     public static class AttributesNamespacePlaceholder { }
+}
+
+namespace Nop.Core.Domain.Localization
+{
+    public static class LocalizationNamespacePlaceholder { }
 }
 
 namespace Nop.Core.Domain.Logging

@@ -21,8 +21,6 @@ public interface IEngine
     IServiceProvider ServiceProvider { get; set; }
 
     T Resolve<T>() where T : class;
-
-    object Resolve(Type type);
 }
 
 public class NopEngine : IEngine
@@ -44,12 +42,7 @@ public class NopEngine : IEngine
 
     public T Resolve<T>() where T : class
     {
-        return (T)Resolve(typeof(T));
-    }
-
-    public object Resolve(Type type)
-    {
-        return GetServiceProvider().GetService(type);
+        return (T)GetServiceProvider().GetService(typeof(T));
     }
 }
 

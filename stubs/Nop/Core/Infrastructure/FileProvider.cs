@@ -3,8 +3,6 @@ namespace Nop.Core.Infrastructure;
 
 public interface INopFileProvider
 {
-    string Root { get; set; }
-
     string MapPath(string path);
 
     string GetFileName(string path);
@@ -12,17 +10,17 @@ public interface INopFileProvider
 
 public class NopFileProvider : INopFileProvider
 {
+    private readonly string _root;
+
     public NopFileProvider(string root)
     {
-        Root = root;
+        _root = root;
     }
-
-    public string Root { get; set; }
 
     public string MapPath(string path)
     {
         path = path.Replace("~/", string.Empty).TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
-        return Path.Combine(Root ?? string.Empty, path);
+        return Path.Combine(_root ?? string.Empty, path);
     }
 
     public string GetFileName(string path)

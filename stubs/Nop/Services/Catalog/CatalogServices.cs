@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce's Nop.Services.Catalog (products, product attributes, attribute XML parser/formatter) and
+// Stand-in for nopCommerce's Nop.Services.Catalog (products, attribute XML parser/formatter) and
 // Nop.Services.Media (picture URLs). The stand-in has no attribute mapping entity: the ID of a <ProductAttribute> in the
 // attribute XML is the ProductAttribute's Id, which ProductAttributeValue.ProductAttributeMappingId also holds.
 using System.Net;
@@ -15,60 +15,32 @@ namespace Nop.Services.Catalog
     public interface IProductService
     {
         Task<Product> GetProductByIdAsync(int productId);
-
-        Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId);
     }
 
     public class ProductService : IProductService
     {
         private readonly IRepository<Product> _productRepository;
-        private readonly IRepository<ProductPicture> _productPictureRepository;
 
-        public ProductService(IRepository<Product> productRepository, IRepository<ProductPicture> productPictureRepository)
+        public ProductService(IRepository<Product> productRepository)
         {
             _productRepository = productRepository;
-            _productPictureRepository = productPictureRepository;
         }
 
         public virtual Task<Product> GetProductByIdAsync(int productId) => _productRepository.GetByIdAsync(productId);
-
-        public virtual Task<IList<ProductPicture>> GetProductPicturesByProductIdAsync(int productId) =>
-            _productPictureRepository.GetAllAsync(query => query.Where(p => p.ProductId == productId).OrderBy(p => p.Id));
-    }
-
-    public interface IProductAttributeService
-    {
-        Task<ProductAttribute> GetProductAttributeByIdAsync(int productAttributeId);
-    }
-
-    public class ProductAttributeService : IProductAttributeService
-    {
-        private readonly IRepository<ProductAttribute> _productAttributeRepository;
-
-        public ProductAttributeService(IRepository<ProductAttribute> productAttributeRepository)
-        {
-            _productAttributeRepository = productAttributeRepository;
-        }
-
-        public virtual Task<ProductAttribute> GetProductAttributeByIdAsync(int productAttributeId) => _productAttributeRepository.GetByIdAsync(productAttributeId);
     }
 
     public interface IProductAttributeParser
     {
-        Task<IList<ProductAttributeValue>> ParseProductAttributeValuesAsync(string attributesXml, int productAttributeMappingId = 0);
-
-        Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml, bool ignoreNonCombinableAttributes = true);
+        Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml);
     }
 
     public class ProductAttributeParser : IProductAttributeParser
     {
         private readonly IRepository<ProductAttributeCombination> _combinationRepository;
-        private readonly IRepository<ProductAttributeValue> _productAttributeValueRepository;
 
-        public ProductAttributeParser(IRepository<ProductAttributeCombination> combinationRepository, IRepository<ProductAttributeValue> productAttributeValueRepository)
+        public ProductAttributeParser(IRepository<ProductAttributeCombination> combinationRepository)
         {
             _combinationRepository = combinationRepository;
-            _productAttributeValueRepository = productAttributeValueRepository;
         }
 
         /// <summary>
@@ -98,28 +70,10 @@ namespace Nop.Services.Catalog
             return result;
         }
 
-        public virtual Task<IList<ProductAttributeValue>> ParseProductAttributeValuesAsync(string attributesXml, int productAttributeMappingId = 0)
-        {
-            var values = new List<ProductAttributeValue>();
-            foreach (var (id, texts) in ParseAttributes(attributesXml).Where(a => productAttributeMappingId == 0 || a.Id == productAttributeMappingId))
-            {
-                foreach (var text in texts)
-                {
-                    var value = int.TryParse(text, out var valueId)
-                        ? _productAttributeValueRepository.Table.FirstOrDefault(v => v.Id == valueId && v.ProductAttributeMappingId == id)
-                        : null;
-                    if (value != null)
-                        values.Add(value);
-                }
-            }
-
-            return Task.FromResult<IList<ProductAttributeValue>>(values);
-        }
-
         private static string Signature(string attributesXml) =>
             string.Join("|", ParseAttributes(attributesXml).OrderBy(a => a.Id).Select(a => $"{a.Id}:{string.Join(",", a.Values.OrderBy(v => v, StringComparer.Ordinal))}"));
 
-        public virtual Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml, bool ignoreNonCombinableAttributes = true)
+        public virtual Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml)
         {
             if (product == null || string.IsNullOrEmpty(attributesXml))
                 return Task.FromResult<ProductAttributeCombination>(null);
@@ -177,8 +131,6 @@ namespace Nop.Services.Media
 {
     public interface IPictureService
     {
-        Task<(string Url, Picture Picture)> GetPictureUrlAsync(int pictureId, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null);
-
         Task<(string Url, Picture Picture)> GetPictureUrlAsync(Picture picture, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null);
 
         Task<Picture> GetProductPictureAsync(Product product, string attributesXml);
@@ -195,11 +147,6 @@ namespace Nop.Services.Media
             _pictureRepository = pictureRepository;
             _productPictureRepository = productPictureRepository;
             _webHelper = webHelper;
-        }
-
-        public virtual async Task<(string Url, Picture Picture)> GetPictureUrlAsync(int pictureId, int targetSize = 0, bool showDefaultPicture = true, string storeLocation = null)
-        {
-            return await GetPictureUrlAsync(await _pictureRepository.GetByIdAsync(pictureId), targetSize, showDefaultPicture, storeLocation);
         }
 
         // {store}images/thumbs/{id:0000000}[_{seo name}][_{size}].{extension}; the default image when there is no picture

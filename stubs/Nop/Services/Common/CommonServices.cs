@@ -6,7 +6,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
-using Nop.Services.Common;
 using Nop.Services.Plugins;
 
 namespace Nop.Services.Common
@@ -25,7 +24,7 @@ namespace Nop.Services.Common
     {
         Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
 
-        Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
+        Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value);
     }
 
     public class GenericAttributeService : IGenericAttributeService
@@ -53,14 +52,14 @@ namespace Nop.Services.Common
             return Task.FromResult((TPropType)NopServicesStandIn.FromStoredText(attribute.Value, typeof(TPropType)));
         }
 
-        public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
+        public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value)
         {
             var text = NopServicesStandIn.ToStoredText(value);
-            var attribute = Find(entity, key, storeId);
+            var attribute = Find(entity, key, 0);
             if (attribute == null)
             {
                 if (!string.IsNullOrWhiteSpace(text))
-                    await _genericAttributeRepository.InsertAsync(new GenericAttribute { EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text, StoreId = storeId });
+                    await _genericAttributeRepository.InsertAsync(new GenericAttribute { EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text });
             }
             else if (string.IsNullOrWhiteSpace(text))
                 await _genericAttributeRepository.DeleteAsync(attribute);
@@ -105,43 +104,21 @@ namespace Nop.Services.Customers
 
     public interface ICustomerService
     {
-        Task<Customer> GetCustomerByIdAsync(int customerId);
-
-        Task<string> GetCustomerFullNameAsync(Customer customer);
-
-        Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer, bool showHidden = false);
+        Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer);
     }
 
     public class CustomerService : ICustomerService
     {
-        private readonly IRepository<Customer> _customerRepository;
         private readonly IRepository<CustomerRole> _customerRoleRepository;
         private readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
-        private readonly IGenericAttributeService _genericAttributeService;
 
-        public CustomerService(IRepository<Customer> customerRepository, IRepository<CustomerRole> customerRoleRepository,
-            IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository, IGenericAttributeService genericAttributeService)
+        public CustomerService(IRepository<CustomerRole> customerRoleRepository, IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository)
         {
-            _customerRepository = customerRepository;
             _customerRoleRepository = customerRoleRepository;
             _customerRoleMappingRepository = customerRoleMappingRepository;
-            _genericAttributeService = genericAttributeService;
         }
 
-        public virtual Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
-
-        // names kept as the customer's generic attributes "FirstName" / "LastName"
-        public virtual async Task<string> GetCustomerFullNameAsync(Customer customer)
-        {
-            if (customer == null)
-                return string.Empty;
-
-            var firstName = await _genericAttributeService.GetAttributeAsync<string>(customer, "FirstName");
-            var lastName = await _genericAttributeService.GetAttributeAsync<string>(customer, "LastName");
-            return $"{firstName} {lastName}".Trim();
-        }
-
-        public virtual Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer, bool showHidden = false)
+        public virtual Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer)
         {
             var roleIds = _customerRoleMappingRepository.Table.Where(m => m.CustomerId == customer.Id).Select(m => m.CustomerRoleId).ToList();
             return Task.FromResult<IList<CustomerRole>>(_customerRoleRepository.Table.Where(r => roleIds.Contains(r.Id)).ToList());
@@ -174,8 +151,6 @@ namespace Nop.Services.Directory
 
     public interface IStateProvinceService
     {
-        Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId);
-
         Task<StateProvince> GetStateProvinceByAddressAsync(Address address);
     }
 
@@ -188,16 +163,12 @@ namespace Nop.Services.Directory
             _stateProvinceRepository = stateProvinceRepository;
         }
 
-        public virtual Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) => _stateProvinceRepository.GetByIdAsync(stateProvinceId);
-
         public virtual Task<StateProvince> GetStateProvinceByAddressAsync(Address address) => _stateProvinceRepository.GetByIdAsync(address?.StateProvinceId);
     }
 
     public interface ICurrencyService
     {
         Task<Currency> GetCurrencyByIdAsync(int currencyId);
-
-        Task<Currency> GetCurrencyByCodeAsync(string currencyCode);
     }
 
     public class CurrencyService : ICurrencyService
@@ -210,9 +181,6 @@ namespace Nop.Services.Directory
         }
 
         public virtual Task<Currency> GetCurrencyByIdAsync(int currencyId) => _currencyRepository.GetByIdAsync(currencyId);
-
-        public virtual Task<Currency> GetCurrencyByCodeAsync(string currencyCode) =>
-            Task.FromResult(_currencyRepository.Table.FirstOrDefault(c => string.Equals(c.CurrencyCode, currencyCode, StringComparison.OrdinalIgnoreCase)));
     }
 
     public interface IMeasureService

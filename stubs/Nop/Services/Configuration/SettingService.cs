@@ -28,7 +28,7 @@ public interface ISettingService
 
     Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
 
-    Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
+    Task SaveSettingAsync<T>(T settings) where T : ISettings, new();
 
     Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new();
 
@@ -139,10 +139,10 @@ public class SettingService : ISettingService
         return settings;
     }
 
-    public virtual async Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new()
+    public virtual async Task SaveSettingAsync<T>(T settings) where T : ISettings, new()
     {
         foreach (var property in GetSettingProperties(typeof(T)))
-            await SetSettingAsync(GetKey(typeof(T), property.Name), property.GetValue(settings), storeId, false);
+            await SetSettingAsync(GetKey(typeof(T), property.Name), property.GetValue(settings), 0, false);
 
         await ClearCacheAsync();
     }

@@ -1,6 +1,5 @@
 // Stand-in for nopCommerce's Nop.Services.Localization.ILocalizationService: resources in a repository (one language),
-// the key returned when a resource is missing; localized properties fall back to the entity's own value.
-using System.Linq.Expressions;
+// the key returned when a resource is missing.
 using Nop.Core;
 using Nop.Data;
 
@@ -9,7 +8,6 @@ namespace Nop.Services.Localization;
 /// <summary>A locale string resource (nop keeps it in Nop.Core.Domain.Localization).</summary>
 public class LocaleStringResource : BaseEntity
 {
-    public int LanguageId { get; set; }
     public string ResourceName { get; set; }
     public string ResourceValue { get; set; }
 }
@@ -18,18 +16,13 @@ public interface ILocalizationService
 {
     Task<string> GetResourceAsync(string resourceKey, bool returnEmptyIfNotFound = false);
 
-    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources);
 
-    Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
-
-    Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector, int? languageId = null)
-        where TEntity : BaseEntity;
+    Task DeleteLocaleResourcesAsync(string resourceNamePrefix);
 }
 
 public class LocalizationService : ILocalizationService
 {
-    private const int DefaultLanguageId = 1;
-
     private readonly IRepository<LocaleStringResource> _lsrRepository;
 
     public LocalizationService(IRepository<LocaleStringResource> lsrRepository)
@@ -43,39 +36,32 @@ public class LocalizationService : ILocalizationService
     public virtual Task<string> GetResourceAsync(string resourceKey, bool returnEmptyIfNotFound = false)
     {
         var key = (resourceKey ?? string.Empty).Trim();
-        var resource = _lsrRepository.Table.FirstOrDefault(r => r.LanguageId == DefaultLanguageId && SameName(r, key));
+        var resource = _lsrRepository.Table.FirstOrDefault(r => SameName(r, key));
 
         return Task.FromResult(resource?.ResourceValue ?? (returnEmptyIfNotFound ? string.Empty : key));
     }
 
-    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+    public virtual async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources)
     {
-        var language = languageId ?? DefaultLanguageId;
         foreach (var (name, value) in resources)
         {
             var key = name.Trim();
-            var resource = _lsrRepository.Table.FirstOrDefault(r => r.LanguageId == language && SameName(r, key));
+            var resource = _lsrRepository.Table.FirstOrDefault(r => SameName(r, key));
             if (resource != null)
             {
                 resource.ResourceValue = value;
                 await _lsrRepository.UpdateAsync(resource);
             }
             else
-                await _lsrRepository.InsertAsync(new LocaleStringResource { LanguageId = language, ResourceName = key, ResourceValue = value });
+                await _lsrRepository.InsertAsync(new LocaleStringResource { ResourceName = key, ResourceValue = value });
         }
     }
 
-    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
+    public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix)
     {
         foreach (var resource in _lsrRepository.Table
-                     .Where(r => (!languageId.HasValue || r.LanguageId == languageId.Value) && r.ResourceName.StartsWith(resourceNamePrefix, StringComparison.OrdinalIgnoreCase))
+                     .Where(r => r.ResourceName.StartsWith(resourceNamePrefix, StringComparison.OrdinalIgnoreCase))
                      .ToList())
             await _lsrRepository.DeleteAsync(resource);
-    }
-
-    public virtual Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector, int? languageId = null)
-        where TEntity : BaseEntity
-    {
-        return Task.FromResult(keySelector.Compile()(entity));
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for nopCommerce's Nop.Services.Logging.ILogger: log entries kept in a repository (in memory).
 using Nop.Core;
-using Nop.Core.Domain.Customers;
 using Nop.Data;
 
 namespace Nop.Services.Logging;
@@ -11,17 +10,14 @@ public class LogRecord : BaseEntity
     public string Level { get; set; }
     public string ShortMessage { get; set; }
     public string FullMessage { get; set; }
-    public int? CustomerId { get; set; }
     public DateTime CreatedOnUtc { get; set; }
 }
 
 public interface ILogger
 {
-    Task InformationAsync(string message, Exception exception = null, Customer customer = null);
+    Task WarningAsync(string message, Exception exception = null);
 
-    Task WarningAsync(string message, Exception exception = null, Customer customer = null);
-
-    Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
+    Task ErrorAsync(string message, Exception exception = null);
 }
 
 public class DefaultLogger : ILogger
@@ -33,21 +29,18 @@ public class DefaultLogger : ILogger
         _logRepository = logRepository;
     }
 
-    private Task InsertLogAsync(string level, string message, Exception exception, Customer customer)
+    private Task InsertLogAsync(string level, string message, Exception exception)
     {
         return _logRepository.InsertAsync(new LogRecord
         {
             Level = level,
             ShortMessage = message,
             FullMessage = exception?.ToString() ?? string.Empty,
-            CustomerId = customer?.Id,
             CreatedOnUtc = DateTime.UtcNow
         });
     }
 
-    public virtual Task InformationAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync("Information", message, exception, customer);
+    public virtual Task WarningAsync(string message, Exception exception = null) => InsertLogAsync("Warning", message, exception);
 
-    public virtual Task WarningAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync("Warning", message, exception, customer);
-
-    public virtual Task ErrorAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync("Error", message, exception, customer);
+    public virtual Task ErrorAsync(string message, Exception exception = null) => InsertLogAsync("Error", message, exception);
 }

@@ -12,7 +12,6 @@ public class NotifyData
 {
     public NotifyType Type { get; set; }
     public string Message { get; set; }
-    public bool Encode { get; set; }
 }
 
 public interface INotificationService
@@ -28,12 +27,12 @@ public class NotificationService : INotificationService
 {
     public List<NotifyData> Notifications { get; } = new();
 
-    private void Notify(NotifyType type, string message, bool encode) =>
-        Notifications.Add(new NotifyData { Type = type, Message = message, Encode = encode });
+    private void Notify(NotifyType type, string message) =>
+        Notifications.Add(new NotifyData { Type = type, Message = message });
 
-    public virtual void SuccessNotification(string message, bool encode = true) => Notify(NotifyType.Success, message, encode);
+    public virtual void SuccessNotification(string message, bool encode = true) => Notify(NotifyType.Success, message);
 
-    public virtual void WarningNotification(string message, bool encode = true) => Notify(NotifyType.Warning, message, encode);
+    public virtual void WarningNotification(string message, bool encode = true) => Notify(NotifyType.Warning, message);
 
-    public virtual void ErrorNotification(string message, bool encode = true) => Notify(NotifyType.Error, message, encode);
+    public virtual void ErrorNotification(string message, bool encode = true) => Notify(NotifyType.Error, message);
 }

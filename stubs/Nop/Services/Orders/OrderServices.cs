@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce's Nop.Services.Orders: orders, items, notes, shipping a shipment, gift card usage and
+// Stand-in for nopCommerce's Nop.Services.Orders: orders, items, notes, shipping a shipment and
 // checkout attributes (XML <Attributes><CheckoutAttribute ID=".."><CheckoutAttributeValue><Value>..), over repositories.
 using System.Net;
 using Nop.Core.Domain.Catalog;
@@ -24,7 +24,7 @@ public interface IOrderService
 
     Task<int> GetTotalNumberOfItemsCanBeAddedToShipmentAsync(OrderItem orderItem);
 
-    Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
+    Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId);
 
     Task InsertOrderNoteAsync(OrderNote orderNote);
 }
@@ -69,10 +69,8 @@ public class OrderService : IOrderService
         return Task.FromResult(Math.Max(orderItem.Quantity - inShipments, 0));
     }
 
-    public virtual Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null) =>
-        _orderNoteRepository.GetAllAsync(query => query
-            .Where(n => n.OrderId == orderId && (!displayToCustomer.HasValue || n.DisplayToCustomer == displayToCustomer.Value))
-            .OrderBy(n => n.CreatedOnUtc).ThenBy(n => n.Id));
+    public virtual Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) =>
+        _orderNoteRepository.GetAllAsync(query => query.Where(n => n.OrderId == orderId).OrderBy(n => n.CreatedOnUtc).ThenBy(n => n.Id));
 
     public virtual Task InsertOrderNoteAsync(OrderNote orderNote) => _orderNoteRepository.InsertAsync(orderNote);
 }
@@ -164,24 +162,6 @@ public class OrderProcessingService : IOrderProcessingService
 
         await AddNoteAsync(order, $"Shipment #{shipment.Id} has been delivered", notifyCustomer);
     }
-}
-
-public interface IGiftCardService
-{
-    Task<IList<GiftCardUsageHistory>> GetGiftCardUsageHistoryAsync(Order order);
-}
-
-public class GiftCardService : IGiftCardService
-{
-    private readonly IRepository<GiftCardUsageHistory> _giftCardUsageHistoryRepository;
-
-    public GiftCardService(IRepository<GiftCardUsageHistory> giftCardUsageHistoryRepository)
-    {
-        _giftCardUsageHistoryRepository = giftCardUsageHistoryRepository;
-    }
-
-    public virtual Task<IList<GiftCardUsageHistory>> GetGiftCardUsageHistoryAsync(Order order) =>
-        _giftCardUsageHistoryRepository.GetAllAsync(query => query.Where(h => h.UsedWithOrderId == order.Id));
 }
 
 public interface ICheckoutAttributeService

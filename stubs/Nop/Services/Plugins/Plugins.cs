@@ -3,7 +3,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Core.Domain.Customers;
 using Nop.Services.Plugins;
 
 namespace Nop.Services.Plugins
@@ -56,23 +55,13 @@ namespace Nop.Services.Plugins
 
     public class PluginDescriptor
     {
-        public string Group { get; set; }
-
         public string FriendlyName { get; set; }
 
         public string SystemName { get; set; }
 
         public string Version { get; set; }
 
-        public IList<string> SupportedVersions { get; set; } = new List<string>();
-
-        public string Author { get; set; }
-
-        public int DisplayOrder { get; set; }
-
         public string FileName { get; set; }
-
-        public string Description { get; set; }
 
         [JsonIgnore]
         public bool Installed { get; set; }
@@ -93,10 +82,10 @@ namespace Nop.Services.Plugins
 
     public interface IPluginService
     {
-        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly,
-            Customer customer = null, int storeId = 0, string group = null) where TPlugin : class, IPlugin;
+        Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
+            where TPlugin : class, IPlugin;
 
-        Task<IList<TPlugin>> GetPluginsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly, Customer customer = null, int storeId = 0, string group = null)
+        Task<IList<TPlugin>> GetPluginsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
             where TPlugin : class, IPlugin;
     }
 
@@ -111,23 +100,21 @@ namespace Nop.Services.Plugins
             _serviceProvider = serviceProvider;
         }
 
-        private IEnumerable<PluginDescriptor> GetDescriptors<TPlugin>(LoadPluginsMode loadMode, string group) =>
+        private IEnumerable<PluginDescriptor> GetDescriptors<TPlugin>(LoadPluginsMode loadMode) =>
             _pluginDescriptors
                 .Where(d => loadMode == LoadPluginsMode.All || (loadMode == LoadPluginsMode.InstalledOnly) == d.Installed)
-                .Where(d => d.PluginType == null || typeof(TPlugin).IsAssignableFrom(d.PluginType))
-                .Where(d => string.IsNullOrEmpty(group) || string.Equals(d.Group, group, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(d => d.DisplayOrder);
+                .Where(d => d.PluginType == null || typeof(TPlugin).IsAssignableFrom(d.PluginType));
 
-        public virtual Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly,
-            Customer customer = null, int storeId = 0, string group = null) where TPlugin : class, IPlugin =>
-            Task.FromResult(GetDescriptors<TPlugin>(loadMode, group).FirstOrDefault(d => string.Equals(d.SystemName, systemName, StringComparison.OrdinalIgnoreCase)));
+        public virtual Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName, LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
+            where TPlugin : class, IPlugin =>
+            Task.FromResult(GetDescriptors<TPlugin>(loadMode).FirstOrDefault(d => string.Equals(d.SystemName, systemName, StringComparison.OrdinalIgnoreCase)));
 
         // an instance per descriptor, made by DI (a registered one is taken as is), its descriptor set
-        public virtual Task<IList<TPlugin>> GetPluginsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly, Customer customer = null, int storeId = 0, string group = null)
+        public virtual Task<IList<TPlugin>> GetPluginsAsync<TPlugin>(LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly)
             where TPlugin : class, IPlugin
         {
             var plugins = new List<TPlugin>();
-            foreach (var descriptor in GetDescriptors<TPlugin>(loadMode, group).Where(d => d.PluginType != null))
+            foreach (var descriptor in GetDescriptors<TPlugin>(loadMode).Where(d => d.PluginType != null))
             {
                 var plugin = (TPlugin)ActivatorUtilities.GetServiceOrCreateInstance(_serviceProvider, descriptor.PluginType);
                 plugin.PluginDescriptor = descriptor;
@@ -146,8 +133,6 @@ namespace Nop.Services.Cms
         Task<IList<string>> GetWidgetZonesAsync();
 
         Type GetWidgetViewComponent(string widgetZone);
-
-        bool HideInWidgetList { get; }
     }
 }
 
@@ -159,9 +144,9 @@ namespace Nop.Services.Payments
 
     public interface IPaymentPluginManager
     {
-        Task<IList<IPaymentMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0);
+        Task<IList<IPaymentMethod>> LoadAllPluginsAsync();
 
-        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
+        Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName);
     }
 
     public class PaymentPluginManager : IPaymentPluginManager
@@ -173,10 +158,10 @@ namespace Nop.Services.Payments
             _pluginService = pluginService;
         }
 
-        public virtual Task<IList<IPaymentMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0) =>
+        public virtual Task<IList<IPaymentMethod>> LoadAllPluginsAsync() =>
             _pluginService.GetPluginsAsync<IPaymentMethod>();
 
-        public virtual async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0) =>
-            (await LoadAllPluginsAsync(customer, storeId)).FirstOrDefault(p => string.Equals(p.PluginDescriptor?.SystemName, systemName, StringComparison.OrdinalIgnoreCase));
+        public virtual async Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName) =>
+            (await LoadAllPluginsAsync()).FirstOrDefault(p => string.Equals(p.PluginDescriptor?.SystemName, systemName, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -11,7 +11,7 @@ public interface IScheduleTask
 
 public interface IScheduleTaskService
 {
-    Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false);
+    Task<IList<ScheduleTask>> GetAllTasksAsync();
 
     Task<ScheduleTask> GetTaskByTypeAsync(string type);
 
@@ -31,9 +31,9 @@ public class ScheduleTaskService : IScheduleTaskService
         _taskRepository = taskRepository;
     }
 
-    // enabled tasks only unless showHidden
-    public virtual Task<IList<ScheduleTask>> GetAllTasksAsync(bool showHidden = false) =>
-        _taskRepository.GetAllAsync(query => query.Where(t => showHidden || t.Enabled).OrderByDescending(t => t.Seconds));
+    // enabled tasks only
+    public virtual Task<IList<ScheduleTask>> GetAllTasksAsync() =>
+        _taskRepository.GetAllAsync(query => query.Where(t => t.Enabled).OrderByDescending(t => t.Seconds));
 
     public virtual Task<ScheduleTask> GetTaskByTypeAsync(string type) =>
         Task.FromResult(string.IsNullOrWhiteSpace(type) ? null : _taskRepository.Table.Where(t => t.Type == type).OrderByDescending(t => t.Id).FirstOrDefault());

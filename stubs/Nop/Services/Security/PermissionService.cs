@@ -18,11 +18,11 @@ public static class StandardPermissionProvider
 {
     public const string AdministratorsRoleName = "Administrators";
 
-    public static readonly PermissionRecord AccessAdminPanel = new() { Name = "Access admin area", SystemName = "AccessAdminPanel", Category = "Standard" };
+    public static readonly PermissionRecord AccessAdminPanel = new() { SystemName = "AccessAdminPanel" };
 
-    public static readonly PermissionRecord ManageOrders = new() { Name = "Admin area. Manage Orders", SystemName = "ManageOrders", Category = "Orders" };
+    public static readonly PermissionRecord ManageOrders = new() { SystemName = "ManageOrders" };
 
-    public static readonly PermissionRecord ManageShippingSettings = new() { Name = "Admin area. Manage Shipping Settings", SystemName = "ManageShippingSettings", Category = "Configuration" };
+    public static readonly PermissionRecord ManageShippingSettings = new() { SystemName = "ManageShippingSettings" };
 }
 
 public interface IPermissionService

@@ -3,13 +3,11 @@
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Plugins;
-using Nop.Services.Shipping.Tracking;
 
 namespace Nop.Services.Shipping.Tracking
 {
@@ -77,17 +75,11 @@ namespace Nop.Services.Shipping
     public interface IShippingRateComputationMethod : IPlugin
     {
         Task<GetShippingOptionResponse> GetShippingOptionsAsync(GetShippingOptionRequest getShippingOptionRequest);
-
-        Task<decimal?> GetFixedRateAsync(GetShippingOptionRequest getShippingOptionRequest);
-
-        Task<IShipmentTracker> GetShipmentTrackerAsync();
     }
 
     public interface IShippingPluginManager
     {
-        Task<IList<IShippingRateComputationMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0);
-
-        Task<IShippingRateComputationMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0);
+        Task<IShippingRateComputationMethod> LoadPluginBySystemNameAsync(string systemName);
 
         bool IsPluginActive(IShippingRateComputationMethod shippingRateComputationMethod);
     }
@@ -103,11 +95,8 @@ namespace Nop.Services.Shipping
             _shippingSettings = shippingSettings;
         }
 
-        public virtual Task<IList<IShippingRateComputationMethod>> LoadAllPluginsAsync(Customer customer = null, int storeId = 0) =>
-            _pluginService.GetPluginsAsync<IShippingRateComputationMethod>();
-
-        public virtual async Task<IShippingRateComputationMethod> LoadPluginBySystemNameAsync(string systemName, Customer customer = null, int storeId = 0) =>
-            (await LoadAllPluginsAsync(customer, storeId)).FirstOrDefault(p => string.Equals(p.PluginDescriptor?.SystemName, systemName, StringComparison.OrdinalIgnoreCase));
+        public virtual async Task<IShippingRateComputationMethod> LoadPluginBySystemNameAsync(string systemName) =>
+            (await _pluginService.GetPluginsAsync<IShippingRateComputationMethod>()).FirstOrDefault(p => string.Equals(p.PluginDescriptor?.SystemName, systemName, StringComparison.OrdinalIgnoreCase));
 
         // active when its system name is among ShippingSettings.ActiveShippingRateComputationMethodSystemNames
         public virtual bool IsPluginActive(IShippingRateComputationMethod shippingRateComputationMethod) =>
@@ -118,7 +107,7 @@ namespace Nop.Services.Shipping
 
     public interface IShippingService
     {
-        Task<IList<Warehouse>> GetAllWarehousesAsync(string name = null);
+        Task<IList<Warehouse>> GetAllWarehousesAsync();
 
         Task<decimal> GetTotalWeightAsync(GetShippingOptionRequest request, bool includeCheckoutAttributes = true, bool ignoreFreeShippedItems = false);
 
@@ -134,10 +123,8 @@ namespace Nop.Services.Shipping
             _warehouseRepository = warehouseRepository;
         }
 
-        public virtual Task<IList<Warehouse>> GetAllWarehousesAsync(string name = null) =>
-            _warehouseRepository.GetAllAsync(query => query
-                .Where(w => string.IsNullOrEmpty(name) || (w.Name != null && w.Name.Contains(name)))
-                .OrderBy(w => w.Name));
+        public virtual Task<IList<Warehouse>> GetAllWarehousesAsync() =>
+            _warehouseRepository.GetAllAsync(query => query.OrderBy(w => w.Name));
 
         // the products' weight times their quantities
         public virtual Task<decimal> GetTotalWeightAsync(GetShippingOptionRequest request, bool includeCheckoutAttributes = true, bool ignoreFreeShippedItems = false) =>
@@ -177,54 +164,25 @@ namespace Nop.Services.Shipping
     {
         private readonly IRepository<Shipment> _shipmentRepository;
         private readonly IRepository<ShipmentItem> _shipmentItemRepository;
-        private readonly IRepository<Order> _orderRepository;
-        private readonly IRepository<Address> _addressRepository;
 
-        public ShipmentService(IRepository<Shipment> shipmentRepository, IRepository<ShipmentItem> shipmentItemRepository,
-            IRepository<Order> orderRepository, IRepository<Address> addressRepository)
+        public ShipmentService(IRepository<Shipment> shipmentRepository, IRepository<ShipmentItem> shipmentItemRepository)
         {
             _shipmentRepository = shipmentRepository;
             _shipmentItemRepository = shipmentItemRepository;
-            _orderRepository = orderRepository;
-            _addressRepository = addressRepository;
         }
 
-        // filters on the shipment, its items' warehouse and its order's shipping address (vendors are not kept here)
+        // the shipments created in the given span, newest first (the plugin passes no other filter)
         public virtual Task<IPagedList<Shipment>> GetAllShipmentsAsync(int vendorId = 0, int warehouseId = 0, int shippingCountryId = 0, int shippingStateId = 0,
             string shippingCounty = null, string shippingCity = null, string trackingNumber = null, bool loadNotShipped = false,
             bool loadNotReadyForPickup = false, bool loadNotDelivered = false, int orderId = 0, DateTime? createdFromUtc = null,
             DateTime? createdToUtc = null, int pageIndex = 0, int pageSize = int.MaxValue)
         {
             var shipments = _shipmentRepository.Table
-                .Where(s => orderId == 0 || s.OrderId == orderId)
-                .Where(s => string.IsNullOrEmpty(trackingNumber) || (s.TrackingNumber != null && s.TrackingNumber.Contains(trackingNumber)))
-                .Where(s => !loadNotShipped || !s.ShippedDateUtc.HasValue)
-                .Where(s => !loadNotReadyForPickup || !s.ReadyForPickupDateUtc.HasValue)
-                .Where(s => !loadNotDelivered || !s.DeliveryDateUtc.HasValue)
                 .Where(s => !createdFromUtc.HasValue || createdFromUtc.Value <= s.CreatedOnUtc)
                 .Where(s => !createdToUtc.HasValue || createdToUtc.Value >= s.CreatedOnUtc)
-                .ToList();
+                .OrderByDescending(s => s.CreatedOnUtc);
 
-            if (warehouseId > 0)
-            {
-                var shipmentIds = _shipmentItemRepository.Table.Where(si => si.WarehouseId == warehouseId).Select(si => si.ShipmentId).ToHashSet();
-                shipments = shipments.Where(s => shipmentIds.Contains(s.Id)).ToList();
-            }
-
-            if (shippingCountryId > 0 || shippingStateId > 0 || !string.IsNullOrEmpty(shippingCity))
-            {
-                shipments = shipments.Where(s =>
-                {
-                    var order = _orderRepository.Table.FirstOrDefault(o => o.Id == s.OrderId);
-                    var address = order?.ShippingAddressId == null ? null : _addressRepository.Table.FirstOrDefault(a => a.Id == order.ShippingAddressId.Value);
-                    return address != null
-                        && (shippingCountryId == 0 || address.CountryId == shippingCountryId)
-                        && (shippingStateId == 0 || address.StateProvinceId == shippingStateId)
-                        && (string.IsNullOrEmpty(shippingCity) || string.Equals(address.City, shippingCity, StringComparison.OrdinalIgnoreCase));
-                }).ToList();
-            }
-
-            return Task.FromResult<IPagedList<Shipment>>(new PagedList<Shipment>(shipments.OrderByDescending(s => s.CreatedOnUtc).ToList(), pageIndex, pageSize));
+            return Task.FromResult<IPagedList<Shipment>>(new PagedList<Shipment>(shipments, pageIndex, pageSize));
         }
 
         public virtual Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId) =>
