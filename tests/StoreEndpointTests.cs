@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using System.Xml.Linq;
 
@@ -44,5 +45,19 @@ public class StoreEndpointTests(HostFixture fixture)
 
         Assert.Equal(status, (int)response.StatusCode);
         Assert.Equal(status == 401 ? "Authentication Failed" : "License Expired", await response.Content.ReadAsStringAsync());
+    }
+
+    // behind the gate: the feed's date boundaries (an empty one is open)
+    [Theory]
+    [InlineData("2025-01-02T10:30:00", true, "2025-01-02T10:30:00")]
+    [InlineData("", true, null)]
+    [InlineData("02.01.2025", false, null)]
+    public void FeedDatesAreIsoOrEmpty(string value, bool valid, string expected)
+    {
+        var parse = typeof(Controllers.ShipStationConnectorController).GetMethod("TryParseDateBoundary", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var arguments = new object[] { value, null };
+
+        Assert.Equal(valid, (bool)parse.Invoke(null, arguments)!);
+        Assert.Equal(expected, ((DateTime?)arguments[1])?.ToString("s"));
     }
 }
