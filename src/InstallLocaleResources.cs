@@ -10,11 +10,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation;
 public static class InstallLocaleResources
 {
     /// <summary>
-    /// Every prefix the plugin's resource keys use.
+    /// The other prefixes the plugin's resource keys use (besides the one UnInstallAsync is given).
     /// </summary>
     private static readonly string[] ResourcePrefixes =
     {
-        ShipStationConnectorDefaults.ResourcesPrefix,
         "MelveVo.Plugin.Shipping.ShipStation.",
         "Admin.Plugins.MelveVo.Shipping.ShipStation.",
         "Plugins.MelveVo.ShipStation.",
@@ -118,7 +117,7 @@ public static class InstallLocaleResources
     {
         var localizationService = LocalizationService;
 
-        foreach (var resourcePrefix in ResourcePrefixes.Prepend(prefix).Distinct())
+        foreach (var resourcePrefix in ResourcePrefixes.Prepend(prefix))
             await localizationService.DeleteLocaleResourcesAsync(resourcePrefix);
     }
 }

@@ -25,7 +25,7 @@ public static class NopHostApp
 {
     public const string PluginsFolder = "Plugins";
 
-    public static WebApplication Create(string[] args, Action<IConfigurationBuilder>? config = null)
+    public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
@@ -34,7 +34,6 @@ public static class NopHostApp
             ApplicationName = typeof(NopHostApp).Assembly.GetName().Name,
             ContentRootPath = AppContext.BaseDirectory
         });
-        config?.Invoke(builder.Configuration);
 
         var port = builder.Configuration.GetValue("Port", 5080);
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -69,7 +68,6 @@ public static class NopHostApp
         }
 
         services.AddHttpClient(NopHttpDefaults.DefaultHttpClient);
-        services.AddNopCore();
         services.AddNopServices(pluginAssemblies);
 
         // the plugins' own registrations, as nopCommerce calls them (by Order)
@@ -104,8 +102,7 @@ public static class NopHostApp
             routeProvider.RegisterRoutes(app);
 
         app.MapControllers();
-        app.MapAreaControllerRoute("admin", "Admin", "Admin/{controller=Home}/{action=Index}/{id?}");
-        app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
+        app.MapAreaControllerRoute("admin", "Admin", "Admin/{controller}/{action}/{id?}");
 
         InitializeAsync(app).GetAwaiter().GetResult();
 

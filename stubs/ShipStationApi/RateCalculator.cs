@@ -19,13 +19,7 @@ public static class RateCalculator
         if (carrier == null)
             return ($"Invalid carrierCode: {carrierCode}", rates);
 
-        if (string.IsNullOrWhiteSpace((string?)request["fromPostalCode"]))
-            return ("fromPostalCode is required.", rates);
-
         var toCountry = (string?)request["toCountry"];
-        if (string.IsNullOrWhiteSpace(toCountry))
-            return ("toCountry is required.", rates);
-
         var international = !string.Equals(toCountry, data.HomeCountry, StringComparison.OrdinalIgnoreCase);
 
         if (request["weight"] is not JsonObject weight)

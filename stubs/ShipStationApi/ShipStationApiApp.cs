@@ -44,18 +44,14 @@ public static class ShipStationApiApp
             var key = context.HttpContext.Request.Headers["API-Key"].ToString();
             return !string.IsNullOrEmpty(account.ApiKeyV2) && key == account.ApiKeyV2
                 ? await next(context)
-                : V2Error(StatusCodes.Status401Unauthorized, "security", "unauthorized", "The API key is invalid.");
+                : V2Error(StatusCodes.Status401Unauthorized, "The API key is invalid.");
         });
 
         v1.MapGet("carriers", (ShipStationApiState state) =>
             Results.Json(state.Data.Carriers.Select(carrier => new
             {
                 name = carrier.Name,
-                code = carrier.Code,
-                accountNumber = carrier.AccountNumber,
-                requiresFundedAccount = false,
-                balance = 0m,
-                primary = true
+                code = carrier.Code
             })));
 
         v1.MapGet("carriers/listservices", (string? carrierCode, ShipStationApiState state) =>
@@ -112,17 +108,12 @@ public static class ShipStationApiApp
                 : Results.Json(rates);
         });
 
-        v1.MapGet("stores", (bool? showInactive, ShipStationApiState state) =>
-            Results.Json(state.Data.Stores
-                .Where(store => store.Active || showInactive == true)
-                .Select(store => new
-                {
-                    storeId = store.StoreId,
-                    storeName = store.StoreName,
-                    marketplaceName = store.MarketplaceName,
-                    storeUrl = store.StoreUrl,
-                    active = store.Active
-                })));
+        v1.MapGet("stores", (ShipStationApiState state) =>
+            Results.Json(state.Data.Stores.Select(store => new
+            {
+                storeId = store.StoreId,
+                storeUrl = store.StoreUrl
+            })));
 
         v1.MapPost("orders/createorder", async (HttpRequest request, ShipStationApiState state) =>
         {
@@ -144,38 +135,23 @@ public static class ShipStationApiApp
         v2.MapGet("labels", (string? tracking_number, ShipStationApiState state) =>
         {
             var labels = state.Data.Labels
-                .Where(label => string.IsNullOrEmpty(tracking_number) || label.TrackingNumber == tracking_number)
-                .Select(label => new
-                {
-                    label_id = label.LabelId,
-                    status = "completed",
-                    tracking_number = label.TrackingNumber,
-                    carrier_code = label.CarrierCode,
-                    service_code = label.ServiceCode,
-                    ship_date = label.ShipDate,
-                    tracking_status = TrackingStatus(label.StatusCode)
-                })
-                .ToList();
+                .Where(label => label.TrackingNumber == tracking_number)
+                .Select(label => new { label_id = label.LabelId });
 
-            return Results.Json(new { labels, total = labels.Count, page = 1, pages = labels.Count > 0 ? 1 : 0 });
+            return Results.Json(new { labels });
         });
 
         v2.MapGet("labels/{labelId}/track", (string labelId, ShipStationApiState state) =>
         {
             var label = state.Data.Labels.FirstOrDefault(l => l.LabelId == labelId);
             if (label == null)
-                return V2Error(StatusCodes.Status404NotFound, "validation", "not_found", $"Label '{labelId}' was not found.");
+                return V2Error(StatusCodes.Status404NotFound, $"Label '{labelId}' was not found.");
 
             return Results.Json(new
             {
-                tracking_number = label.TrackingNumber,
                 status_code = label.StatusCode,
-                status_description = label.StatusDescription,
-                carrier_code = label.CarrierCode,
                 ship_date = label.ShipDate,
-                estimated_delivery_date = label.EstimatedDeliveryDate,
-                actual_delivery_date = label.ActualDeliveryDate,
-                events = Array.Empty<object>()
+                actual_delivery_date = label.ActualDeliveryDate
             });
         });
 
@@ -219,28 +195,13 @@ public static class ShipStationApiApp
         }
     }
 
-    private static string TrackingStatus(string statusCode)
-    {
-        return statusCode switch
-        {
-            "DE" => "delivered",
-            "IT" or "AC" or "SP" => "in_transit",
-            "EX" => "error",
-            _ => "unknown"
-        };
-    }
-
     private static IResult V1Error(int statusCode, string message)
     {
         return Results.Json(new { message }, statusCode: statusCode);
     }
 
-    private static IResult V2Error(int statusCode, string errorType, string errorCode, string message)
+    private static IResult V2Error(int statusCode, string message)
     {
-        return Results.Json(new
-        {
-            request_id = Guid.NewGuid(),
-            errors = new[] { new { error_source = "shipstation", error_type = errorType, error_code = errorCode, message } }
-        }, statusCode: statusCode);
+        return Results.Json(new { errors = new[] { new { message } } }, statusCode: statusCode);
     }
 }

@@ -46,7 +46,6 @@ public class CarrierData
 {
     public string Name { get; set; } = string.Empty;
     public string Code { get; set; } = string.Empty;
-    public string AccountNumber { get; set; } = string.Empty;
     public List<ServiceData> Services { get; set; } = new();
     public List<PackageData> Packages { get; set; } = new();
 }
@@ -79,24 +78,17 @@ public class PackageData
 public class StoreData
 {
     public int StoreId { get; set; }
-    public string StoreName { get; set; } = string.Empty;
-    public string MarketplaceName { get; set; } = string.Empty;
     public string StoreUrl { get; set; } = string.Empty;
-    public bool Active { get; set; } = true;
 }
 
 public class LabelData
 {
     public string LabelId { get; set; } = string.Empty;
     public string TrackingNumber { get; set; } = string.Empty;
-    public string CarrierCode { get; set; } = string.Empty;
-    public string ServiceCode { get; set; } = string.Empty;
 
     /// <summary>Tracking state: UN unknown, AC accepted, IT in transit, SP at a collection point, DE delivered, EX exception</summary>
     public string StatusCode { get; set; } = "UN";
-    public string StatusDescription { get; set; } = string.Empty;
     public DateTime? ShipDate { get; set; }
-    public DateTime? EstimatedDeliveryDate { get; set; }
     public DateTime? ActualDeliveryDate { get; set; }
 }
 
@@ -106,7 +98,6 @@ public class LabelData
 public class CreatedOrder
 {
     public int OrderId { get; set; }
-    public DateTime CreatedUtc { get; set; }
     public JsonObject Body { get; set; } = new();
 }
 
@@ -140,7 +131,7 @@ public class ShipStationApiState
     {
         lock (_lock)
         {
-            var order = new CreatedOrder { OrderId = ++_lastOrderId, CreatedUtc = DateTime.UtcNow, Body = body };
+            var order = new CreatedOrder { OrderId = ++_lastOrderId, Body = body };
             _orders.Add(order);
             return order;
         }

@@ -47,8 +47,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public bool Enabled { get; set; }
         public bool StopOnError { get; set; }
         public DateTime? LastStartUtc { get; set; }
-        public DateTime? LastEndUtc { get; set; }
-        public DateTime? LastSuccessUtc { get; set; }
     }
 }
 

@@ -1,64 +1,36 @@
-// NopHost stand-in host: the admin pages the host itself shows (start page, order page with the order-details widget zone).
+// NopHost stand-in host: the admin order page (with the order-details widget zone).
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
-using Nop.Services.Logging;
-using Nop.Services.Plugins;
 using Nop.Web.Areas.Admin.Models.Orders;
 
 namespace NopHost.Controllers;
 
-public class HomeController : Controller
+public class OrderController : Controller
 {
-    private readonly IPluginService _pluginService;
     private readonly IRepository<Order> _orderRepository;
     private readonly IRepository<OrderItem> _orderItemRepository;
     private readonly IRepository<OrderNote> _orderNoteRepository;
     private readonly IRepository<Product> _productRepository;
     private readonly IRepository<Customer> _customerRepository;
     private readonly IRepository<Shipment> _shipmentRepository;
-    private readonly IRepository<ScheduleTask> _scheduleTaskRepository;
-    private readonly IRepository<LogRecord> _logRepository;
 
-    public HomeController(IPluginService pluginService,
-        IRepository<Order> orderRepository,
+    public OrderController(IRepository<Order> orderRepository,
         IRepository<OrderItem> orderItemRepository,
         IRepository<OrderNote> orderNoteRepository,
         IRepository<Product> productRepository,
         IRepository<Customer> customerRepository,
-        IRepository<Shipment> shipmentRepository,
-        IRepository<ScheduleTask> scheduleTaskRepository,
-        IRepository<LogRecord> logRepository)
+        IRepository<Shipment> shipmentRepository)
     {
-        _pluginService = pluginService;
         _orderRepository = orderRepository;
         _orderItemRepository = orderItemRepository;
         _orderNoteRepository = orderNoteRepository;
         _productRepository = productRepository;
         _customerRepository = customerRepository;
         _shipmentRepository = shipmentRepository;
-        _scheduleTaskRepository = scheduleTaskRepository;
-        _logRepository = logRepository;
-    }
-
-    [HttpGet("")]
-    [HttpGet("Admin")]
-    public async Task<IActionResult> Index()
-    {
-        var model = new HostIndexModel
-        {
-            Plugins = await _pluginService.GetPluginsAsync<IPlugin>(LoadPluginsMode.All),
-            Orders = _orderRepository.Table.Where(order => !order.Deleted).OrderBy(order => order.Id).ToList(),
-            Customers = _customerRepository.Table.ToDictionary(customer => customer.Id),
-            Tasks = _scheduleTaskRepository.Table.OrderBy(task => task.Id).ToList(),
-            Log = _logRepository.Table.OrderByDescending(log => log.Id).Take(20).ToList()
-        };
-
-        return View(model);
     }
 
     [HttpGet("Admin/Order/Edit/{id:int}")]
@@ -79,17 +51,8 @@ public class HomeController : Controller
             OrderModel = new OrderModel { Id = order.Id, CustomOrderNumber = order.CustomOrderNumber }
         };
 
-        return View("~/Views/Order/Edit.cshtml", model);
+        return View(model);
     }
-}
-
-public class HostIndexModel
-{
-    public IList<IPlugin> Plugins { get; set; } = new List<IPlugin>();
-    public IList<Order> Orders { get; set; } = new List<Order>();
-    public IDictionary<int, Customer> Customers { get; set; } = new Dictionary<int, Customer>();
-    public IList<ScheduleTask> Tasks { get; set; } = new List<ScheduleTask>();
-    public IList<LogRecord> Log { get; set; } = new List<LogRecord>();
 }
 
 public class HostOrderModel
