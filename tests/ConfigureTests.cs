@@ -13,7 +13,8 @@ public class ConfigureTests(HostFixture fixture)
 
     private Task<HttpResponseMessage> SaveFormAsync(ShipStationConnectorSettings s, bool enabled) => fixture.PostFormAsync("Configure",
         ("Enabled", enabled.ToString()), ("ApiKey", s.ApiKey), ("ApiSecret", s.ApiSecret), ("ApiKeyV2", s.ApiKeyV2), ("UserName", s.UserName),
-        ("Password", s.Password), ("RatesCacheTime", "45"), ("CheckedDomesticCarrierServices", Service), ("ExportOrderStatusIds", "20"), ("ExportOrderStatusIds", "30"));
+        ("Password", s.Password), ("RatesCacheTime", "45"), ("CheckedDomesticCarrierServices", Service), ("ExportOrderStatusIds", "20"), ("ExportOrderStatusIds", "30"),
+        ("PassDimensions", "true"));
 
     // the rate method's state and the plugin's settings are put back by the two settings scopes
     [Fact]
@@ -31,6 +32,7 @@ public class ConfigureTests(HostFixture fixture)
 
         page = await fixture.Client.GetStringAsync("Admin/ShipStationConnector/Configure");
         Assert.Contains("id=\"RatesCacheTime\" name=\"RatesCacheTime\" value=\"45\"", page);
+        Assert.Contains("checked=\"checked\"", Regex.Match(page, "<input[^>]*id=\"PassDimensions\"[^>]*>").Value);
         Assert.Contains($"<option selected=\"selected\" value=\"{Service}\">", page);
         var exportStatuses = Regex.Match(page, "name=\"ExportOrderStatusIds\">(.*?)</select>", RegexOptions.Singleline).Value;
         Assert.Contains("<option selected=\"selected\" value=\"20\">", exportStatuses);

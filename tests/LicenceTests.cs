@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text.Json;
 using LicenceServer;
 using MelveVo.Plugin.Shipping.ShipStation.Controllers;
 using Microsoft.AspNetCore.Http;
@@ -37,5 +39,15 @@ public class LicenceTests(HostFixture fixture)
         });
         Assert.DoesNotContain(notifications, n => n.Type == NotifyType.Success);
         Assert.Contains(notifications, n => n.Type == NotifyType.Error && n.Message == LicenceServerApp.RefusalMessage);
+    }
+
+    // the admin's own actions on an order stop at the gate
+    [Fact]
+    public async Task OrderActionsAreRefused()
+    {
+        Assert.Equal(HttpStatusCode.Forbidden, (await fixture.Client.GetAsync("Admin/ShipStationConnector/Preview?orderId=1")).StatusCode);
+
+        var answer = JsonDocument.Parse(await (await fixture.PostFormAsync("UploadOrder", ("orderId", "1"))).Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal((false, LicenceServerApp.RefusalMessage), (answer.GetProperty("success").GetBoolean(), answer.GetProperty("message").GetString()));
     }
 }

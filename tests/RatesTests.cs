@@ -47,8 +47,14 @@ public class RatesTests(HostFixture fixture)
     // 29 oz billed; only the configured services of each carrier
     [Fact]
     public Task J2_RatesComeFromShipStationWithCarrierInDescription() =>
-        fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.CarrierNameInDescription = true; }, async _ =>
-            Assert.Equal(new[] { ("USPS Priority Mail", 11.38m, "Stamps.com"), ("UPS Ground", 12.15m, "UPS") }, Options(await RatesAsync(2))));
+        fixture.WithSettingsAsync<ShipStationConnectorSettings>(s =>
+        {
+            Carriers(s);
+            s.CarrierNameInDescription = true;
+            // per service the best rate over the offered packages
+            s.CarrierDomesticPackagesOffered = "stamps_com.||.||.||.package:stamps_com.||.||.||.flat_rate_padded_envelope:ups.||.||.||.ups_letter";
+        }, async _ =>
+            Assert.Equal(new[] { ("USPS Priority Mail", 11.38m, "Stamps.com"), ("UPS Ground", 12.90m, "UPS") }, Options(await RatesAsync(2))));
 
     [Fact]
     public Task RatesAreCachedPerRequest() =>
@@ -99,23 +105,29 @@ public class RatesTests(HostFixture fixture)
     {
         var logs = fixture.Get<IRepository<LogRecord>>(fixture.Host.Services);
         var before = logs.Table.Count();
-        await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.ApiKey = "wrong-key"; },
-            async _ => Assert.Empty((await RatesAsync(2)).ShippingOptions));
+        // twice: a failure is not served from the cache
+        await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { Carriers(s); s.ApiKey = "wrong-key"; }, async _ =>
+        {
+            Assert.Empty((await RatesAsync(2)).ShippingOptions);
+            Assert.Empty((await RatesAsync(2)).ShippingOptions);
+        });
 
-        Assert.Contains(logs.Table.Skip(before), log => log.Level == "Warning" && log.ShortMessage.StartsWith(
-            "ShipStation: Unable to get rates for CarrierCode=stamps_com and PackadgeCode=package. ShipStation authentication failed."));
+        Assert.Equal(2, logs.Table.Skip(before).Count(log => log.Level == "Warning" && log.ShortMessage.StartsWith(
+            "ShipStation: Unable to get rates for CarrierCode=stamps_com and PackadgeCode=package. ShipStation authentication failed.")));
     }
 
     [Theory]
-    [InlineData(ShipStationApiCallPriority.Interactive, 1, false)]
-    [InlineData(ShipStationApiCallPriority.Background, 2, true)]
-    public async Task RateLimitIsRetriedInBackgroundOnly(ShipStationApiCallPriority priority, int calls, bool success)
+    [InlineData(ShipStationApiCallPriority.Interactive, 1, false, HttpStatusCode.TooManyRequests)]
+    [InlineData(ShipStationApiCallPriority.Background, 2, true, HttpStatusCode.TooManyRequests)]
+    [InlineData(ShipStationApiCallPriority.Background, 1, false, HttpStatusCode.Unauthorized)]
+    public async Task RateLimitIsRetriedInBackgroundOnly(ShipStationApiCallPriority priority, int calls, bool success, HttpStatusCode first)
     {
-        var handler = new RateLimitedOnce();
+        var handler = new FailingOnce(first);
         var response = await new ShipStationApiClient(handler, null).SendAsync(HttpMethod.Get, ShipStationApiVersion.V1, "carriers", null, new(), priority);
 
-        Assert.Equal((calls, success, !success), (handler.Calls, response.Success, response.RateLimited));
-        if (!success)
+        var rateLimited = !success && first == HttpStatusCode.TooManyRequests;
+        Assert.Equal((calls, success, rateLimited), (handler.Calls, response.Success, response.RateLimited));
+        if (rateLimited)
             Assert.Equal("ShipStation rate limit exceeded. Try again in 1 seconds.", response.ErrorMessage);
     }
 
@@ -133,7 +145,7 @@ public class RatesTests(HostFixture fixture)
                 Assert.Equal((decimal)priorityMailRate, (await RatesAsync(2, product: cube)).ShippingOptions.Single(o => o.Name == "USPS Priority Mail").Rate)));
     }
 
-    private class RateLimitedOnce : HttpMessageHandler, IHttpClientFactory
+    private class FailingOnce(HttpStatusCode first) : HttpMessageHandler, IHttpClientFactory
     {
         public int Calls;
 
@@ -141,7 +153,7 @@ public class RatesTests(HostFixture fixture)
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            var response = new HttpResponseMessage(Calls++ == 0 ? HttpStatusCode.TooManyRequests : HttpStatusCode.OK) { Content = new StringContent("[]") };
+            var response = new HttpResponseMessage(Calls++ == 0 ? first : HttpStatusCode.OK) { Content = new StringContent("[]") };
             response.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.FromSeconds(1));
             return Task.FromResult(response);
         }

@@ -68,8 +68,8 @@ public class ShipNotifyTests(HostFixture fixture)
     {
         var (order, shoes, bottle) = await AddOrderAsync(sp);
 
-        // one shoe by a fallback SKU (the manufacturer part number), an item the order does not hold
-        Assert.Equal(ShipNotifyResult.Success, await ProcessAsync(sp, Notice(order, $"T2-P1-{order.Id}", ("", "TR-01", 1), ("", "NOPE", 1))));
+        // one shoe by a fallback SKU (the manufacturer part number, in another case), an item the order does not hold
+        Assert.Equal(ShipNotifyResult.Success, await ProcessAsync(sp, Notice(order, $"T2-P1-{order.Id}", ("", "tr-01", 1), ("", "NOPE", 1))));
         Assert.Equal(new Dictionary<int, int> { [shoes.Id] = 1 }, Items(sp, Shipments(sp, order)[0]));
         Assert.Equal(ShippingStatus.PartiallyShipped, order.ShippingStatus);
         Assert.Contains("(NOPE, line ) has 1 unshipped item(s) not found on the order", Notes(sp, order));

@@ -30,22 +30,25 @@ public class StoreEndpointTests(HostFixture fixture)
     });
 
     [Theory]
-    [InlineData(true, "wrong", 401)]
-    [InlineData(false, "wrong", 401)]
-    [InlineData(true, "demo-store-password", 503)]
-    [InlineData(false, "demo-store-password", 503)]
-    public async Task ExportAnswersByCredentials(bool basicHeader, string password, int status)
+    [InlineData(true, "shipstation", "wrong", 401)]
+    [InlineData(false, "shipstation", "wrong", 401)]
+    [InlineData(true, "nobody", "demo-store-password", 401)]
+    [InlineData(true, "shipstation", "demo-store-password", 401, true)] // the store has no password
+    [InlineData(true, "shipstation", "demo-store-password", 503)]
+    [InlineData(false, "shipstation", "demo-store-password", 503)]
+    public Task ExportAnswersByCredentials(bool basicHeader, string user, string password, int status, bool noStorePassword = false) =>
+        fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => { if (noStorePassword) s.Password = ""; }, async _ =>
     {
         var url = "Plugins/ShipStationConnector/Webhook?action=export&start_date=2025-01-01&end_date=2030-01-01";
-        var request = new HttpRequestMessage(HttpMethod.Get, basicHeader ? url : $"{url}&username=shipstation&password={password}");
+        var request = new HttpRequestMessage(HttpMethod.Get, basicHeader ? url : $"{url}&username={user}&password={password}");
         if (basicHeader)
-            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("shipstation:" + password)));
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}")));
 
         var response = await fixture.Client.SendAsync(request);
 
         Assert.Equal(status, (int)response.StatusCode);
         Assert.Equal(status == 401 ? "Authentication Failed" : "License Expired", await response.Content.ReadAsStringAsync());
-    }
+    });
 
     // behind the gate: the feed's date boundaries (an empty one is open)
     [Theory]
