@@ -34,7 +34,7 @@ public static class ShipStationDefaults
     /// <summary>
     /// Every cached ShipStation answer depends on the credentials, so a credential change clears them all.
     /// </summary>
-    public const string ShipStationTokenPrefix = ModelCacheEventConsumer.ShipStation_Pattern_PrefixCacheKey;
+    public const string ShipStationTokenPrefix = ShipStationPrefix;
 
     public static CacheKey ShipStationStoresCacheKey => new(ShipStationPrefix + "Stores");
 }

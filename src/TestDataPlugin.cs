@@ -16,6 +16,8 @@ public class TestDataPlugin
 {
     public const string ServerUrlKey = "Licence:ServerUrl";
 
+    private const string NoAnswer = "No answer from the licence server.";
+
     private readonly IConfiguration _configuration;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ISettingService _settingService;
@@ -82,7 +84,7 @@ public class TestDataPlugin
         }
 
         if (answer?.Granted != true)
-            _errors.Add(answer?.Message ?? "No answer from the licence server.");
+            _errors.Add(answer?.Message ?? NoAnswer);
 
         if (!string.IsNullOrEmpty(answer?.TrialEnd))
             _trialEnd = answer.TrialEnd;
@@ -123,7 +125,7 @@ public class TestDataPlugin
         var answer = await GetAnswerAsync();
 
         if (answer?.Granted != true)
-            return answer?.Message ?? "No answer from the licence server.";
+            return answer?.Message ?? NoAnswer;
 
         return answer.Message;
     }

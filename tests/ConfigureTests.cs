@@ -16,10 +16,12 @@ public class ConfigureTests(HostFixture fixture)
         ("Password", s.Password), ("RatesCacheTime", "45"), ("CheckedDomesticCarrierServices", Service), ("ExportOrderStatusIds", "20"), ("ExportOrderStatusIds", "30"),
         ("PassDimensions", "true"));
 
-    // the rate method's state and the plugin's settings are put back by the two settings scopes
+    // work after which the rate method's state and the plugin's settings are put back
+    private Task RestoringSettingsAsync(Func<IServiceProvider, Task> work) =>
+        fixture.WithSettingsAsync<ShippingSettings>(_ => { }, _ => fixture.WithSettingsAsync<ShipStationConnectorSettings>(_ => { }, work));
+
     [Fact]
-    public Task J3_ConfigurePageShowsCarriersSavesValuesAndSwitchesTheRateMethod() =>
-        fixture.WithSettingsAsync<ShippingSettings>(_ => { }, _ => fixture.WithSettingsAsync<ShipStationConnectorSettings>(_ => { }, async sp =>
+    public Task J3_ConfigurePageShowsCarriersSavesValuesAndSwitchesTheRateMethod() => RestoringSettingsAsync(async sp =>
     {
         var page = await fixture.Client.GetStringAsync("Admin/ShipStationConnector/Configure");
         Assert.Contains("Stamps.com - USPS Priority Mail</option>", page);
@@ -41,11 +43,10 @@ public class ConfigureTests(HostFixture fixture)
 
         Assert.True((await SaveFormAsync(settings, enabled: false)).IsSuccessStatusCode);
         Assert.False(await RateMethodActiveAsync());
-    }));
+    });
 
     [Fact]
-    public Task SavingWithDeliveryCheckingEnablesTheSyncTask() =>
-        fixture.WithSettingsAsync<ShippingSettings>(_ => { }, _ => fixture.WithSettingsAsync<ShipStationConnectorSettings>(_ => { }, async sp =>
+    public Task SavingWithDeliveryCheckingEnablesTheSyncTask() => RestoringSettingsAsync(async sp =>
     {
         var tasks = fixture.Get<IScheduleTaskService>(sp);
         var task = await tasks.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName);
@@ -63,5 +64,5 @@ public class ConfigureTests(HostFixture fixture)
             task.Enabled = false;
             await tasks.UpdateTaskAsync(task);
         }
-    }));
+    });
 }

@@ -71,8 +71,7 @@ public static class NopHostApp
         services.AddNopServices(pluginAssemblies);
 
         // the plugins' own registrations, as nopCommerce calls them (by Order)
-        var startups = pluginAssemblies.SelectMany(assembly => assembly.GetTypes())
-            .Where(type => typeof(INopStartup).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false })
+        var startups = ClassesOf<INopStartup>(pluginAssemblies)
             .Select(type => (INopStartup)Activator.CreateInstance(type)!)
             .OrderBy(startup => startup.Order)
             .ToList();
@@ -94,8 +93,7 @@ public static class NopHostApp
 
         app.UseRouting();
 
-        var routeProviders = pluginAssemblies.SelectMany(assembly => assembly.GetTypes())
-            .Where(type => typeof(IRouteProvider).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false })
+        var routeProviders = ClassesOf<IRouteProvider>(pluginAssemblies)
             .Select(type => (IRouteProvider)Activator.CreateInstance(type)!)
             .OrderByDescending(provider => provider.Priority);
         foreach (var routeProvider in routeProviders)
@@ -109,6 +107,10 @@ public static class NopHostApp
         return app;
     }
 
+    // the concrete classes of the assemblies that implement T
+    private static IEnumerable<Type> ClassesOf<T>(IEnumerable<Assembly> assemblies) =>
+        assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => typeof(T).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false });
+
     private record LoadedPlugin(string Folder, PluginDescriptor Descriptor, Assembly Assembly);
 
     private static List<LoadedPlugin> LoadPlugins(string pluginsPath)
@@ -121,8 +123,7 @@ public static class NopHostApp
         {
             var descriptor = PluginDescriptor.FromJson(File.ReadAllText(file));
             var assembly = Assembly.Load(new AssemblyName(Path.GetFileNameWithoutExtension(descriptor.FileName)));
-            descriptor.PluginType = assembly.GetTypes()
-                .First(type => typeof(IPlugin).IsAssignableFrom(type) && type is { IsClass: true, IsAbstract: false });
+            descriptor.PluginType = ClassesOf<IPlugin>([assembly]).First();
 
             plugins.Add(new LoadedPlugin(Path.GetFileName(Path.GetDirectoryName(file))!, descriptor, assembly));
         }

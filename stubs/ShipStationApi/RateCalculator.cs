@@ -15,7 +15,7 @@ public static class RateCalculator
         var rates = new List<object>();
 
         var carrierCode = (string?)request["carrierCode"];
-        var carrier = data.Carriers.FirstOrDefault(c => string.Equals(c.Code, carrierCode, StringComparison.OrdinalIgnoreCase));
+        var carrier = data.FindCarrier(carrierCode);
         if (carrier == null)
             return ($"Invalid carrierCode: {carrierCode}", rates);
 

@@ -56,7 +56,7 @@ public static class ShipStationApiApp
 
         v1.MapGet("carriers/listservices", (string? carrierCode, ShipStationApiState state) =>
         {
-            var carrier = FindCarrier(state, carrierCode);
+            var carrier = state.Data.FindCarrier(carrierCode);
             if (carrier == null)
                 return V1Error(StatusCodes.Status400BadRequest, $"Invalid carrierCode: {carrierCode}");
 
@@ -72,7 +72,7 @@ public static class ShipStationApiApp
 
         v1.MapGet("carriers/listpackages", (string? carrierCode, ShipStationApiState state) =>
         {
-            var carrier = FindCarrier(state, carrierCode);
+            var carrier = state.Data.FindCarrier(carrierCode);
             if (carrier == null)
                 return V1Error(StatusCodes.Status400BadRequest, $"Invalid carrierCode: {carrierCode}");
 
@@ -175,12 +175,6 @@ public static class ShipStationApiApp
         }
 
         return credentials == $"{account.ApiKey}:{account.ApiSecret}";
-    }
-
-    private static CarrierData? FindCarrier(ShipStationApiState state, string? carrierCode)
-    {
-        return state.Data.Carriers.FirstOrDefault(carrier =>
-            string.Equals(carrier.Code, carrierCode, StringComparison.OrdinalIgnoreCase));
     }
 
     private static async Task<JsonObject?> ReadObjectAsync(HttpRequest request)

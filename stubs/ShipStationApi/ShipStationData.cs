@@ -23,6 +23,11 @@ public class ShipStationData
 
     public List<LabelData> Labels { get; set; } = new();
 
+    public CarrierData? FindCarrier(string? carrierCode)
+    {
+        return Carriers.FirstOrDefault(carrier => string.Equals(carrier.Code, carrierCode, StringComparison.OrdinalIgnoreCase));
+    }
+
     public static ShipStationData Load(string path)
     {
         return JsonSerializer.Deserialize<ShipStationData>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerOptions.Web) { ReadCommentHandling = JsonCommentHandling.Skip })

@@ -5,49 +5,45 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
+using Nop.Services.Orders;
+using Nop.Services.Shipping;
 using Nop.Web.Areas.Admin.Models.Orders;
 
 namespace NopHost.Controllers;
 
 public class OrderController : Controller
 {
-    private readonly IRepository<Order> _orderRepository;
-    private readonly IRepository<OrderItem> _orderItemRepository;
-    private readonly IRepository<OrderNote> _orderNoteRepository;
+    private readonly IOrderService _orderService;
+    private readonly IShipmentService _shipmentService;
     private readonly IRepository<Product> _productRepository;
     private readonly IRepository<Customer> _customerRepository;
-    private readonly IRepository<Shipment> _shipmentRepository;
 
-    public OrderController(IRepository<Order> orderRepository,
-        IRepository<OrderItem> orderItemRepository,
-        IRepository<OrderNote> orderNoteRepository,
+    public OrderController(IOrderService orderService,
+        IShipmentService shipmentService,
         IRepository<Product> productRepository,
-        IRepository<Customer> customerRepository,
-        IRepository<Shipment> shipmentRepository)
+        IRepository<Customer> customerRepository)
     {
-        _orderRepository = orderRepository;
-        _orderItemRepository = orderItemRepository;
-        _orderNoteRepository = orderNoteRepository;
+        _orderService = orderService;
+        _shipmentService = shipmentService;
         _productRepository = productRepository;
         _customerRepository = customerRepository;
-        _shipmentRepository = shipmentRepository;
     }
 
     [HttpGet("Admin/Order/Edit/{id:int}")]
-    public IActionResult Edit(int id)
+    public async Task<IActionResult> Edit(int id)
     {
-        var order = _orderRepository.Table.FirstOrDefault(o => o.Id == id && !o.Deleted);
-        if (order == null)
+        var order = await _orderService.GetOrderByIdAsync(id);
+        if (order == null || order.Deleted)
             return NotFound();
 
         var model = new HostOrderModel
         {
             Order = order,
-            Customer = _customerRepository.Table.FirstOrDefault(customer => customer.Id == order.CustomerId),
-            Items = _orderItemRepository.Table.Where(item => item.OrderId == id).OrderBy(item => item.Id).ToList(),
+            Customer = await _customerRepository.GetByIdAsync(order.CustomerId),
+            Items = await _orderService.GetOrderItemsAsync(id),
             Products = _productRepository.Table.ToDictionary(product => product.Id),
-            Shipments = _shipmentRepository.Table.Where(shipment => shipment.OrderId == id).OrderBy(shipment => shipment.Id).ToList(),
-            Notes = _orderNoteRepository.Table.Where(note => note.OrderId == id).OrderBy(note => note.CreatedOnUtc).ToList(),
+            Shipments = await _shipmentService.GetShipmentsByOrderIdAsync(id),
+            Notes = await _orderService.GetOrderNotesByOrderIdAsync(id),
             OrderModel = new OrderModel { Id = order.Id, CustomOrderNumber = order.CustomOrderNumber }
         };
 

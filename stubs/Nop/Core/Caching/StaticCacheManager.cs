@@ -42,13 +42,6 @@ public class MemoryStaticCacheManager : IStaticCacheManager, ILocker
         };
     }
 
-    private static string FormatPrefix(string prefix, object[] prefixParameters)
-    {
-        return prefixParameters?.Any() == true
-            ? string.Format(System.Globalization.CultureInfo.InvariantCulture, prefix, prefixParameters.Select(CreateCacheKeyParameter).ToArray())
-            : prefix;
-    }
-
     public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters)
     {
         return cacheKey.Create(CreateCacheKeyParameter, cacheKeyParameters);
@@ -79,7 +72,7 @@ public class MemoryStaticCacheManager : IStaticCacheManager, ILocker
             return true;
         }
 
-        return entry.Value == null && default(T) == null;
+        return false;
     }
 
     private void Set(CacheKey key, object data)
@@ -119,7 +112,7 @@ public class MemoryStaticCacheManager : IStaticCacheManager, ILocker
 
     public Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
     {
-        var formatted = FormatPrefix(prefix, prefixParameters);
+        var formatted = PrepareKeyForDefaultCache(new CacheKey(prefix), prefixParameters).Key;
         foreach (var entry in _entries.Where(entry => entry.Key.StartsWith(formatted, StringComparison.OrdinalIgnoreCase)
                      || entry.Value.Prefixes.Any(p => p.Equals(formatted, StringComparison.OrdinalIgnoreCase))))
             _entries.TryRemove(entry.Key, out _);
