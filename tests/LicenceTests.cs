@@ -1,11 +1,8 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using LicenceServer;
-using MelveVo.Plugin.Shipping.ShipStation.Controllers;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Events;
-using Nop.Services.Messages;
 using Nop.Web.Areas.Admin.Models.Common;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
@@ -26,19 +23,14 @@ public class LicenceTests(HostFixture fixture)
         Assert.Equal(PluginLog.SystemName + LicenceServerApp.RefusalMessage, Assert.Single(warnings).Text);
     }
 
-    // the host's notifications live for one request only: the action is called in a scope of the host to read them
+    // the refusal shows on the page the action redirects to, beside the page's own licence message
     [Fact]
     public async Task ExtendTrialIsRefused()
     {
-        var notifications = await fixture.InScopeAsync(async sp =>
-        {
-            var controller = ActivatorUtilities.CreateInstance<ShipStationConnectorController>(sp);
-            controller.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext { RequestServices = sp }, RouteData = new() };
-            await controller.ExtendTrial();
-            return ((NotificationService)fixture.Get<INotificationService>(sp)).Notifications;
-        });
-        Assert.DoesNotContain(notifications, n => n.Type == NotifyType.Success);
-        Assert.Contains(notifications, n => n.Type == NotifyType.Error && n.Message == LicenceServerApp.RefusalMessage);
+        var page = await (await fixture.PostFormAsync("ExtendTrial")).Content.ReadAsStringAsync();
+
+        Assert.DoesNotContain("notification-success", page);
+        Assert.Equal(2, Regex.Matches(page, Regex.Escape($"<p class=\"notification-error\">{LicenceServerApp.RefusalMessage}</p>")).Count);
     }
 
     // the admin's own actions on an order stop at the gate

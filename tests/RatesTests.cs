@@ -31,7 +31,7 @@ public class RatesTests(HostFixture fixture)
         var method = await fixture.Get<IShippingPluginManager>(sp).LoadPluginBySystemNameAsync(ShipStationConnectorDefaults.SystemName);
         var request = new GetShippingOptionRequest
         {
-            Items = { new(new ShoppingCartItem(), product ?? await fixture.Get<IRepository<Product>>(sp).GetByIdAsync(1)) },
+            Items = { new(new ShoppingCartItem { Quantity = 1 }, product ?? await fixture.Get<IRepository<Product>>(sp).GetByIdAsync(1)) },
             ShippingAddress = await fixture.Get<IAddressService>(sp).GetAddressByIdAsync(addressId),
             CountryFrom = await fixture.Get<ICountryService>(sp).GetCountryByIdAsync(1),
             ZipPostalCodeFrom = "10001",

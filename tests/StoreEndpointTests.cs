@@ -50,12 +50,13 @@ public class StoreEndpointTests(HostFixture fixture)
         Assert.Equal(status == 401 ? "Authentication Failed" : "License Expired", await response.Content.ReadAsStringAsync());
     });
 
-    // behind the gate: the feed's date boundaries (an empty one is open)
+    // behind the gate: the feed's date boundaries, ISO or as ShipStation sends them (an empty one is open)
     [Theory]
     [InlineData("2025-01-02T10:30:00", true, "2025-01-02T10:30:00")]
+    [InlineData("03/23/2012 21:09", true, "2012-03-23T21:09:00")]
     [InlineData("", true, null)]
     [InlineData("02.01.2025", false, null)]
-    public void FeedDatesAreIsoOrEmpty(string value, bool valid, string expected)
+    public void FeedDatesAreIsoOrShipStationsOrEmpty(string value, bool valid, string expected)
     {
         var parse = typeof(Controllers.ShipStationConnectorController).GetMethod("TryParseDateBoundary", BindingFlags.NonPublic | BindingFlags.Static)!;
         var arguments = new object[] { value, null };

@@ -1,5 +1,5 @@
 // NopHost stand-in host: the seed (seed.json) put into the in-memory repositories: store, directory, measures, customers,
-// addresses, products, orders with items and shipments, and settings.
+// addresses, products, carts, orders with items and shipments, resources and settings.
 using System.Collections;
 using System.Text.Json;
 using System.Text.Json.Nodes;

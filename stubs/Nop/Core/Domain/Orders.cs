@@ -114,4 +114,8 @@ public class CheckoutAttributeValue : BaseEntity
 
 public class ShoppingCartItem : BaseEntity
 {
+    public int CustomerId { get; set; }
+    public int StoreId { get; set; }
+    public int ProductId { get; set; }
+    public int Quantity { get; set; }
 }

@@ -47,4 +47,6 @@ public class ShippingOption
 public class ShippingSettings : ISettings
 {
     public List<string> ActiveShippingRateComputationMethodSystemNames { get; set; } = new();
+
+    public int ShippingOriginAddressId { get; set; }
 }

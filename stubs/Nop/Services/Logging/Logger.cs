@@ -1,4 +1,6 @@
-// Stand-in for nopCommerce's Nop.Services.Logging.ILogger: log entries kept in a repository (in memory).
+// Stand-in for nopCommerce's Nop.Services.Logging.ILogger: log entries kept in a repository (in memory), each also
+// written to the host's own log (its console).
+using Microsoft.Extensions.Logging;
 using Nop.Core;
 using Nop.Data;
 
@@ -23,24 +25,27 @@ public interface ILogger
 public class DefaultLogger : ILogger
 {
     private readonly IRepository<LogRecord> _logRepository;
+    private readonly ILogger<DefaultLogger> _hostLogger;
 
-    public DefaultLogger(IRepository<LogRecord> logRepository)
+    public DefaultLogger(IRepository<LogRecord> logRepository, ILogger<DefaultLogger> hostLogger)
     {
         _logRepository = logRepository;
+        _hostLogger = hostLogger;
     }
 
-    private Task InsertLogAsync(string level, string message, Exception exception)
+    private Task InsertLogAsync(LogLevel level, string message, Exception exception)
     {
+        _hostLogger.Log(level, exception, "{Message}", message);
         return _logRepository.InsertAsync(new LogRecord
         {
-            Level = level,
+            Level = level.ToString(),
             ShortMessage = message,
             FullMessage = exception?.ToString() ?? string.Empty,
             CreatedOnUtc = DateTime.UtcNow
         });
     }
 
-    public virtual Task WarningAsync(string message, Exception exception = null) => InsertLogAsync("Warning", message, exception);
+    public virtual Task WarningAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Warning, message, exception);
 
-    public virtual Task ErrorAsync(string message, Exception exception = null) => InsertLogAsync("Error", message, exception);
+    public virtual Task ErrorAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Error, message, exception);
 }

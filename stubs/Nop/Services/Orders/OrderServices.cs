@@ -87,22 +87,27 @@ public interface IOrderProcessingService
 public class OrderProcessingService : IOrderProcessingService
 {
     private readonly IOrderService _orderService;
+    private readonly IProductService _productService;
     private readonly IRepository<Shipment> _shipmentRepository;
     private readonly IRepository<ShipmentItem> _shipmentItemRepository;
 
-    public OrderProcessingService(IOrderService orderService, IRepository<Shipment> shipmentRepository, IRepository<ShipmentItem> shipmentItemRepository)
+    public OrderProcessingService(IOrderService orderService, IProductService productService, IRepository<Shipment> shipmentRepository, IRepository<ShipmentItem> shipmentItemRepository)
     {
         _orderService = orderService;
+        _productService = productService;
         _shipmentRepository = shipmentRepository;
         _shipmentItemRepository = shipmentItemRepository;
     }
 
-    // true when every item of the order is held, in full, by shipments that pass the test
+    // true when every ship-enabled item of the order is held, in full, by shipments that pass the test
     private async Task<bool> AllItemsInAsync(Order order, Func<Shipment, bool> test)
     {
         var shipmentIds = _shipmentRepository.Table.Where(s => s.OrderId == order.Id).ToList().Where(test).Select(s => s.Id).ToList();
         foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
         {
+            if ((await _productService.GetProductByIdAsync(item.ProductId))?.IsShipEnabled != true)
+                continue;
+
             var quantity = _shipmentItemRepository.Table.Where(si => si.OrderItemId == item.Id && shipmentIds.Contains(si.ShipmentId)).Sum(si => si.Quantity);
             if (quantity < item.Quantity)
                 return false;

@@ -50,8 +50,7 @@ namespace Nop.Services.Shipping
 
             public int? OverriddenQuantity { get; set; }
 
-            // the stand-in's cart item holds no quantity: a package item is one unit unless a quantity is given
-            public int GetQuantity() => OverriddenQuantity ?? 1;
+            public int GetQuantity() => OverriddenQuantity ?? ShoppingCartItem.Quantity;
         }
     }
 
