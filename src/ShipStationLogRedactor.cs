@@ -6,7 +6,7 @@ public static class ShipStationLogRedactor
 {
     private const string SensitiveFields = "Company|Phone|Email|Address1|Address2|City|PostalCode|CustomerCode|CustomerNotes|InternalNotes|NotesToCustomer|GiftMessage";
 
-    private const string AddressFields = "company|street1|street2|street3|city|postalCode|phone|email|customerEmail|customerUsername|customerNotes|internalNotes|giftMessage|company_name|address_line1|address_line2|address_line3|city_locality|postal_code|signer";
+    private const string AddressFields = "name|company|street1|street2|street3|city|postalCode|phone|email|customerEmail|customerUsername|customerNotes|internalNotes|giftMessage|company_name|address_line1|address_line2|address_line3|city_locality|postal_code|signer";
 
     private static readonly Regex HeaderRegex = new(
         @"(?<name>\b(?:API-Key|Secret)\b)(?<separator>\s*:?\s*)(?<value>[^\r\n]+)",

@@ -25,7 +25,7 @@ public class DebugLogTests(HostFixture fixture)
     // secrets are redacted on the job's path (above); addresses here
     [Theory]
     [InlineData("{\"shipTo\": {\"name\":\"John Smith\",\"street1\":\"9400 Wilshire Blvd\",\"postalCode\":\"90212\"}}",
-        "{\"shipTo\": {\"name\":\"John Smith\",\"street1\":\"94************\",\"postalCode\":\"90***\"}}")]
+        "{\"shipTo\": {\"name\":\"Jo********\",\"street1\":\"94************\",\"postalCode\":\"90***\"}}")]
     [InlineData("<ShipTo><Name>John Smith</Name><Phone>555</Phone></ShipTo><Name>Trail map</Name>",
         "<ShipTo><Name>Jo********</Name><Phone>***</Phone></ShipTo><Name>Trail map</Name>")]
     [InlineData("<Email><![CDATA[anna@x.test]]></Email>", "<Email><![CDATA[an*********]]></Email>")]

@@ -94,24 +94,40 @@ public class ExportTests(HostFixture fixture)
     }
 
     [Theory]
-    [InlineData(true, true, ShipStationOrderStatus.Paid, 30, 30, ShipStationOrderStatus.Shipped)]
-    [InlineData(false, true, ShipStationOrderStatus.Paid, 30, 30, ShipStationOrderStatus.Paid)]
-    [InlineData(true, true, ShipStationOrderStatus.Paid, 50, 20, ShipStationOrderStatus.Cancelled)]
-    [InlineData(true, true, ShipStationOrderStatus.Paid, 10, 20, ShipStationOrderStatus.Unpaid)]
-    [InlineData(true, false, ShipStationOrderStatus.Paid, 10, 20, ShipStationOrderStatus.Paid)]
-    [InlineData(true, true, ShipStationOrderStatus.OnHold, 30, 20, ShipStationOrderStatus.OnHold)]
-    [InlineData(true, true, ShipStationOrderStatus.None, 30, 20, ShipStationOrderStatus.Paid)]
+    [InlineData(true, true, ShipStationOrderStatus.Paid, 30, 30, ShipStationOrderStatus.Shipped, "completed")]
+    [InlineData(false, true, ShipStationOrderStatus.Paid, 30, 30, ShipStationOrderStatus.Paid, "processing")]
+    [InlineData(true, true, ShipStationOrderStatus.Paid, 50, 20, ShipStationOrderStatus.Cancelled, "refunded")]
+    [InlineData(true, true, ShipStationOrderStatus.Paid, 10, 20, ShipStationOrderStatus.Unpaid, "pending")]
+    [InlineData(true, false, ShipStationOrderStatus.Paid, 10, 20, ShipStationOrderStatus.Paid, "processing")]
+    [InlineData(true, true, ShipStationOrderStatus.OnHold, 30, 20, ShipStationOrderStatus.OnHold, "pending")]
+    [InlineData(true, true, ShipStationOrderStatus.None, 30, 20, ShipStationOrderStatus.Paid, "processing")]
     public async Task StatusFollowsTheMappingSettings(bool mapShipped, bool mapUnpaid, ShipStationOrderStatus forProcessing,
-        int paymentStatusId, int shippingStatusId, ShipStationOrderStatus expected)
+        int paymentStatusId, int shippingStatusId, ShipStationOrderStatus expected, string apiStatus)
     {
         await fixture.WithSettingsAsync<ShipStationConnectorSettings>(s => (s.MapShippedByShippingStatus, s.MapUnpaidByPaymentStatus, s.StatusForProcessing) = (mapShipped, mapUnpaid, forProcessing), async sp =>
         {
             var order = await HostFixture.AddOrderAsync(sp, o => (o.PaymentStatusId, o.ShippingStatusId) = (paymentStatusId, shippingStatusId), (1, 1));
             var preview = await Export(sp).GetExportPreviewAsync(order);
 
-            Assert.Equal((expected, expected), (preview.Decision.Status, preview.Order.Status));
+            Assert.Equal((expected, expected, apiStatus), (preview.Decision.Status, preview.Order.Status, preview.Order.ApiOrderStatus));
         });
     }
+
+    // each product attribute of an item is an option of its own
+    [Fact]
+    public Task ItemOptionsArePerAttribute() => fixture.InScopeAsync(async sp =>
+    {
+        var attributes = new[] { new ProductAttribute { Name = "Color" }, new ProductAttribute { Name = "Size" } };
+        foreach (var attribute in attributes)
+            await sp.GetRequiredService<IRepository<ProductAttribute>>().InsertAsync(attribute);
+        var order = await HostFixture.AddOrderAsync(sp, null);
+        await sp.GetRequiredService<IRepository<OrderItem>>().InsertAsync(new OrderItem { OrderItemGuid = Guid.NewGuid(), OrderId = order.Id, ProductId = 1, Quantity = 1,
+            AttributesXml = "<Attributes>" + string.Concat(attributes.Zip(new[] { "Red", "XL" }, (attribute, value) =>
+                $"<ProductAttribute ID=\"{attribute.Id}\"><ProductAttributeValue><Value>{value}</Value></ProductAttributeValue></ProductAttribute>")) + "</Attributes>" });
+
+        var options = OrderOf((await Export(sp).GetExportPreviewAsync(order)).Xml, order).Element("Items")!.Element("Item")!.Element("Options")!.Elements("Option");
+        Assert.Equal(new[] { "Color: Red", "Size: XL" }, options.Select(option => $"{(string)option.Element("Name")}: {(string)option.Element("Value")}"));
+    });
 
     [Theory]
     [InlineData(SkuSource.CombinationThenProduct, "C-SKU|P-SKU|P-MPN|C-GTIN")]

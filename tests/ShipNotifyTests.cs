@@ -96,7 +96,21 @@ public class ShipNotifyTests(HostFixture fixture)
         Assert.Contains("ShipStation ship-notify created no shipment.", Notes(sp, order));
     });
 
+    // an empty item detail ships nothing; a notice without one ships what is left of the order
+    [Fact]
+    public Task NoticeWithoutItemDetailShipsTheWholeOrder() => fixture.InScopeAsync(async sp =>
+    {
+        var (order, shoes, bottle) = await AddOrderAsync(sp);
+        var xml = Notice(order, $"T2-W-{order.Id}");
+
+        Assert.Equal(ShipNotifyResult.NothingShipped, await ProcessAsync(sp, xml));
+        Assert.Equal(ShipNotifyResult.Success, await ProcessAsync(sp, xml.Replace("<ItemDetail></ItemDetail>", "")));
+        Assert.Equal(new Dictionary<int, int> { [shoes.Id] = 2, [bottle.Id] = 1 }, Items(sp, Assert.Single(Shipments(sp, order))));
+        Assert.Equal(ShippingStatus.Shipped, order.ShippingStatus);
+    });
+
     [Theory]
+    [InlineData(" ")]
     [InlineData("<ShipNotice><OrderID>1</OrderID>")]
     [InlineData("<Order><OrderID>1</OrderID></Order>")]
     public async Task BadXmlIsNoShipNotice(string xml) =>

@@ -117,7 +117,7 @@ public partial class ShipStationConnectorController : BasePluginController
 
             if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(bodyJson) && !_shipStationShipNotifyService.TryParseShipNotice(bodyJson, out shipNotice))
             {
-                if (_debugMode) await DebugInfo("Store {currentStore.Id}: FAILED to parse shipnotice xml");
+                if (_debugMode) await DebugInfo($"Store {currentStore.Id}: FAILED to parse shipnotice xml");
 
                 return ApiContent(StatusCodes.Status400BadRequest, "Bad Request");
             }
@@ -151,7 +151,7 @@ public partial class ShipStationConnectorController : BasePluginController
 
         if (!actionName.Equals(Role.Export, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (_debugMode) await DebugInfo("Store {currentStore.Id}: NOT_EXPORT_ACTION");
+            if (_debugMode) await DebugInfo($"Store {currentStore.Id}: NOT_EXPORT_ACTION");
 
             return ApiContent(StatusCodes.Status400BadRequest, "Invalid Action");
         }
@@ -193,6 +193,6 @@ public partial class ShipStationConnectorController : BasePluginController
         if (_debugMode)
             await DebugInfo("Response: " + response);
 
-        return Content(response, MimeTypes.ApplicationXhtmlXml, Encoding.UTF8);
+        return Content(response, MimeTypes.ApplicationXml, Encoding.UTF8);
     }
 }

@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Domain
 
         public string ApiOrderStatus => Status switch
         {
-            ShipStationOrderStatus.Unpaid => "cancelled",
+            ShipStationOrderStatus.Unpaid => "pending",
             ShipStationOrderStatus.Paid => "processing",
             ShipStationOrderStatus.Shipped => "completed",
             ShipStationOrderStatus.Cancelled => "refunded",

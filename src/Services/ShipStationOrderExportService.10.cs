@@ -105,7 +105,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     var paymentTransactionInfo = o.CaptureTransactionId ?? o.AuthorizationTransactionId;
 
                     notes.Add($"Payment method: {paymentMethod}, status: {o.PaymentStatus}" +
-                              $"{(string.IsNullOrEmpty(paymentTransactionInfo) ? string.Empty : $" (transaction: {paymentTransactionInfo}")}");
+                              $"{(string.IsNullOrEmpty(paymentTransactionInfo) ? string.Empty : $" (transaction: {paymentTransactionInfo})")}");
                 }
 
                 if (settings.IncludeAdminNotesInInternalNotes)

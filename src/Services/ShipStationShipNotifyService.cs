@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
         {
             shipNotice = null;
             if (string.IsNullOrWhiteSpace(xml))
-                return true;
+                return false;
 
             var settings = new XmlReaderSettings
             {
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                 ShipDateUtc = ParseUtcDate(GetElementValue(root, "ShipDate")),
                 LabelCreateDateUtc = ParseUtcDate(GetElementValue(root, "LabelCreateDate")),
                 ShippingCost = ParseDecimal(GetElementValue(root, "ShippingCost")),
-                HasItemDetail = true
+                HasItemDetail = root.Element("ItemDetail") != null
             };
 
             foreach (var item in root.Element("ItemDetail")?.Elements("ItemDetailItem") ?? Enumerable.Empty<XElement>())

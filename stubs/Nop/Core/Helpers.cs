@@ -29,7 +29,7 @@ public static class CommonHelper
 
 public static class MimeTypes
 {
-    public const string ApplicationXhtmlXml = "application/xhtml+xml";
+    public const string ApplicationXml = "application/xml";
 }
 
 public interface IPagedList<T> : IList<T>
