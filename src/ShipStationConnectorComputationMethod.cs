@@ -32,7 +32,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
     private readonly IStoreContext _storeContext;
 
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _customLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public ShipStationConnectorComputationMethod(ILogger logger,
         ISettingService settingService,
@@ -40,7 +40,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
         IScheduleTaskService scheduleTaskService,
         IWebHelper webHelper,
         IStoreContext storeContext,
-        ZENDATRALogger fnsLogger,
+        ZENDATRALogger zendatraLogger,
         ShipStationConnectorSettings shipStationSettings)
     {
         _logger = logger;
@@ -51,20 +51,20 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
         _webHelper = webHelper;
 
         _showDebugInfo = shipStationSettings.showDebugInfo;
-        _customLogger = fnsLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     /// <summary>
     /// Debug messages in request for live rates.
     /// </summary>
     /// <param name="message">  message</param>
-    private async Task CustomLog(string message)
+    private async Task LogDebugMessageAsync(string message)
     {
         if (_showDebugInfo)
         {
-            if (_customLogger != null)
+            if (_zendatraLogger != null)
             {
-                await _customLogger.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
     }
@@ -136,7 +136,7 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
             // Log the message.
             if (_showDebugInfo)
             {
-                await CustomLog("Exception: " + ex.Message + " \n\n  JSON:");
+                await LogDebugMessageAsync("Exception: " + ex.Message + " \n\n  JSON:");
             }
             await _logger.ErrorAsync($"{ShipStationConnectorDefaults.SystemName}: {ex.Message}", ex);
 

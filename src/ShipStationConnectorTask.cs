@@ -23,7 +23,7 @@ public class ShipStationConnectorTask : IScheduleTask
     {
         try
         {
-            var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
+            var pluginDescriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(ShipStationConnectorDefaults.SystemName, LoadPluginsMode.InstalledOnly);
 
             if (pluginDescriptor == null || !pluginDescriptor.Installed)
                 return;

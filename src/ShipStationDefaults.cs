@@ -17,14 +17,6 @@ public static class ShipStationConnectorDefaults
 }
 
 /// <summary>
-/// The plugin's system name as the controller, task and event consumer name it.
-/// </summary>
-public static class PluginLog
-{
-    public const string SystemName = ShipStationConnectorDefaults.SystemName;
-}
-
-/// <summary>
 /// Cache keys and prefixes (under ModelCacheEventConsumer.ShipStation_Pattern_PrefixCacheKey).
 /// </summary>
 public static class ShipStationDefaults
@@ -57,10 +49,10 @@ public static class ShipStationSyncShippingStatusTask
 /// <summary>
 /// Query names and action values of the ShipStation custom store endpoint.
 /// </summary>
-public static class Role
+public static class StoreConnectorQuery
 {
     public const string Action = "action";
-    public const string Post = "shipnotify";
+    public const string ShipNotify = "shipnotify";
     public const string Export = "export";
     public const string StartDate = "start_date";
     public const string EndDate = "end_date";

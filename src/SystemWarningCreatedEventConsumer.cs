@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation
             eventMessage.SystemWarnings.Add(new SystemWarningModel
             {
                 Level = SystemWarningLevel.CopyrightRemovalKey,
-                Text = PluginLog.SystemName + new StringBuilder("").ToString() + msg,
+                Text = ShipStationConnectorDefaults.SystemName + new StringBuilder("").ToString() + msg,
                 DontEncode = true
             });
         }

@@ -9,7 +9,7 @@ public class ConfigureTests(HostFixture fixture)
     private const string Service = "stamps_com.||.||.||.usps_priority_mail";
 
     private Task<bool> RateMethodActiveAsync() => fixture.InScopeAsync(async sp =>
-        (await fixture.Get<ISettingService>(sp).LoadSettingAsync<ShippingSettings>()).ActiveShippingRateComputationMethodSystemNames?.Contains(PluginLog.SystemName) == true);
+        (await fixture.Get<ISettingService>(sp).LoadSettingAsync<ShippingSettings>()).ActiveShippingRateComputationMethodSystemNames?.Contains(ShipStationConnectorDefaults.SystemName) == true);
 
     private Task<HttpResponseMessage> SaveFormAsync(ShipStationConnectorSettings s, bool enabled) => fixture.PostFormAsync("Configure",
         ("Enabled", enabled.ToString()), ("ApiKey", s.ApiKey), ("ApiSecret", s.ApiSecret), ("ApiKeyV2", s.ApiKeyV2), ("UserName", s.UserName),

@@ -20,7 +20,7 @@ public class LicenceTests(HostFixture fixture)
 
         var warnings = new List<SystemWarningModel>();
         await fixture.InScopeAsync(sp => fixture.Get<IEventPublisher>(sp).PublishAsync(new SystemWarningCreatedEvent(warnings)));
-        Assert.Equal(PluginLog.SystemName + LicenceServerApp.RefusalMessage, Assert.Single(warnings).Text);
+        Assert.Equal(ShipStationConnectorDefaults.SystemName + LicenceServerApp.RefusalMessage, Assert.Single(warnings).Text);
     }
 
     // the refusal shows on the page the action redirects to, beside the page's own licence message

@@ -21,7 +21,7 @@ public class ShipStationApiClient : IShipStationApiClient
     #region Fields
 
     private readonly IHttpClientFactory _httpClientFactory;
-    private readonly ZENDATRALogger _logger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
 
@@ -30,7 +30,7 @@ public class ShipStationApiClient : IShipStationApiClient
     public ShipStationApiClient(IHttpClientFactory httpClientFactory, ZENDATRALogger zendatraLogger)
     {
         _httpClientFactory = httpClientFactory;
-        _logger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     #endregion
@@ -42,10 +42,10 @@ public class ShipStationApiClient : IShipStationApiClient
         if (!settings.showDebugInfo)
             return;
 
-        if (_logger == null)
+        if (_zendatraLogger == null)
             return;
 
-        await _logger.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
     private static HttpRequestMessage CreateRequest(HttpMethod method, ShipStationApiVersion apiVersion, string path, string json, ShipStationConnectorSettings settings)

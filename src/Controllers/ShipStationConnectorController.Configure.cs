@@ -53,7 +53,7 @@ public partial class ShipStationConnectorController : BasePluginController
             {
                 storeLocation = (await _storeService.GetStoreByIdAsync(activeStoreScopeConfigurationAsync)).Url.Trim();
             }
-            IShippingRateComputationMethod shippingRateComputationMethod = await _shippingPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName);
+            IShippingRateComputationMethod shippingRateComputationMethod = await _shippingPluginManager.LoadPluginBySystemNameAsync(ShipStationConnectorDefaults.SystemName);
             ConfigureModel model = new ConfigureModel
             {
                 Enabled = _shippingPluginManager.IsPluginActive(shippingRateComputationMethod),

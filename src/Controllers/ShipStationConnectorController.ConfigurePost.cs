@@ -44,16 +44,16 @@ public partial class ShipStationConnectorController : BasePluginController
             shippingSettings.ActiveShippingRateComputationMethodSystemNames = new List<string>();
         }
         var activeShippingMethodSystemNames = shippingSettings.ActiveShippingRateComputationMethodSystemNames;
-        var enabled = activeShippingMethodSystemNames.Contains(PluginLog.SystemName);
+        var enabled = activeShippingMethodSystemNames.Contains(ShipStationConnectorDefaults.SystemName);
         if (model.Enabled != enabled)
         {
             if (model.Enabled)
             {
-                activeShippingMethodSystemNames.Add(PluginLog.SystemName);
+                activeShippingMethodSystemNames.Add(ShipStationConnectorDefaults.SystemName);
             }
             else
             {
-                activeShippingMethodSystemNames.RemoveAll(name => name == PluginLog.SystemName);
+                activeShippingMethodSystemNames.RemoveAll(name => name == ShipStationConnectorDefaults.SystemName);
             }
 
             await _settingService.SaveSettingAsync(shippingSettings, x => x.ActiveShippingRateComputationMethodSystemNames);

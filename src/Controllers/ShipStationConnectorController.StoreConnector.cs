@@ -27,7 +27,7 @@ public partial class ShipStationConnectorController : BasePluginController
         {
             if (_debugMode)
             {
-                await DebugInfo($"Store {currentStore.Id}: AUTH FAILED - method={Request.Method}, query={_webHelper.QueryString<string>(Role.Action)}");
+                await DebugInfo($"Store {currentStore.Id}: AUTH FAILED - method={Request.Method}, query={_webHelper.QueryString<string>(StoreConnectorQuery.Action)}");
             }
 
             return ApiContent(StatusCodes.Status401Unauthorized, "Authentication Failed");
@@ -107,11 +107,11 @@ public partial class ShipStationConnectorController : BasePluginController
             await DebugInfo(sb.ToString());
         }
 
-        var actionName = _webHelper.QueryString<string>(Role.Action) ?? string.Empty;
+        var actionName = _webHelper.QueryString<string>(StoreConnectorQuery.Action) ?? string.Empty;
 
         if (_debugMode) await DebugInfo("action=" + actionName);
 
-        if (actionName.Equals(Role.Post, StringComparison.InvariantCultureIgnoreCase))
+        if (actionName.Equals(StoreConnectorQuery.ShipNotify, StringComparison.InvariantCultureIgnoreCase))
         {
             ShipNotice? shipNotice = null;
 
@@ -149,7 +149,7 @@ public partial class ShipStationConnectorController : BasePluginController
             };
         }
 
-        if (!actionName.Equals(Role.Export, StringComparison.InvariantCultureIgnoreCase))
+        if (!actionName.Equals(StoreConnectorQuery.Export, StringComparison.InvariantCultureIgnoreCase))
         {
             if (_debugMode) await DebugInfo($"Store {currentStore.Id}: NOT_EXPORT_ACTION");
 
@@ -157,9 +157,9 @@ public partial class ShipStationConnectorController : BasePluginController
         }
 
         //export orders and return to ShipStation
-        var startDateValue = _webHelper.QueryString<string>(Role.StartDate);
-        var endDateValue = _webHelper.QueryString<string>(Role.EndDate);
-        var page = _webHelper.QueryString<int>(Role.Page);
+        var startDateValue = _webHelper.QueryString<string>(StoreConnectorQuery.StartDate);
+        var endDateValue = _webHelper.QueryString<string>(StoreConnectorQuery.EndDate);
+        var page = _webHelper.QueryString<int>(StoreConnectorQuery.Page);
 
         if (_debugMode)
             await DebugInfo($"export startDateValue={startDateValue} endDateValue={endDateValue} page={page}");

@@ -67,8 +67,8 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 
         private async Task DebugInfo(string message)
         {
-            if (_debugMode && _ZENDATRALogger != null)
-                await _ZENDATRALogger.LogMessageAsync(message);
+            if (_debugMode && _zendatraLogger != null)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task<bool> IsCurrentVendorAsync()

@@ -100,7 +100,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 
         private bool _debugMode;
         private readonly TestDataPlugin _TestData;
-        private readonly ZENDATRALogger _ZENDATRALogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         public ShipStationConnectorController(
             IShippingPluginManager shippingPluginManager,
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             _staticCacheManager = staticCacheManager;
             _TestData = testData;
             _debugMode = shipStationSettings.showDebugInfo;
-            _ZENDATRALogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         private async Task ManageSettingError(string message)
@@ -282,7 +282,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
                 return false;
             }
 
-            _ZENDATRALogger.Debug(_ZENDATRALogger.GetPrefix() + _TestData.GetDebug());
+            _zendatraLogger.Debug(_zendatraLogger.GetPrefix() + _TestData.GetDebug());
             if (!_TestData.HasErrors())
             {
                 return false;
@@ -366,7 +366,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
                 return AccessDeniedView();
 
-            _ZENDATRALogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
 
             // Redirect to refresh the page after clearing the log file
             return RedirectToAction(nameof(Configure), "ShipStationConnector", new { area = AreaNames.ADMIN });
@@ -379,11 +379,11 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             if (!await _nopVersionAdapter.AuthorizeAsync(ShipStationPermission.ManageShippingSettings))
                 return AccessDeniedView();
 
-            var data = await _ZENDATRALogger.ReadAllBytesAsync();
+            var data = await _zendatraLogger.ReadAllBytesAsync();
 
             if (data is not null)
             {
-                var filename = _fileProvider.GetFileName(_ZENDATRALogger.GetLogFilePath());
+                var filename = _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath());
                 return File(data, MediaTypeNames.Text.Plain, filename);
             }
             else

@@ -27,9 +27,9 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
         /// <param name="message">Message</param>
         private async Task LogToFileAsync(ShipStationConnectorSettings settings, string message)
         {
-            if (settings.showDebugInfo && _loggerFactory != null)
+            if (settings.showDebugInfo && _zendatraLogger != null)
             {
-                await _loggerFactory.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 

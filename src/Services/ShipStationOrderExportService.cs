@@ -84,7 +84,6 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     private readonly MeasureSettings _measureSettings;
     private readonly MediaSettings _mediaSettings;
     private readonly ZENDATRALogger _zendatraLogger;
-    private ZENDATRALogger _loggerFactory => _zendatraLogger;
 
     #endregion
 
