@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using MelveVo.Plugin.Shipping.ShipStation.Components;
+using MelveVo.Plugin.Shipping.ShipStation.Constants;
 using MelveVo.Plugin.Shipping.ShipStation.Domain;
 using MelveVo.Plugin.Shipping.ShipStation.Infrastructure;
 using MelveVo.Plugin.Shipping.ShipStation.Models;
@@ -45,13 +46,12 @@ public partial class ShipStationConnectorController : BasePluginController
         else
         {
             await InstallLocaleResources.UpdateAsync();
-            int activeStoreScopeConfigurationAsync = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-            ShipStationConnectorSettings settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(activeStoreScopeConfigurationAsync);
-            IWebHelper webHelper = _webHelper;
-            string storeLocation = webHelper.GetStoreLocation();
-            if (activeStoreScopeConfigurationAsync > 0)
+            int storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            ShipStationConnectorSettings settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeScope);
+            string storeLocation = _webHelper.GetStoreLocation();
+            if (storeScope > 0)
             {
-                storeLocation = (await _storeService.GetStoreByIdAsync(activeStoreScopeConfigurationAsync)).Url.Trim();
+                storeLocation = (await _storeService.GetStoreByIdAsync(storeScope)).Url.Trim();
             }
             IShippingRateComputationMethod shippingRateComputationMethod = await _shippingPluginManager.LoadPluginBySystemNameAsync(ShipStationConnectorDefaults.SystemName);
             ConfigureModel model = new ConfigureModel
@@ -61,114 +61,97 @@ public partial class ShipStationConnectorController : BasePluginController
                 ApiSecret = settings.ApiSecret,
                 ApiKeyV2 = settings.ApiKeyV2,
                 PackingPackageVolume = settings.PackingPackageVolume,
-                PackingType = Convert.ToInt32(settings.PackingType),
+                PackingType = (int)settings.PackingType,
                 PackingTypeValues = await settings.PackingType.ToSelectListAsync(),
                 PassDimensions = settings.PassDimensions,
                 CarrierNameInDescription = settings.CarrierNameInDescription,
-                ActiveStoreScopeConfiguration = activeStoreScopeConfigurationAsync,
+                ActiveStoreScopeConfiguration = storeScope,
                 UserName = settings.UserName,
                 Password = settings.Password,
-                WebhookURL = storeLocation.TrimEnd('/') + "/Plugins/ShipStationConnector/Webhook"
+                WebhookURL = storeLocation.TrimEnd('/') + "/" + ShipStationConst.ROUTE_PATH
             };
-            ConfigureModel configureModel4 = model;
-            configureModel4.showDebugInfo = settings.showDebugInfo;
-            configureModel4.SerialNumber = settings.SerialNumber;
-            configureModel4.EnableCheckingDeliveryStatus = settings.EnableCheckingDeliveryStatus;
-            configureModel4.OverwriteShippingMethod = settings.OverwriteShippingMethod;
-            configureModel4.NotifyCustomerMode = Convert.ToInt32(settings.NotifyCustomerMode);
-            configureModel4.NotifyCustomerModeValues = await settings.NotifyCustomerMode.ToSelectListAsync();
-            configureModel4.TreatCollectionPointAsDelivered = settings.TreatCollectionPointAsDelivered;
-            configureModel4.DeliveryCheckMaxAgeDays = ((settings.DeliveryCheckMaxAgeDays > 0) ? settings.DeliveryCheckMaxAgeDays : 30);
-            configureModel4.DeliveryCheckMinAgeDays = ((settings.DeliveryCheckMinAgeDays >= 0) ? settings.DeliveryCheckMinAgeDays : 1);
-            configureModel4.RatesCacheTime = (((settings.RatesCacheTime >= 0) ? (await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.RatesCacheTime))
-                            : false) ? settings.RatesCacheTime : 30);
-            var enumerable = settings.CarrierDomesticServicesOffered?.Split(new char[1] { ':' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate (string idValue)
+            model.showDebugInfo = settings.showDebugInfo;
+            model.SerialNumber = settings.SerialNumber;
+            model.EnableCheckingDeliveryStatus = settings.EnableCheckingDeliveryStatus;
+            model.OverwriteShippingMethod = settings.OverwriteShippingMethod;
+            model.NotifyCustomerMode = (int)settings.NotifyCustomerMode;
+            model.NotifyCustomerModeValues = await settings.NotifyCustomerMode.ToSelectListAsync();
+            model.TreatCollectionPointAsDelivered = settings.TreatCollectionPointAsDelivered;
+            model.DeliveryCheckMaxAgeDays = settings.DeliveryCheckMaxAgeDays > 0 ? settings.DeliveryCheckMaxAgeDays : 30;
+            model.DeliveryCheckMinAgeDays = settings.DeliveryCheckMinAgeDays >= 0 ? settings.DeliveryCheckMinAgeDays : 1;
+            model.RatesCacheTime = settings.RatesCacheTime >= 0 && await _settingService.SettingExistsAsync(settings, x => x.RatesCacheTime)
+                            ? settings.RatesCacheTime : 30;
+            List<string> selectedDomesticServices = settings.CarrierDomesticServicesOffered?.Split(':', StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim('[', ']')).ToList() ?? new List<string>();
+            List<string> selectedInternationalServices = settings.CarrierInternationalServicesOffered?.Split(':', StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim('[', ']')).ToList() ?? new List<string>();
+            List<string> selectedDomesticPackages = settings.CarrierDomesticPackagesOffered?.Split(':', StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim('[', ']')).ToList() ?? new List<string>();
+            List<string> selectedInternationalPackages = settings.CarrierInternationalPackagesOffered?.Split(':', StringSplitOptions.RemoveEmptyEntries).Select(idValue => idValue.Trim('[', ']')).ToList() ?? new List<string>();
+            foreach (CarrierService service in await _shipStationService.GetCarrierServicesAsync(storeScope))
             {
-                return idValue.Trim(new char[2] { '[', ']' });
-            });
-            List<string> list = enumerable?.ToList() ?? new List<string>();
-            enumerable = settings.CarrierInternationalServicesOffered?.Split(new char[1] { ':' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate (string idValue)
-            {
-                return idValue.Trim(new char[2] { '[', ']' });
-            });
-            List<string> availableSelectedCarrierServices = enumerable?.ToList() ?? new List<string>();
-            var enumerable2 = settings.CarrierDomesticPackagesOffered?.Split(new char[1] { ':' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate (string idValue)
-            {
-                return idValue.Trim(new char[2] { '[', ']' });
-            });
-            List<string> list2 = enumerable2?.ToList() ?? new List<string>();
-            enumerable = settings.CarrierInternationalPackagesOffered?.Split(new char[1] { ':' }, StringSplitOptions.RemoveEmptyEntries).Select(delegate (string idValue)
-            {
-                return idValue.Trim(new char[2] { '[', ']' });
-            });
-            List<string> availableSelectedCarrierPackages = enumerable?.ToList() ?? new List<string>();
-            foreach (CarrierService current in await _shipStationService.GetCarrierServicesAsync(activeStoreScopeConfigurationAsync))
-            {
-                string value = current.CarrierCode + ".||.||.||." + current.Code;
-                string text = current.CarrierName + " - " + current.Name;
-                if (current.Domestic)
+                string value = service.CarrierCode + ".||.||.||." + service.Code;
+                string text = service.CarrierName + " - " + service.Name;
+                if (service.Domestic)
                 {
-                    configureModel4.AvailableDomesticCarrierServices.Add((new SelectListItem(text, value)
+                    model.AvailableDomesticCarrierServices.Add(new SelectListItem(text, value)
                     {
-                        Selected = list.Contains(value)
-                    }));
+                        Selected = selectedDomesticServices.Contains(value)
+                    });
                 }
-                if (current.International)
+                if (service.International)
                 {
-                    configureModel4.AvailableInternationalCarrierServices.Add((new SelectListItem(text, value)
+                    model.AvailableInternationalCarrierServices.Add(new SelectListItem(text, value)
                     {
-                        Selected = availableSelectedCarrierServices.Contains(value)
-                    }));
+                        Selected = selectedInternationalServices.Contains(value)
+                    });
                 }
             }
-            foreach (CarrierPackage current2 in await _shipStationService.GetCarrierPackagesAsync(activeStoreScopeConfigurationAsync))
+            foreach (CarrierPackage package in await _shipStationService.GetCarrierPackagesAsync(storeScope))
             {
-                string value2 = current2.CarrierCode + ".||.||.||." + current2.Code;
-                string text2 = current2.CarrierName + " - " + current2.Name;
-                if (current2.Domestic)
+                string value = package.CarrierCode + ".||.||.||." + package.Code;
+                string text = package.CarrierName + " - " + package.Name;
+                if (package.Domestic)
                 {
-                    configureModel4.AvailableDomesticCarrierPackages.Add((new SelectListItem(text2, value2)
+                    model.AvailableDomesticCarrierPackages.Add(new SelectListItem(text, value)
                     {
-                        Selected = list2.Contains(value2)
-                    }));
+                        Selected = selectedDomesticPackages.Contains(value)
+                    });
                 }
-                if (current2.International)
+                if (package.International)
                 {
-                    configureModel4.AvailableInternationalCarrierPackages.Add((new SelectListItem(text2, value2)
+                    model.AvailableInternationalCarrierPackages.Add(new SelectListItem(text, value)
                     {
-                        Selected = availableSelectedCarrierPackages.Contains(value2)
-                    }));
+                        Selected = selectedInternationalPackages.Contains(value)
+                    });
                 }
             }
-            await PrepareSelectedCarrierItemsAsync(configureModel4.AvailableDomesticCarrierServices, list);
-            await PrepareSelectedCarrierItemsAsync(configureModel4.AvailableInternationalCarrierServices, availableSelectedCarrierServices);
-            await PrepareSelectedCarrierItemsAsync(configureModel4.AvailableDomesticCarrierPackages, list2);
-            await PrepareSelectedCarrierItemsAsync(configureModel4.AvailableInternationalCarrierPackages, availableSelectedCarrierPackages);
-            if (activeStoreScopeConfigurationAsync > 0)
+            await PrepareSelectedCarrierItemsAsync(model.AvailableDomesticCarrierServices, selectedDomesticServices);
+            await PrepareSelectedCarrierItemsAsync(model.AvailableInternationalCarrierServices, selectedInternationalServices);
+            await PrepareSelectedCarrierItemsAsync(model.AvailableDomesticCarrierPackages, selectedDomesticPackages);
+            await PrepareSelectedCarrierItemsAsync(model.AvailableInternationalCarrierPackages, selectedInternationalPackages);
+            if (storeScope > 0)
             {
-                configureModel4.ApiKey_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.ApiKey, activeStoreScopeConfigurationAsync);
-                configureModel4.ApiSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.ApiSecret, activeStoreScopeConfigurationAsync);
-                configureModel4.ApiKeyV2_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.ApiKeyV2, activeStoreScopeConfigurationAsync);
-                configureModel4.PackingPackageVolume_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.PackingPackageVolume, activeStoreScopeConfigurationAsync);
-                configureModel4.PackingType_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.PackingType, activeStoreScopeConfigurationAsync);
-                configureModel4.PassDimensions_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.PassDimensions, activeStoreScopeConfigurationAsync);
-                configureModel4.Password_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.Password, activeStoreScopeConfigurationAsync);
-                configureModel4.UserName_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.UserName, activeStoreScopeConfigurationAsync);
-                configureModel4.EnableCheckingDeliveryStatus_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.EnableCheckingDeliveryStatus, activeStoreScopeConfigurationAsync);
-                configureModel4.OverwriteShippingMethod_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.OverwriteShippingMethod, activeStoreScopeConfigurationAsync);
-                configureModel4.NotifyCustomerMode_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.NotifyCustomerMode, activeStoreScopeConfigurationAsync);
-                configureModel4.TreatCollectionPointAsDelivered_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.TreatCollectionPointAsDelivered, activeStoreScopeConfigurationAsync);
-                configureModel4.DeliveryCheckMaxAgeDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.DeliveryCheckMaxAgeDays, activeStoreScopeConfigurationAsync);
-                configureModel4.DeliveryCheckMinAgeDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.DeliveryCheckMinAgeDays, activeStoreScopeConfigurationAsync);
-                configureModel4.RatesCacheTime_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.RatesCacheTime, activeStoreScopeConfigurationAsync);
-                configureModel4.CarrierNameInDescription_OverrideForStore = await _settingService.SettingExistsAsync(settings, (ShipStationConnectorSettings x) => x.CarrierNameInDescription, activeStoreScopeConfigurationAsync);
+                model.ApiKey_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ApiKey, storeScope);
+                model.ApiSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ApiSecret, storeScope);
+                model.ApiKeyV2_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ApiKeyV2, storeScope);
+                model.PackingPackageVolume_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.PackingPackageVolume, storeScope);
+                model.PackingType_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.PackingType, storeScope);
+                model.PassDimensions_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.PassDimensions, storeScope);
+                model.Password_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Password, storeScope);
+                model.UserName_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.UserName, storeScope);
+                model.EnableCheckingDeliveryStatus_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.EnableCheckingDeliveryStatus, storeScope);
+                model.OverwriteShippingMethod_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.OverwriteShippingMethod, storeScope);
+                model.NotifyCustomerMode_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.NotifyCustomerMode, storeScope);
+                model.TreatCollectionPointAsDelivered_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.TreatCollectionPointAsDelivered, storeScope);
+                model.DeliveryCheckMaxAgeDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DeliveryCheckMaxAgeDays, storeScope);
+                model.DeliveryCheckMinAgeDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DeliveryCheckMinAgeDays, storeScope);
+                model.RatesCacheTime_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RatesCacheTime, storeScope);
+                model.CarrierNameInDescription_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CarrierNameInDescription, storeScope);
             }
-            await GetBaseData(configureModel4, settings, activeStoreScopeConfigurationAsync);
-            configureModel4.LicenseStatus = await _TestData.GetLicenseStatusAsync();
-            configureModel4.TrialPeriodEnd = _TestData.GetTrialPeriodEnd();
-            configureModel4.StoreUrl = await _TestData.GetStoreUrlAsync();
+            await GetBaseData(model, settings, storeScope);
+            model.LicenseStatus = await _TestData.GetLicenseStatusAsync();
+            model.TrialPeriodEnd = _TestData.GetTrialPeriodEnd();
+            model.StoreUrl = await _TestData.GetStoreUrlAsync();
             await CheckLicense();
-            result = View(GetViewPath("Configure"), configureModel4);
+            result = View(GetViewPath("Configure"), model);
         }
         return result;
     }

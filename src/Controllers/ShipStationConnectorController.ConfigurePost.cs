@@ -36,7 +36,7 @@ public partial class ShipStationConnectorController : BasePluginController
 
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-        var existedModel = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeScope);
 
         var shippingSettings = await _settingService.LoadSettingAsync<ShippingSettings>();
         if (shippingSettings.ActiveShippingRateComputationMethodSystemNames == null)
@@ -60,75 +60,75 @@ public partial class ShipStationConnectorController : BasePluginController
         }
 
         // clear the token cache when changing credentials
-        if (existedModel.ApiKey != model.ApiKey || existedModel.ApiSecret != model.ApiSecret)
+        if (settings.ApiKey != model.ApiKey || settings.ApiSecret != model.ApiSecret)
             await _staticCacheManager.RemoveByPrefixAsync(ShipStationDefaults.ShipStationTokenPrefix);
         else
             await _staticCacheManager.RemoveByPrefixAsync(ShipStationDefaults.ShipStationPrefix);
 
-        existedModel.ApiKey = model.ApiKey;
-        existedModel.ApiSecret = model.ApiSecret;
-        existedModel.ApiKeyV2 = model.ApiKeyV2;
-        existedModel.PackingPackageVolume = model.PackingPackageVolume;
-        existedModel.PackingType = (PackingType)model.PackingType;
-        existedModel.PassDimensions = model.PassDimensions;
-        existedModel.Password = model.Password;
-        existedModel.UserName = model.UserName;
-        existedModel.showDebugInfo = model.showDebugInfo;
-        existedModel.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
-        existedModel.EnableCheckingDeliveryStatus = model.EnableCheckingDeliveryStatus;
-        existedModel.OverwriteShippingMethod = model.OverwriteShippingMethod;
-        existedModel.NotifyCustomerMode = (NotifyCustomerMode)model.NotifyCustomerMode;
-        existedModel.TreatCollectionPointAsDelivered = model.TreatCollectionPointAsDelivered;
-        existedModel.DeliveryCheckMaxAgeDays = model.DeliveryCheckMaxAgeDays;
-        existedModel.DeliveryCheckMinAgeDays = model.DeliveryCheckMinAgeDays;
-        existedModel.RatesCacheTime = model.RatesCacheTime > 0 ? model.RatesCacheTime : 0;
-        existedModel.CarrierNameInDescription = model.CarrierNameInDescription;
+        settings.ApiKey = model.ApiKey;
+        settings.ApiSecret = model.ApiSecret;
+        settings.ApiKeyV2 = model.ApiKeyV2;
+        settings.PackingPackageVolume = model.PackingPackageVolume;
+        settings.PackingType = (PackingType)model.PackingType;
+        settings.PassDimensions = model.PassDimensions;
+        settings.Password = model.Password;
+        settings.UserName = model.UserName;
+        settings.showDebugInfo = model.showDebugInfo;
+        settings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? "" : model.SerialNumber.Trim();
+        settings.EnableCheckingDeliveryStatus = model.EnableCheckingDeliveryStatus;
+        settings.OverwriteShippingMethod = model.OverwriteShippingMethod;
+        settings.NotifyCustomerMode = (NotifyCustomerMode)model.NotifyCustomerMode;
+        settings.TreatCollectionPointAsDelivered = model.TreatCollectionPointAsDelivered;
+        settings.DeliveryCheckMaxAgeDays = model.DeliveryCheckMaxAgeDays;
+        settings.DeliveryCheckMinAgeDays = model.DeliveryCheckMinAgeDays;
+        settings.RatesCacheTime = model.RatesCacheTime > 0 ? model.RatesCacheTime : 0;
+        settings.CarrierNameInDescription = model.CarrierNameInDescription;
 
-        await _settingService.SaveSettingAsync(existedModel, x => x.showDebugInfo);
-        await _settingService.SaveSettingAsync(existedModel, x => x.SerialNumber);
+        await _settingService.SaveSettingAsync(settings, x => x.showDebugInfo);
+        await _settingService.SaveSettingAsync(settings, x => x.SerialNumber);
 
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.ApiKey, model.ApiKey_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.ApiSecret, model.ApiSecret_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.ApiKeyV2, model.ApiKeyV2_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.PackingPackageVolume, model.PackingPackageVolume_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.PackingType, model.PackingType_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.PassDimensions, model.PassDimensions_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.Password, model.Password_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.UserName, model.UserName_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.EnableCheckingDeliveryStatus, model.EnableCheckingDeliveryStatus_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.OverwriteShippingMethod, model.OverwriteShippingMethod_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.NotifyCustomerMode, model.NotifyCustomerMode_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.TreatCollectionPointAsDelivered, model.TreatCollectionPointAsDelivered_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.DeliveryCheckMaxAgeDays, model.DeliveryCheckMaxAgeDays_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.DeliveryCheckMinAgeDays, model.DeliveryCheckMinAgeDays_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.RatesCacheTime, model.RatesCacheTime_OverrideForStore, storeScope, false);
-        await _settingService.SaveSettingOverridablePerStoreAsync(existedModel, x => x.CarrierNameInDescription, model.CarrierNameInDescription_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiKey, model.ApiKey_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiSecret, model.ApiSecret_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiKeyV2, model.ApiKeyV2_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.PackingPackageVolume, model.PackingPackageVolume_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.PackingType, model.PackingType_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.PassDimensions, model.PassDimensions_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.Password, model.Password_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.UserName, model.UserName_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.EnableCheckingDeliveryStatus, model.EnableCheckingDeliveryStatus_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OverwriteShippingMethod, model.OverwriteShippingMethod_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.NotifyCustomerMode, model.NotifyCustomerMode_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.TreatCollectionPointAsDelivered, model.TreatCollectionPointAsDelivered_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.DeliveryCheckMaxAgeDays, model.DeliveryCheckMaxAgeDays_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.DeliveryCheckMinAgeDays, model.DeliveryCheckMinAgeDays_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.RatesCacheTime, model.RatesCacheTime_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.CarrierNameInDescription, model.CarrierNameInDescription_OverrideForStore, storeScope, false);
 
-        await UpdateShipStationSettingsAsync(existedModel, model, storeScope);
+        await UpdateShipStationSettingsAsync(settings, model, storeScope);
 
         if (model.CheckedDomesticCarrierServices != null && model.CheckedDomesticCarrierServices.Any())
-            existedModel.CarrierDomesticServicesOffered = string.Join(':', model.CheckedDomesticCarrierServices.Select(service => string.Concat("", service, "")));
+            settings.CarrierDomesticServicesOffered = string.Join(':', model.CheckedDomesticCarrierServices.Select(service => string.Concat("", service, "")));
         else
-            existedModel.CarrierDomesticServicesOffered = "";
-        await _settingService.SaveSettingAsync(existedModel, x => x.CarrierDomesticServicesOffered, storeScope, false);
+            settings.CarrierDomesticServicesOffered = "";
+        await _settingService.SaveSettingAsync(settings, x => x.CarrierDomesticServicesOffered, storeScope, false);
 
         if (model.CheckedInternationalCarrierServices != null && model.CheckedInternationalCarrierServices.Any())
-            existedModel.CarrierInternationalServicesOffered = string.Join(':', model.CheckedInternationalCarrierServices.Select(service => string.Concat("", service, "")));
+            settings.CarrierInternationalServicesOffered = string.Join(':', model.CheckedInternationalCarrierServices.Select(service => string.Concat("", service, "")));
         else
-            existedModel.CarrierInternationalServicesOffered = "";
-        await _settingService.SaveSettingAsync(existedModel, x => x.CarrierInternationalServicesOffered, storeScope, false);
+            settings.CarrierInternationalServicesOffered = "";
+        await _settingService.SaveSettingAsync(settings, x => x.CarrierInternationalServicesOffered, storeScope, false);
 
         if (model.CheckedDomesticCarrierPackages != null && model.CheckedDomesticCarrierPackages.Any())
-            existedModel.CarrierDomesticPackagesOffered = string.Join(':', model.CheckedDomesticCarrierPackages.Select(service => string.Concat("", service, "")));
+            settings.CarrierDomesticPackagesOffered = string.Join(':', model.CheckedDomesticCarrierPackages.Select(service => string.Concat("", service, "")));
         else
-            existedModel.CarrierDomesticPackagesOffered = "";
-        await _settingService.SaveSettingAsync(existedModel, x => x.CarrierDomesticPackagesOffered, storeScope, false);
+            settings.CarrierDomesticPackagesOffered = "";
+        await _settingService.SaveSettingAsync(settings, x => x.CarrierDomesticPackagesOffered, storeScope, false);
 
         if (model.CheckedInternationalCarrierPackages != null && model.CheckedInternationalCarrierPackages.Any())
-            existedModel.CarrierInternationalPackagesOffered = string.Join(':', model.CheckedInternationalCarrierPackages.Select(service => string.Concat("", service, "")));
+            settings.CarrierInternationalPackagesOffered = string.Join(':', model.CheckedInternationalCarrierPackages.Select(service => string.Concat("", service, "")));
         else
-            existedModel.CarrierInternationalPackagesOffered = "";
-        await _settingService.SaveSettingAsync(existedModel, x => x.CarrierInternationalPackagesOffered, storeScope, false);
+            settings.CarrierInternationalPackagesOffered = "";
+        await _settingService.SaveSettingAsync(settings, x => x.CarrierInternationalPackagesOffered, storeScope, false);
 
         //now clear settings cache
         await _settingService.ClearCacheAsync();

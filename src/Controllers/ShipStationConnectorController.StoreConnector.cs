@@ -39,23 +39,23 @@ public partial class ShipStationConnectorController : BasePluginController
             return ApiContent(StatusCodes.Status503ServiceUnavailable, "License Expired");
         }
 
-        string bodyJson = "";
+        string requestBody = "";
         string requestBodyParseError = "";
 
         if (Request.Method == WebRequestMethods.Http.Post && !Request.HasFormContentType)
         {
-            if (Request.ContentLength > 1048576)
+            if (Request.ContentLength > MaxRequestBodySize)
                 return ApiContent(StatusCodes.Status413PayloadTooLarge, "Request body too large");
 
             try
             {
-                bodyJson = await ReadRequestBodyAsync(1048576);
-                if (bodyJson is null)
+                requestBody = await ReadRequestBodyAsync(MaxRequestBodySize);
+                if (requestBody is null)
                     return ApiContent(StatusCodes.Status413PayloadTooLarge, "Request body too large");
             }
             catch (Exception ex)
             {
-                bodyJson = "";
+                requestBody = "";
                 requestBodyParseError = ex.Message;
             }
         }
@@ -76,9 +76,9 @@ public partial class ShipStationConnectorController : BasePluginController
                 {
                     sb.AppendLine($"Body Parse Error: {requestBodyParseError}");
                 }
-                else if (!string.IsNullOrEmpty(bodyJson))
+                else if (!string.IsNullOrEmpty(requestBody))
                 {
-                    sb.AppendLine($"Request Body: {bodyJson}");
+                    sb.AppendLine($"Request Body: {requestBody}");
                 }
 
                 if (Request.Method == WebRequestMethods.Http.Post && Request.HasFormContentType)
@@ -115,7 +115,7 @@ public partial class ShipStationConnectorController : BasePluginController
         {
             ShipNotice? shipNotice = null;
 
-            if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(bodyJson) && !_shipStationShipNotifyService.TryParseShipNotice(bodyJson, out shipNotice))
+            if (Request.Method == WebRequestMethods.Http.Post && !string.IsNullOrWhiteSpace(requestBody) && !_shipStationShipNotifyService.TryParseShipNotice(requestBody, out shipNotice))
             {
                 if (_debugMode) await DebugInfo($"Store {currentStore.Id}: FAILED to parse shipnotice xml");
 

@@ -20,13 +20,13 @@ using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Models.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
-using ViewModel = MelveVo.Plugin.Shipping.ShipStation.Models.ConfigureModel;
+using MelveVo.Plugin.Shipping.ShipStation.Models;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
 {
     public partial class ShipStationConnectorController : BasePluginController
     {
-        protected virtual async Task UpdateShipStationSettingsAsync(ShipStationConnectorSettings settings, ViewModel model, int storeScope)
+        protected virtual async Task UpdateShipStationSettingsAsync(ShipStationConnectorSettings settings, ConfigureModel model, int storeScope)
         {
             settings.ExportOrderStatusIds = FormatIds(model.ExportOrderStatusIds);
             settings.ExportPaymentStatusIds = FormatIds(model.ExportPaymentStatusIds);

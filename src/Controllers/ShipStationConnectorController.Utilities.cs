@@ -54,11 +54,11 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             if (!codes.Any())
                 return;
 
-            var resources = (await _localizationService.GetResourceAsync("Plugins.MelveVo.ShipStation.Bulk.Country"));
+            var resource = await _localizationService.GetResourceAsync("Plugins.MelveVo.ShipStation.Bulk.Country");
             foreach (var code in codes)
                 items.Add(new SelectListItem
                 {
-                    Text = code.Replace("||", "|") + " (*" + resources + ")",
+                    Text = code.Replace("||", "|") + " (*" + resource + ")",
                     Value = code,
                     Selected = true
                 });

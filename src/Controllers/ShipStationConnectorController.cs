@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
     [AutoValidateAntiforgeryToken]    
     public partial class ShipStationConnectorController : BasePluginController
     {
-        private const int MaxExportLimit = 1048576;
+        private const int MaxRequestBodySize = 1048576;
 
         private static readonly string[] SensitiveQueryKeys =
             new[]
@@ -79,9 +79,9 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
                 "l_sig",
             };
 
-        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationOrderExportService _shipStationOrderExportService;
-        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationService _shipStationService;
-        private readonly MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationShipNotifyService _shipStationShipNotifyService;
+        private readonly IShipStationOrderExportService _shipStationOrderExportService;
+        private readonly IShipStationService _shipStationService;
+        private readonly IShipStationShipNotifyService _shipStationShipNotifyService;
         private readonly ILocalizationService _localizationService;
         private readonly INopFileProvider _fileProvider;
         private readonly INotificationService _notificationService;
@@ -108,9 +108,9 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Controllers
             INotificationService notificationService,
             IOrderService orderService,
             ISettingService settingService,
-            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationService shipStationService,
-            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationOrderExportService shipStationOrderExportService,
-            MelveVo.Plugin.Shipping.ShipStation.Services.IShipStationShipNotifyService shipStationShipNotifyService,
+            IShipStationService shipStationService,
+            IShipStationOrderExportService shipStationOrderExportService,
+            IShipStationShipNotifyService shipStationShipNotifyService,
             IScheduleTaskService scheduleTaskService,
             IPaymentPluginManager paymentPluginManager,
             NopVersionAdapter nopVersionAdapter,
