@@ -28,21 +28,21 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             if (!orders.Any())
                 return ordersData;
 
-            var convertedOrders = await PrepareOrderExportDataAsync(orders, settings);
+            var context = await PrepareOrderExportDataAsync(orders, settings);
 
             foreach (var o in orders)
             {
-                var store = await GetStoreAsync(o.StoreId, convertedOrders);
-                var storeUrl = convertedOrders.StoreUrls[o.StoreId];
+                var store = await GetStoreAsync(o.StoreId, context);
+                var storeUrl = context.StoreUrls[o.StoreId];
 
-                convertedOrders.Addresses.TryGetValue(o.BillingAddressId, out var billingAddress);
-                convertedOrders.Addresses.TryGetValue(o.ShippingAddressId ?? o.BillingAddressId, out var shippingAddress);
-                convertedOrders.Customers.TryGetValue(o.CustomerId, out var customer);
+                context.Addresses.TryGetValue(o.BillingAddressId, out var billingAddress);
+                context.Addresses.TryGetValue(o.ShippingAddressId ?? o.BillingAddressId, out var shippingAddress);
+                context.Customers.TryGetValue(o.CustomerId, out var customer);
 
                 var shipTo = await GetAddressDataAsync(shippingAddress);
 
                 if (o.PickupInStore && o.PickupAddressId.HasValue &&
-                    convertedOrders.Addresses.TryGetValue(o.PickupAddressId.Value, out var pickupAddress))
+                    context.Addresses.TryGetValue(o.PickupAddressId.Value, out var pickupAddress))
                 {
                     var pickupAddressData = await GetAddressDataAsync(pickupAddress);
                     pickupAddressData.Name = shipTo.Name;
@@ -65,9 +65,9 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     ? o.CurrencyRate
                     : 1M;
 
-                var paymentMethod = await GetPaymentMethodFriendlyNameAsync(o.PaymentMethodSystemName, convertedOrders);
+                var paymentMethod = await GetPaymentMethodFriendlyNameAsync(o.PaymentMethodSystemName, context);
 
-                var internalNotes = convertedOrders.OrderNotes[o.Id].ToList();
+                var internalNotes = context.OrderNotes[o.Id].ToList();
 
                 var newOrder = new ShipStationOrderData
                 {
@@ -75,11 +75,11 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     StoreId = o.StoreId,
                     OrderNumber = o.CustomOrderNumber,
                     OrderDateUtc = o.CreatedOnUtc,
-                    LastModifiedUtc = convertedOrders.OrderLastModifiedDate[o.Id],
+                    LastModifiedUtc = context.OrderLastModifiedDate[o.Id],
                     Status = this.ResolveStatus(o, settings),
                     ShippingMethod = Truncate(o.ShippingMethod, 100),
                     PaymentMethod = Truncate(paymentMethod, 50),
-                    CurrencyCode = useOrderCurrency ? o.CustomerCurrencyCode : convertedOrders.PrimaryStoreCurrencyCode,
+                    CurrencyCode = useOrderCurrency ? o.CustomerCurrencyCode : context.PrimaryStoreCurrencyCode,
                     OrderTotal = ConvertToPrimaryExchangeRate(o.OrderTotal, ref currencyRate),
                     TaxAmount = ConvertToPrimaryExchangeRate(o.OrderTax, ref currencyRate),
                     ShippingAmount = ConvertToPrimaryExchangeRate(o.OrderShippingExclTax, ref currencyRate),
@@ -88,7 +88,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     CustomerEmail = customerEmail,
                     BillTo = await GetAddressDataAsync(billingAddress),
                     ShipTo = shipTo,
-                    WeightUnits = convertedOrders.ShippingBaseWeightIn,
+                    WeightUnits = context.ShippingBaseWeightIn,
                     Source = Truncate($"MelveVo.ShipStation.NopCommerce {store?.Name}".Trim(), 50)
                 };
 
@@ -124,17 +124,17 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                 }
 
                 newOrder.CustomField1 = await ExportCustomFieldAsync(settings.CustomField1Source, o, customer,
-                    store, convertedOrders, paymentMethod);
+                    store, context, paymentMethod);
                 newOrder.CustomField2 = await ExportCustomFieldAsync(settings.CustomField2Source, o, customer,
-                    store, convertedOrders, paymentMethod);
+                    store, context, paymentMethod);
                 newOrder.CustomField3 = await ExportCustomFieldAsync(settings.CustomField3Source, o, customer,
-                    store, convertedOrders, paymentMethod);
+                    store, context, paymentMethod);
 
                 var requestedWarehouse = string.Empty;
 
-                foreach (var item in convertedOrders.OrderItems[o.Id])
+                foreach (var item in context.OrderItems[o.Id])
                 {
-                    if (!convertedOrders.Products.TryGetValue(item.ProductId, out var product) || !product.IsShipEnabled)
+                    if (!context.Products.TryGetValue(item.ProductId, out var product) || !product.IsShipEnabled)
                         continue;
 
                     var productAttributeCombination = await FindProductAttributeCombinationAsync(item, product);
@@ -157,7 +157,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     {
                         if (!product.UseMultipleWarehouses && product.WarehouseId > 0)
                         {
-                            _ = convertedOrders.Warehouses.TryGetValue(product.WarehouseId, out warehouseName);
+                            _ = context.Warehouses.TryGetValue(product.WarehouseId, out warehouseName);
                         }
                     }
 
@@ -172,20 +172,20 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                             storeUrl),
                         Quantity = item.Quantity,
                         UnitPrice = ConvertToPrimaryExchangeRate(item.UnitPriceExclTax, ref currencyRate),
-                        Weight = itemWeight > 0 ? Math.Round(itemWeight * convertedOrders.ShippingBaseWeightOut, 2, MidpointRounding.AwayFromZero) : 0,
+                        Weight = itemWeight > 0 ? Math.Round(itemWeight * context.ShippingBaseWeightOut, 2, MidpointRounding.AwayFromZero) : 0,
                         Upc = settings.IncludeUpc ? Truncate(productAttributeCombination?.Gtin ?? product.Gtin, 50) : string.Empty,
                         Location = settings.IncludeWarehouseLocation ? Truncate(warehouseName, 50) : string.Empty,
-                        Options = settings.IncludeItemOptions == true ? options : new List<ShipStationOrderItemOption>()
+                        Options = settings.IncludeItemOptions ? options : new List<ShipStationOrderItemOption>()
                     };
 
                     newOrder.Items.Add(newItem);
                 }
 
-                var orderEdits = await GetOrderItemsDataAsync(convertedOrders, o, currencyRate);
+                var adjustments = await GetOrderItemsDataAsync(context, o, currencyRate);
 
-                foreach (var orderEdit in orderEdits)
+                foreach (var adjustment in adjustments)
                 {
-                    newOrder.Adjustments.Add(orderEdit);
+                    newOrder.Adjustments.Add(adjustment);
                 }
 
                 newOrder.RequestedWarehouse = settings.RequestedWarehouseSource switch

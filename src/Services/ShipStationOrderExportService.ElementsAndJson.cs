@@ -53,13 +53,13 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     private static string GetOrderItemSku(OrderItem orderItem, Product product, ProductAttributeCombination combination, SkuSource skuSource)
     {
         // Default to the product SKU.
-        var defaultSku = FirstNonEmpty(new[] { combination?.Sku, product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) });
+        var defaultSku = FirstNonEmpty(combination?.Sku, product.Sku, product.Id.ToString(CultureInfo.InvariantCulture));
 
         return skuSource switch
         {
-            SkuSource.ProductSku => FirstNonEmpty(new[] { product.Sku, product.Id.ToString(CultureInfo.InvariantCulture) }),
-            SkuSource.ManufacturerPartNumber => FirstNonEmpty(new[] { combination?.ManufacturerPartNumber, product.ManufacturerPartNumber, defaultSku }),
-            SkuSource.Gtin => FirstNonEmpty(new[] { combination?.Gtin, product.Gtin, defaultSku }),
+            SkuSource.ProductSku => FirstNonEmpty(product.Sku, product.Id.ToString(CultureInfo.InvariantCulture)),
+            SkuSource.ManufacturerPartNumber => FirstNonEmpty(combination?.ManufacturerPartNumber, product.ManufacturerPartNumber, defaultSku),
+            SkuSource.Gtin => FirstNonEmpty(combination?.Gtin, product.Gtin, defaultSku),
             SkuSource.OrderItemId => orderItem.Id.ToString(CultureInfo.InvariantCulture),
             _ => defaultSku
         };
@@ -209,7 +209,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         await WriteElementValueAsync(writer, "OrderID", order.OrderId.ToString(CultureInfo.InvariantCulture));
         await WriteElementValueAsync(writer, "OrderNumber", order.OrderNumber);
-        await WriteElementValueAsync(writer, "OrderDate", order.OrderDateUtc.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture));
+        await WriteElementValueAsync(writer, "OrderDate", order.OrderDateUtc.ToString(UsShipStationDateFormat, CultureInfo.InvariantCulture));
         await WriteElementValueAsync(writer, "OrderStatus", order.ApiOrderStatus);
 
         await WriteElementValueAsync(writer, "CustomerEmail", order.CustomerEmail);
@@ -233,7 +233,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         if (order.PaymentDateUtc.HasValue)
         {
-            await WriteElementValueAsync(writer, "PaymentDate", order.PaymentDateUtc.Value.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture));
+            await WriteElementValueAsync(writer, "PaymentDate", order.PaymentDateUtc.Value.ToString(UsShipStationDateFormat, CultureInfo.InvariantCulture));
         }
 
         await WriteElementValueAsync(writer, "ShippingMethod", order.ShippingMethod);

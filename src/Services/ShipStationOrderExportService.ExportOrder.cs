@@ -43,13 +43,13 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         }
 
         StringBuilder sbLogs = new StringBuilder();
-        sbLogs.AppendLine($"Exporting to {"ShipStation API: "}{"/orders/createorder"}, order #{order.Id}");
+        sbLogs.AppendLine($"Exporting to ShipStation API: /orders/createorder, order #{order.Id}");
 
         try
         {
             var shipStationOrdersData = await ConvertOrders(new List<Order> { order }, settings, false);
 
-            var payload = GetOrderJson(shipStationOrdersData.ToList().First(), await GetStoreIdAsync(settings, order.StoreId));
+            var payload = GetOrderJson(shipStationOrdersData.First(), await GetStoreIdAsync(settings, order.StoreId));
 
             var apiResponse = await _shipStationApiClient.SendAsync(HttpMethod.Post, ShipStationApiVersion.V1,
                 "/orders/createorder", payload, settings, ShipStationApiCallPriority.Interactive);
@@ -73,14 +73,12 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         }
         catch (Exception e)
         {
-            var message = e.Message;
-
             sbLogs.AppendLine($"Error: {e.Message}");
             await LogStepAsync(settings, sbLogs.ToString());
 
             await _logger.ErrorAsync($"Failed to export order #{order.Id} to ShipStation by API: {e.Message}", e);
 
-            return message;
+            return e.Message;
         }
 
     }

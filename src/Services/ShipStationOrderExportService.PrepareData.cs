@@ -94,7 +94,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             warehouses = allWarehouses.ToDictionary(w => w.Id, w => w.Name);
         }
 
-        var (defaultCode, defaultValue) = await GetMeasureWeightRatioAsync();
+        var (weightUnits, weightRatio) = await GetMeasureWeightRatioAsync();
         var primaryStoreCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
 
         return new OrderExportContext
@@ -111,8 +111,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             RewardPointsHistoryToOrders = rewardPointsList,
             Warehouses = warehouses,
             PrimaryStoreCurrencyCode = primaryStoreCurrency?.CurrencyCode ?? string.Empty,
-            ShippingBaseWeightIn = defaultCode,
-            ShippingBaseWeightOut = defaultValue
+            ShippingBaseWeightIn = weightUnits,
+            ShippingBaseWeightOut = weightRatio
         };
     }
 }

@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     return string.Empty;
 
                 const int imageWidth = 415;
-                var imageWidthFinal = _mediaSettings.ProductThumbPictureSize > 0 ? _mediaSettings.ProductThumbPictureSize :imageWidth;
+                var imageWidthFinal = _mediaSettings.ProductThumbPictureSize > 0 ? _mediaSettings.ProductThumbPictureSize : imageWidth;
                 var imgUrl = (await _pictureService.GetPictureUrlAsync(
                     picture: picture,
                     targetSize: imageWidthFinal,
@@ -106,40 +106,38 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                 var store = await _storeService.GetStoreByIdAsync(nopStoreId);
                 var storeDomains = GetStoreHosts(store);
 
-                var res = 0;
+                var shipStationStoreId = 0;
 
                 var stores = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response.Body);
 
                 if (stores != null)
                     foreach (var item in stores)
                     {
-                        if (item.TryGetValue("storeUrl", out var sUrl) && sUrl != null &&
-                            !string.IsNullOrWhiteSpace(sUrl.ToString()) && sUrl.ToString()!.IndexOf("http", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (item.TryGetValue("storeUrl", out var storeUrl) && storeUrl != null &&
+                            !string.IsNullOrWhiteSpace(storeUrl.ToString()) && storeUrl.ToString()!.IndexOf("http", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            var httpsUri = sUrl.ToString();
-
-                            if (!Uri.TryCreate(httpsUri, UriKind.Absolute, out var uri))
+                            if (!Uri.TryCreate(storeUrl.ToString(), UriKind.Absolute, out var uri))
                                 continue;
 
-                            var host = NormalizeStoreHost(uri.Host) ;
+                            var host = NormalizeStoreHost(uri.Host);
 
                             if (!storeDomains.Contains(host))
                                 continue;
 
-                            if (item.TryGetValue("storeId", out var sId) && sId != null && int.TryParse(sId.ToString(), out var intSId))
+                            if (item.TryGetValue("storeId", out var storeId) && storeId != null && int.TryParse(storeId.ToString(), out var parsedStoreId))
                             {
-                                res = intSId;
+                                shipStationStoreId = parsedStoreId;
                                 break;
                             }
                         }
                     }
 
-                await _nopVersionAdapter.SetCachedAsync(cacheKey, res <= 0 ? null : (int?)res);
-                return res <= 0 ? null : res;
+                await _nopVersionAdapter.SetCachedAsync(cacheKey, shipStationStoreId <= 0 ? null : (int?)shipStationStoreId);
+                return shipStationStoreId <= 0 ? null : shipStationStoreId;
             }
             catch (Exception ex)
             {
-                await  _logger.WarningAsync($"Error retrieving Store ID from ShipStation! {ex.Message}", ex);
+                await _logger.WarningAsync($"Error retrieving Store ID from ShipStation! {ex.Message}", ex);
                 return null;
             }
         }
@@ -162,12 +160,12 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             if (store == null)
                 store = await _storeContext.GetCurrentStoreAsync();
 
-            var res = store?.Url ?? string.Empty;
+            var url = store?.Url ?? string.Empty;
 
-            if (!string.IsNullOrEmpty(res) && !res.EndsWith("/"))
-                res += "/";
+            if (!string.IsNullOrEmpty(url) && !url.EndsWith("/"))
+                url += "/";
 
-            return res;
+            return url;
         }
 
         public async Task<(string measureSystemKeyword, decimal measureBaseWeightRatio)> GetMeasureWeightRatioAsync()
@@ -176,15 +174,15 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             switch ((baseMeasureWeight?.SystemKeyword ?? string.Empty).ToLowerInvariant())
             {
                 case "ounce":
-                    return (SYSTEM_KEYWORD_OZ, (decimal)1.0);
+                    return (SYSTEM_KEYWORD_OZ, 1m);
                 case "lb":
-                    return (SYSTEM_KEYWORD_LBS, (decimal)1.0);
+                    return (SYSTEM_KEYWORD_LBS, 1m);
                 case "grams":
-                    return ("grams", (decimal)1.0);
+                    return ("grams", 1m);
                 case "kg":
-                    return ("grams", (decimal)1000.0);
+                    return ("grams", 1000m);
                 default:
-                    return ( SYSTEM_KEYWORD_OZ, (decimal)1.0);
+                    return (SYSTEM_KEYWORD_OZ, 1m);
             }
         }
     }
