@@ -56,7 +56,7 @@ public class ShipStationService : IShipStationService
     private readonly ISettingService _settingService;
     private ShipStationConnectorSettings _shipStationSettings;
     private readonly IShipStationApiClient _shipStationApiClient;
-    private bool showDebugInfo;
+    private bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
@@ -65,7 +65,7 @@ public class ShipStationService : IShipStationService
 
     private async Task LogDebugMessageAsync(string message)
     {
-        if (showDebugInfo && _zendatraLogger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
             await _zendatraLogger.LogMessageAsync(message);
         }
@@ -100,7 +100,7 @@ public class ShipStationService : IShipStationService
         _shipStationSettings = shipStationSettings;
         _settingService = settingService;
         _shipStationApiClient = shipStationApiClient;
-        showDebugInfo = shipStationSettings.showDebugInfo;
+        _showDebugInfo = shipStationSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
 
@@ -109,25 +109,25 @@ public class ShipStationService : IShipStationService
     #region Utilities
 
     /// <summary>
-    /// Convert pack width to needed value
+    /// Convert a package dimension to needed value
     /// </summary>
-    /// <param name="width">Package width</param>
+    /// <param name="dimension">Package dimension</param>
     /// <param name="multiplier">Converting multiplier</param>
     /// <returns>Result</returns>
-    private int PackWidth(decimal width, decimal multiplier)
+    private int PackDimension(decimal dimension, decimal multiplier)
     {
-        return Convert.ToInt32(Math.Ceiling(width * multiplier));
+        return Convert.ToInt32(Math.Ceiling(dimension * multiplier));
     }
 
     /// <summary>
-    /// Convert the package dimensions to needed value
+    /// Convert the package weight to needed value
     /// </summary>
-    /// <param name="dimension">Package dimensions</param>
+    /// <param name="weight">Package weight</param>
     /// <param name="multiplier">Converting multiplier</param>
     /// <returns>Result</returns>
-    private static decimal PackDimension(decimal dimension, decimal multiplier)
+    private static decimal PackWeight(decimal weight, decimal multiplier)
     {
-        return Math.Ceiling(dimension * multiplier * 100) / 100;
+        return Math.Ceiling(weight * multiplier * 100) / 100;
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public class ShipStationService : IShipStationService
     /// <returns>Created RatesRequest object</returns>
     private async Task<RatesRequest> CreateRatesRequestAsync(GetShippingOptionRequest getShippingOptionRequest)
     {
-        var baseWeightIn = ((await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId))?.SystemKeyword ?? string.Empty).ToLowerInvariant() switch
+        var (weightUnits, weightMultiplier) = ((await _measureService.GetMeasureWeightByIdAsync(_measureSettings.BaseWeightId))?.SystemKeyword ?? string.Empty).ToLowerInvariant() switch
         {
             "grams" => ("grams", 1M),
             "kg" => ("grams", 1000M),
@@ -164,7 +164,7 @@ public class ShipStationService : IShipStationService
         };
 
         var totalWeight = await _shippingService.GetTotalWeightAsync(getShippingOptionRequest, true, false);
-        var pounds = PackDimension(totalWeight, baseWeightIn.Item2);
+        var weight = PackWeight(totalWeight, weightMultiplier);
 
         var request = new RatesRequest
         {
@@ -173,7 +173,7 @@ public class ShipStationService : IShipStationService
             ToCountry = (await _countryService.GetCountryByAddressAsync(getShippingOptionRequest.ShippingAddress))?.TwoLetterIsoCode,
             ToPostalCode = getShippingOptionRequest.ShippingAddress.ZipPostalCode,
             ToCity = getShippingOptionRequest.ShippingAddress.City,
-            Weight = new Weight { Value = pounds, Units = baseWeightIn.Item1 }
+            Weight = new Weight { Value = weight, Units = weightUnits }
         };
 
         if (_shipStationSettings.PassDimensions)
@@ -187,9 +187,9 @@ public class ShipStationService : IShipStationService
                 case PackingType.PackByDimensions:
                     {
                         (decimal Width, decimal Length, decimal Height) package = await _shippingService.GetDimensionsAsync(getShippingOptionRequest.Items, ignoreFreeShippedItems: false);
-                        length = PackWidth(package.Length, measureDimension.multiplier);
-                        height = PackWidth(package.Height, measureDimension.multiplier);
-                        width = PackWidth(package.Width, measureDimension.multiplier);
+                        length = PackDimension(package.Length, measureDimension.multiplier);
+                        height = PackDimension(package.Height, measureDimension.multiplier);
+                        width = PackDimension(package.Width, measureDimension.multiplier);
 
                         break;
                     }
@@ -205,9 +205,9 @@ public class ShipStationService : IShipStationService
                                     1)
                             },
                             ignoreFreeShippedItems: false);
-                        length = PackWidth(Length, measureDimension.multiplier);
-                        height = PackWidth(Height, measureDimension.multiplier);
-                        width = PackWidth(Width, measureDimension.multiplier);
+                        length = PackDimension(Length, measureDimension.multiplier);
+                        height = PackDimension(Height, measureDimension.multiplier);
+                        width = PackDimension(Width, measureDimension.multiplier);
                         break;
                     }
                 case PackingType.PackByVolume:
@@ -225,9 +225,9 @@ public class ShipStationService : IShipStationService
                                 },
                                 ignoreFreeShippedItems: false);
 
-                            var l = PackWidth(Length, measureDimension.multiplier);
-                            var h = PackWidth(Height, measureDimension.multiplier);
-                            var w = PackWidth(Width, measureDimension.multiplier);
+                            var l = PackDimension(Length, measureDimension.multiplier);
+                            var h = PackDimension(Height, measureDimension.multiplier);
+                            var w = PackDimension(Width, measureDimension.multiplier);
                             totalLength += item.GetQuantity() * (w * h * l);
                         }
 
@@ -288,10 +288,7 @@ public class ShipStationService : IShipStationService
             {
                 NullValueHandling = NullValueHandling.Ignore,
             }));
-        var stringBytes = Encoding.UTF8.GetBytes(requestHashCode);
-        var hash = SHA256.HashData(stringBytes);
-        var hashString = Convert.ToHexString(hash);
-        return hashString;
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(requestHashCode)));
     }
 
     /// <summary>
@@ -303,9 +300,7 @@ public class ShipStationService : IShipStationService
     {
         var idDataString = settings.ApiKey + "|" + settings.ApiSecret;
 
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes(idDataString));
-        var hashString = Convert.ToHexString(hash);
-        return hashString[..16];
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(idDataString)))[..16];
     }
 
     protected class Carrier
@@ -319,11 +314,11 @@ public class ShipStationService : IShipStationService
         public CarrierInfo()
         {
             Services = new List<string>();
-            Packadges = new List<string>();
+            Packages = new List<string>();
         }
         public string? Code { get; set; }
         public IList<string> Services { get; set; }
-        public IList<string> Packadges { get; set; }
+        public IList<string> Packages { get; set; }
     }
 
     protected class RatesRequest
@@ -398,7 +393,7 @@ public class ShipStationService : IShipStationService
     private async Task LoadSettingsAsync(int storeId)
     {
         _shipStationSettings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(storeId);
-        showDebugInfo = _shipStationSettings.showDebugInfo;
+        _showDebugInfo = _shipStationSettings.showDebugInfo;
     }
 
     #endregion
@@ -448,7 +443,7 @@ public class ShipStationService : IShipStationService
                     settings: _shipStationSettings,
                     priority: ShipStationApiCallPriority.Interactive);
 
-                if (showDebugInfo)
+                if (_showDebugInfo)
                 {
                     await LogDebugMessageAsync($"ShipStation Services Response: {apiResponse.Body}");
                 }
@@ -528,7 +523,7 @@ public class ShipStationService : IShipStationService
                     settings: _shipStationSettings,
                     priority: ShipStationApiCallPriority.Interactive);
 
-                if (showDebugInfo)
+                if (_showDebugInfo)
                 {
                     await LogDebugMessageAsync($"ShipStation Packages Response: {apiResponse.Body}");
                 }
@@ -633,7 +628,7 @@ public class ShipStationService : IShipStationService
                     });
                 }
 
-                carriers[pair[0]].Packadges.Add(pair[1]);
+                carriers[pair[0]].Packages.Add(pair[1]);
             }
         }
 
@@ -652,7 +647,7 @@ public class ShipStationService : IShipStationService
             var cachedRates = await _nopVersionAdapter.GetCachedAsync<List<ShipStationServiceRate>>(cacheKey);
             if (cachedRates != null)
             {
-                if (showDebugInfo)
+                if (_showDebugInfo)
                 {
                     await LogDebugMessageAsync(
                         $"ShipStation CacheKey: {requestHashCode[..12]}, CachedRates Count: {cachedRates.Count}");
@@ -663,27 +658,27 @@ public class ShipStationService : IShipStationService
         }
 
         var rates = new List<ShipStationServiceRate>();
-        var removedCarriersCount = 0;
-        var removedCarriersPackagesCount = 0;
+        var settledRequestsCount = 0;
+        var transientFailuresCount = 0;
 
         foreach (var carrierInfo in carriers.Values)
         {
-            if (!carrierInfo.Services.Any() || !carrierInfo.Packadges.Any())
+            if (!carrierInfo.Services.Any() || !carrierInfo.Packages.Any())
             {
                 continue;
             }
 
-            foreach (var packadge in carrierInfo.Packadges)
+            foreach (var package in carrierInfo.Packages)
             {
                 (RatesGetResult Result, IList<ShipStationServiceRate> Rates) ratesResponse =
-                    await GetCarrierRatesAsync(baseRequest, carrierInfo.Code, carrierInfo.Services, packadge);
+                    await GetCarrierRatesAsync(baseRequest, carrierInfo.Code, carrierInfo.Services, package);
                 if (ratesResponse.Result == RatesGetResult.TransientFailure)
                 {
-                    removedCarriersPackagesCount++;
+                    transientFailuresCount++;
                 }
                 else
                 {
-                    removedCarriersCount++;
+                    settledRequestsCount++;
                 }
 
                 rates.AddRange(ratesResponse.Rates);
@@ -692,9 +687,9 @@ public class ShipStationService : IShipStationService
 
         rates = await FilterRatesAsync(rates);
 
-        if (hasCacheTime && removedCarriersCount > 0)
+        if (hasCacheTime && settledRequestsCount > 0)
         {
-            if (removedCarriersPackagesCount > 0)
+            if (transientFailuresCount > 0)
             {
                 cacheKey.CacheTime = Math.Min(_shipStationSettings.RatesCacheTime, 2);
             }
@@ -725,7 +720,7 @@ public class ShipStationService : IShipStationService
             settings: _shipStationSettings,
             priority: ShipStationApiCallPriority.Interactive);
 
-        if (showDebugInfo)
+        if (_showDebugInfo)
         {
             await LogDebugMessageAsync($"ShipStation Carriers Response: {carriersApiResponse.Body}");
         }
@@ -745,9 +740,9 @@ public class ShipStationService : IShipStationService
         RatesRequest baseRequest,
         string? carrierCode,
         IList<string> carrierServices,
-        string? packadgeCode)
+        string? packageCode)
     {
-        if (showDebugInfo)
+        if (_showDebugInfo)
         {
             await LogDebugMessageAsync($"ShipStation GetCarrierRates CarrierCode: {carrierCode}");
         }
@@ -755,7 +750,7 @@ public class ShipStationService : IShipStationService
         var request = new RatesRequest
         {
             CarrierCode = carrierCode,
-            PackageCode = packadgeCode,
+            PackageCode = packageCode,
             FromPostalCode = baseRequest.FromPostalCode,
             ToState = baseRequest.ToState,
             ToCountry = baseRequest.ToCountry,
@@ -783,7 +778,7 @@ public class ShipStationService : IShipStationService
                 priority: ShipStationApiCallPriority.Interactive);
             var resultResponse = ratesResponse.Body;
 
-            if (showDebugInfo)
+            if (_showDebugInfo)
             {
                 requestBuilder.AppendLine("Request:");
                 requestBuilder.AppendLine(requestJson);
@@ -796,7 +791,7 @@ public class ShipStationService : IShipStationService
                 requestBuilder.AppendLine($"Error: {ratesResponse.ErrorMessage}");
                 await LogDebugMessageAsync(requestBuilder.ToString());
                 await _logger.WarningAsync(
-                    $"ShipStation: Unable to get rates for CarrierCode={carrierCode} and PackadgeCode={packadgeCode}. {ratesResponse.ErrorMessage}");
+                    $"ShipStation: Unable to get rates for CarrierCode={carrierCode} and PackadgeCode={packageCode}. {ratesResponse.ErrorMessage}");
                 var isConfigurationOrValidationFailure = ratesResponse.StatusCode >= 400 &&
                                                          ratesResponse.StatusCode < 500 &&
                                                          ratesResponse.StatusCode != (int)HttpStatusCode.Unauthorized &&
@@ -814,8 +809,7 @@ public class ShipStationService : IShipStationService
             {
                 await _logger.ErrorAsync(
                     $"ShipStation response is not valid JSON. Content: {(resultResponse?.Length > 100 ? resultResponse[..100] + "..." : resultResponse)}");
-                (RatesGetResult Result, IList<ShipStationServiceRate> Rates) result = (RatesGetResult.TransientFailure, new List<ShipStationServiceRate>());
-                return result;
+                return (RatesGetResult.TransientFailure, new List<ShipStationServiceRate>());
             }
 
             var rates = JsonConvert.DeserializeObject<List<ShipStationServiceRate>>(resultResponse)?
@@ -829,14 +823,14 @@ public class ShipStationService : IShipStationService
         }
         catch (Exception exception)
         {
-            if (showDebugInfo)
+            if (_showDebugInfo)
             {
                 requestBuilder.AppendLine($"Error: {exception.Message}");
                 await LogDebugMessageAsync(requestBuilder.ToString());
             }
 
             await _logger.ErrorAsync(
-                $"ShipStation: Unable to get rates for CarrierCode={carrierCode} and PackadgeCode={packadgeCode}. {exception.Message}",
+                $"ShipStation: Unable to get rates for CarrierCode={carrierCode} and PackadgeCode={packageCode}. {exception.Message}",
                 exception);
             return new(RatesGetResult.TransientFailure, new List<ShipStationServiceRate>());
         }
