@@ -339,10 +339,10 @@ public class ShipStationConnectorComputationMethod : BasePlugin, IShippingRateCo
         await _settingService.DeleteSettingAsync<ShipStationConnectorSettings>();
 
         // Delete any scheduled tasks.
-        var homeDeliveryScheduleTask = await _scheduleTaskService.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName);
-        if (homeDeliveryScheduleTask is not null)
+        var syncTask = await _scheduleTaskService.GetTaskByTypeAsync(ShipStationSyncShippingStatusTask.TypeName);
+        if (syncTask is not null)
         {
-            await _scheduleTaskService.DeleteTaskAsync(homeDeliveryScheduleTask);
+            await _scheduleTaskService.DeleteTaskAsync(syncTask);
         }
 
         await base.UninstallAsync();

@@ -56,14 +56,14 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Infrastructure
         /// <returns>Task&lt;System.Boolean&gt;.</returns>
         public virtual async Task<bool> AuthorizeAsync(ShipStationPermission permission)
         {
-            PermissionRecord permissionProviderValue = permission switch
+            PermissionRecord permissionRecord = permission switch
             {
                 ShipStationPermission.ManageOrders => StandardPermissionProvider.ManageOrders,
                 ShipStationPermission.ViewOrders => StandardPermissionProvider.ManageOrders,
                 _ => StandardPermissionProvider.ManageShippingSettings
             };
 
-            return await _permissionService.AuthorizeAsync(permissionProviderValue);
+            return await _permissionService.AuthorizeAsync(permissionRecord);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Infrastructure
 			await foreach (var (parsedAttribute, parsedAttributeValues) in _checkoutAttributeParser.ParseCheckoutAttributeValues(attributesXml))
             {
                 var attributeValues = new List<CheckoutAttributeValue>();
-                await foreach (var attributueValue in parsedAttributeValues)    attributeValues.Add(attributueValue);
+                await foreach (var attributeValue in parsedAttributeValues) attributeValues.Add(attributeValue);
 
                 values[parsedAttribute.Id] = attributeValues;
             }
@@ -148,8 +148,8 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Infrastructure
 
                     if (isTextAttribute)
                     {
-                        var values1 = _checkoutAttributeParser.ParseValues(attributesXml, attribute.Id);
-                        result.AddRange(values1
+                        var textValues = _checkoutAttributeParser.ParseValues(attributesXml, attribute.Id);
+                        result.AddRange(textValues
                             .Where(text => !string.IsNullOrWhiteSpace(text))
                             .Select(text => new CheckoutAttributeSelection
                             {

@@ -365,7 +365,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     }
                 }
 
-                await ApplyAdminOrderOutFromShipNoticeAsync(order, shipNotice, settings);
+                await OverwriteShippingMethodAsync(order, shipNotice, settings);
 
                 await _genericAttributeService.SaveAttributeAsync(order, OrderLastShipNoticeHashAttribute, envelopeHash);
                 await LogDebugAsync(settings, $"Shipment {shipment.Id} applied for order {order.Id}, tracking {trackingNumber} (notify customer: {notifyCustomer}).");
@@ -383,7 +383,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
         /// <summary>
         /// Updates the ShippingMethod string to the actual service when <see cref="ShipStationConnectorSettings.OverwriteShippingMethod"/> is enabled.
         /// </summary>
-        private async Task ApplyAdminOrderOutFromShipNoticeAsync(Order order, ShipNotice shipNotice, ShipStationConnectorSettings settings)
+        private async Task OverwriteShippingMethodAsync(Order order, ShipNotice shipNotice, ShipStationConnectorSettings settings)
         {
             if (!settings.OverwriteShippingMethod || order.PickupInStore)
                 return;
@@ -449,13 +449,11 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     if (remaining <= 0)
                         continue;
 
-                    var quantity = remaining;
-
                     plannedItems.Add(
                         (orderItem.Id,
-                            quantity,
+                            remaining,
                             product.WarehouseId,
-                            (orderItem.ItemWeight ?? 0) * quantity
+                            (orderItem.ItemWeight ?? 0) * remaining
                     ));
                 }
             }
@@ -537,7 +535,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             if (!plannedItems.Any())
             {
                 if (note.Length > 0)
-                    note.Insert(0, $"ShipStation ship-notify created no shipment.{System.Environment.NewLine}");
+                    note.Insert(0, $"ShipStation ship-notify created no shipment.{Environment.NewLine}");
                 else
                     note.Append("ShipStation ship-notify reported no shippable quantity for the order; no shipment created.");
 
@@ -567,7 +565,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
             if (note.Length > 0)
             {
-                note.Insert(0, $"ShipStation ship-notify created shipment {shipment.Id} with partial items; note other items need to be shipped manually.{System.Environment.NewLine}");
+                note.Insert(0, $"ShipStation ship-notify created shipment {shipment.Id} with partial items; note other items need to be shipped manually.{Environment.NewLine}");
                 await AddOrderNoteAsync(order, note.ToString());
             }
 
@@ -605,7 +603,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                 {
                     shipment.AdminComment = string.IsNullOrWhiteSpace(shipment.AdminComment)
                         ? note
-                        : shipment.AdminComment + System.Environment.NewLine + note;
+                        : shipment.AdminComment + Environment.NewLine + note;
                     await _shipmentService.UpdateShipmentAsync(shipment);
                 }
             }
