@@ -78,9 +78,8 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
 
         if (!string.IsNullOrEmpty(orderItem.AttributesXml) && customer != null && store != null) //order line item with attributes
         {
-            var formattedAttributesString = await _nopVersionAdapter.FormatProductAttributesAsync(product, orderItem.AttributesXml, customer, store, "\n");
-            var productAttributeString = formattedAttributesString ?? string.Empty;
-            var lines = productAttributeString.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var formattedAttributes = await _nopVersionAdapter.FormatProductAttributesAsync(product, orderItem.AttributesXml, customer, store, "\n");
+            var lines = (formattedAttributes ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
             foreach (var line in lines) //attribute lines
             {

@@ -176,7 +176,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             var selectedAttributes = await _nopVersionAdapter.GetCheckoutAttributeSelectionsAsync(order.CheckoutAttributesXml);
             foreach (var selectedAttribute in selectedAttributes)
             {
-                items.Add(CreateAdjustmentItem("ChargeAttributes", $"{selectedAttribute.AttributeName}: {selectedAttribute.Value}".Trim(new char[] { ':', ' ' }),
+                items.Add(CreateAdjustmentItem("ChargeAttributes", $"{selectedAttribute.AttributeName}: {selectedAttribute.Value}".Trim(':', ' '),
                     selectedAttribute.PriceAdjustment, ref buildContext));
             }
         }
@@ -195,10 +195,10 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// </returns>
     private async Task<string> GetCheckoutAttributesAsync(int attributeId, string attributesXml)
     {
-        if ((attributeId > 0) && !string.IsNullOrEmpty(attributesXml))
+        if (attributeId > 0 && !string.IsNullOrEmpty(attributesXml))
         {
-            var rez = await _nopVersionAdapter.GetCheckoutAttributeSelectionsAsync(attributesXml);
-            var selectedAttributes = rez.Where(selection => selection.AttributeId == attributeId).Select(selection => selection.Value.Trim());
+            var selections = await _nopVersionAdapter.GetCheckoutAttributeSelectionsAsync(attributesXml);
+            var selectedAttributes = selections.Where(selection => selection.AttributeId == attributeId).Select(selection => selection.Value.Trim());
 
             return string.Join(",", selectedAttributes);
         }

@@ -58,7 +58,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     public virtual async Task<ShipStationExportPreview> GetExportPreviewAsync(Order order)
     {
         if (order is null)
-            throw new ArgumentNullException("order");
+            throw new ArgumentNullException(nameof(order));
 
         var settings = await _settingService.LoadSettingAsync<ShipStationConnectorSettings>(order.StoreId);
 
@@ -91,7 +91,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     public virtual async Task<string> UploadOrderAsync(Order order)
     {
         if (order is null)
-            throw new ArgumentNullException("order");
+            throw new ArgumentNullException(nameof(order));
 
         //Transmit via webservice
         return await ((IShipStationOrderExportService)this).ExportOrderAsync(order);
