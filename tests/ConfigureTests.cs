@@ -21,7 +21,7 @@ public class ConfigureTests(HostFixture fixture)
         fixture.WithSettingsAsync<ShippingSettings>(_ => { }, _ => fixture.WithSettingsAsync<ShipStationConnectorSettings>(_ => { }, work));
 
     [Fact]
-    public Task J3_ConfigurePageShowsCarriersSavesValuesAndSwitchesTheRateMethod() => RestoringSettingsAsync(async sp =>
+    public Task ConfigurePageShowsCarriersSavesValuesAndSwitchesTheRateMethod() => RestoringSettingsAsync(async sp =>
     {
         var page = await fixture.Client.GetStringAsync("Admin/ShipStationConnector/Configure");
         Assert.Contains("Stamps.com - USPS Priority Mail</option>", page);

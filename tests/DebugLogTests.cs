@@ -6,7 +6,7 @@ public class DebugLogTests(HostFixture fixture)
 {
     // a refused store call writes its action to the debug log when debug info is on
     [Fact]
-    public async Task J4_DebugLogIsWrittenOnlyWithDebugInfoRedactedAndCleared()
+    public async Task DebugLogIsWrittenOnlyWithDebugInfoRedactedAndCleared()
     {
         var marker = "t4" + Guid.NewGuid().ToString("N");
         Task RefusedCallAsync(string action) => fixture.Client.GetAsync($"Plugins/ShipStationConnector/Webhook?action={action}&username=nobody&password=wrong");
@@ -22,7 +22,7 @@ public class DebugLogTests(HostFixture fixture)
         Assert.DoesNotContain(marker, await fixture.Client.GetStringAsync("Admin/ShipStationConnector/GetLogFile"));
     }
 
-    // secrets are redacted on the job's path (above); addresses here
+    // secrets are redacted on the request path (test above); addresses here
     [Theory]
     [InlineData("{\"shipTo\": {\"name\":\"John Smith\",\"street1\":\"9400 Wilshire Blvd\",\"postalCode\":\"90212\"}}",
         "{\"shipTo\": {\"name\":\"Jo********\",\"street1\":\"94************\",\"postalCode\":\"90***\"}}")]

@@ -5,7 +5,7 @@ using ShipStationApi;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
-/// <summary>Order export behind the licence gate: preview (J6), upload (J7), filters, status, SKUs.</summary>
+/// <summary>Order export behind the licence gate: preview, upload, filters, status, SKUs.</summary>
 [Collection(nameof(HostCollection))]
 public class ExportTests(HostFixture fixture)
 {
@@ -17,26 +17,26 @@ public class ExportTests(HostFixture fixture)
         XDocument.Parse(xml).Root!.Elements("Order").SingleOrDefault(o => (string)o.Element("OrderNumber") == order.CustomOrderNumber);
 
     [Fact]
-    public Task J6_PreviewGivesDecisionAndXmlOfTheOrder() => fixture.InScopeAsync(async sp =>
+    public Task PreviewGivesDecisionAndXmlOfTheOrder() => fixture.InScopeAsync(async sp =>
     {
         var order = await HostFixture.AddOrderAsync(sp, null, (1, 2), (3, 1));
         var preview = await Export(sp).GetExportPreviewAsync(order);
 
         Assert.True(preview.Decision.Include, preview.Decision.Reason);
-        var xml = OrderOf(preview.Xml, order);
+        var exported = OrderOf(preview.Xml, order);
         Assert.Equal(("awaiting_shipment", 150.30m, 10.40m, 9.95m),
-            ((string)xml.Element("OrderStatus"), (decimal)xml.Element("OrderTotal"), (decimal)xml.Element("TaxAmount"), (decimal)xml.Element("ShippingAmount")));
-        var customer = xml.Element("Customer")!;
+            ((string)exported.Element("OrderStatus"), (decimal)exported.Element("OrderTotal"), (decimal)exported.Element("TaxAmount"), (decimal)exported.Element("ShippingAmount")));
+        var customer = exported.Element("Customer")!;
         Assert.Equal("john.smith@demo-store.test", (string)customer.Element("CustomerCode"));
         Assert.Equal(new[] { "9400 Wilshire Blvd", "Beverly Hills", "CA", "90212", "US" },
             new[] { "Address1", "City", "State", "PostalCode", "Country" }.Select(name => (string)customer.Element("ShipTo")!.Element(name)));
         // the download (not shippable) is left out
-        var item = Assert.Single(xml.Element("Items")!.Elements("Item"));
+        var item = Assert.Single(exported.Element("Items")!.Elements("Item"));
         Assert.Equal(("SHOE-TR-01", 2), ((string)item.Element("SKU"), (int)item.Element("Quantity")));
     });
 
     [Fact]
-    public Task J7_UploadCreatesTheOrderOnShipStation() => fixture.InScopeAsync(async sp =>
+    public Task UploadCreatesTheOrderOnShipStation() => fixture.InScopeAsync(async sp =>
     {
         var order = await HostFixture.AddOrderAsync(sp, null, (1, 1));
         var before = Uploaded;
@@ -149,8 +149,8 @@ public class ExportTests(HostFixture fixture)
             await sp.GetRequiredService<IRepository<OrderItem>>().InsertAsync(item);
             var expected = candidates.Replace("#", item.Id.ToString()).Split('|');
 
-            var xml = OrderOf((await Export(sp).GetExportPreviewAsync(order)).Xml, order);
-            Assert.Equal(expected[0], (string)xml.Element("Items")!.Element("Item")!.Element("SKU"));
+            var exported = OrderOf((await Export(sp).GetExportPreviewAsync(order)).Xml, order);
+            Assert.Equal(expected[0], (string)exported.Element("Items")!.Element("Item")!.Element("SKU"));
             Assert.Equal(expected, await Export(sp).GetShipStationSkuCandidatesAsync(item, product));
         });
     }

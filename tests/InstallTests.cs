@@ -15,8 +15,8 @@ public class InstallTests(HostFixture fixture)
     private Task WithPluginAsync(Func<IServiceProvider, ShipStationConnectorComputationMethod, Task> work) => fixture.InScopeAsync(async sp =>
     {
         var plugin = (await fixture.Get<IPluginService>(sp).GetPluginsAsync<IPlugin>()).OfType<ShipStationConnectorComputationMethod>().Single();
-        var settings = fixture.Get<IRepository<Setting>>(sp);
-        var saved = settings.Table.Where(Kept).Select(s => new Setting { Name = s.Name, Value = s.Value, StoreId = s.StoreId }).ToList();
+        var settingRows = fixture.Get<IRepository<Setting>>(sp);
+        var saved = settingRows.Table.Where(Kept).Select(s => new Setting { Name = s.Name, Value = s.Value, StoreId = s.StoreId }).ToList();
         try
         {
             await work(sp, plugin);
@@ -24,10 +24,10 @@ public class InstallTests(HostFixture fixture)
         finally
         {
             await plugin.InstallAsync();
-            foreach (var setting in settings.Table.Where(Kept).ToList())
-                await settings.DeleteAsync(setting);
+            foreach (var setting in settingRows.Table.Where(Kept).ToList())
+                await settingRows.DeleteAsync(setting);
             foreach (var setting in saved)
-                await settings.InsertAsync(setting);
+                await settingRows.InsertAsync(setting);
             await fixture.Get<ISettingService>(sp).ClearCacheAsync();
         }
     });
@@ -44,7 +44,7 @@ public class InstallTests(HostFixture fixture)
     private static readonly (bool, bool?, string, string) Installed = (true, false, "Could not get rates from ShipStation", "API key");
 
     [Fact]
-    public Task J1_UninstallRemovesAndInstallAddsSettingsWidgetTaskAndResources() => WithPluginAsync(async (sp, plugin) =>
+    public Task UninstallRemovesAndInstallAddsSettingsWidgetTaskAndResources() => WithPluginAsync(async (sp, plugin) =>
     {
         await plugin.UninstallAsync();
 

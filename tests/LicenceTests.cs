@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 public class LicenceTests(HostFixture fixture)
 {
     [Fact]
-    public async Task J5_ConfigurePageAndSystemWarningShowTheRefusal()
+    public async Task ConfigurePageAndSystemWarningShowTheRefusal()
     {
         var page = await fixture.Client.GetStringAsync("Admin/ShipStationConnector/Configure");
         Assert.Contains("<td>TrialExpired</td>", page);

@@ -46,7 +46,7 @@ public class RatesTests(HostFixture fixture)
 
     // 29 oz billed; only the configured services of each carrier
     [Fact]
-    public Task J2_RatesComeFromShipStationWithCarrierInDescription() =>
+    public Task RatesComeFromShipStationWithCarrierInDescription() =>
         fixture.WithSettingsAsync<ShipStationConnectorSettings>(s =>
         {
             Carriers(s);

@@ -2,7 +2,7 @@ using Nop.Services.Common;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
-/// <summary>Ship notices of the store endpoint (J9) behind the licence gate: parse, shipment, items by line id / SKU, once only.</summary>
+/// <summary>Ship notices of the store endpoint behind the licence gate: parse, shipment, items by line id / SKU, once only.</summary>
 [Collection(nameof(HostCollection))]
 public class ShipNotifyTests(HostFixture fixture)
 {

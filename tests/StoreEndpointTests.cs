@@ -5,12 +5,12 @@ using System.Xml.Linq;
 
 namespace MelveVo.Plugin.Shipping.ShipStation.Tests;
 
-/// <summary>The store endpoint (J9): its feed behind the licence gate, its answers up to the gate (ship notices: ShipNotifyTests).</summary>
+/// <summary>The store endpoint: its feed behind the licence gate, its answers up to the gate (ship notices: ShipNotifyTests).</summary>
 [Collection(nameof(HostCollection))]
 public class StoreEndpointTests(HostFixture fixture)
 {
     [Fact]
-    public Task J9_StoreFeedListsTheOrdersOfTheDateRange() => fixture.InScopeAsync(async sp =>
+    public Task StoreFeedListsTheOrdersOfTheDateRange() => fixture.InScopeAsync(async sp =>
     {
         DateTime Day(int month, int day) => new(2005, month, day, 12, 0, 0, DateTimeKind.Utc);
         var inRange = await HostFixture.AddOrderAsync(sp, o => o.CreatedOnUtc = Day(6, 10), (1, 1));

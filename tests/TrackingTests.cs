@@ -65,7 +65,7 @@ public class TrackingTests(HostFixture fixture)
     [InlineData(Delivered, false, "DE", "ShipStation: shipment was delivered.")]
     [InlineData(AtCollectionPoint, false, "SP", "ShipStation: shipment was delivered to a collection point.")]
     [InlineData(AtCollectionPoint, true, "SP", "ShipStation: shipment is ready for pickup.")]
-    public async Task J10_LabelStatusMarksTheShipment(string trackingNumber, bool pickupInStore, string status, string note)
+    public async Task LabelStatusMarksTheShipment(string trackingNumber, bool pickupInStore, string status, string note)
     {
         var (order, shipment) = await AddOrderAsync(trackingNumber, pickupInStore);
 

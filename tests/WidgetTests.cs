@@ -14,7 +14,7 @@ public class WidgetTests(HostFixture fixture)
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public Task J8_OrderPageShowsUploadButtonOnlyWithApiKeys(bool withKeys) => fixture.WithSettingsAsync<ShipStationConnectorSettings>(s =>
+    public Task OrderPageShowsUploadButtonOnlyWithApiKeys(bool withKeys) => fixture.WithSettingsAsync<ShipStationConnectorSettings>(s =>
     {
         if (!withKeys)
             s.ApiSecret = "";

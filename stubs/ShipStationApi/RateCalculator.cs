@@ -31,13 +31,13 @@ public static class RateCalculator
 
         if (request["dimensions"] is JsonObject dimensions)
         {
-            var inches = InchesPerUnit((string?)dimensions["units"]);
-            if (inches == null)
+            var inchesPerUnit = InchesPerUnit((string?)dimensions["units"]);
+            if (inchesPerUnit == null)
                 return ($"Invalid dimension units: {(string?)dimensions["units"]}", rates);
 
-            var cubicInches = ((decimal?)dimensions["length"] ?? 0) * inches.Value
-                              * ((decimal?)dimensions["width"] ?? 0) * inches.Value
-                              * ((decimal?)dimensions["height"] ?? 0) * inches.Value;
+            var cubicInches = ((decimal?)dimensions["length"] ?? 0) * inchesPerUnit.Value
+                              * ((decimal?)dimensions["width"] ?? 0) * inchesPerUnit.Value
+                              * ((decimal?)dimensions["height"] ?? 0) * inchesPerUnit.Value;
             ounces = Math.Max(ounces.Value, cubicInches / data.DimDivisor * 16);
         }
 
