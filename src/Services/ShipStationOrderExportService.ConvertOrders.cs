@@ -80,10 +80,10 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     ShippingMethod = Truncate(o.ShippingMethod, 100),
                     PaymentMethod = Truncate(paymentMethod, 50),
                     CurrencyCode = useOrderCurrency ? o.CustomerCurrencyCode : context.PrimaryStoreCurrencyCode,
-                    OrderTotal = ConvertToPrimaryExchangeRate(o.OrderTotal, ref currencyRate),
-                    TaxAmount = ConvertToPrimaryExchangeRate(o.OrderTax, ref currencyRate),
-                    ShippingAmount = ConvertToPrimaryExchangeRate(o.OrderShippingExclTax, ref currencyRate),
-                    AmountPaid = paid ? ConvertToPrimaryExchangeRate(o.OrderTotal - o.RefundedAmount, ref currencyRate) : 0M,
+                    OrderTotal = ConvertToOrderCurrency(o.OrderTotal, ref currencyRate),
+                    TaxAmount = ConvertToOrderCurrency(o.OrderTax, ref currencyRate),
+                    ShippingAmount = ConvertToOrderCurrency(o.OrderShippingExclTax, ref currencyRate),
+                    AmountPaid = paid ? ConvertToOrderCurrency(o.OrderTotal - o.RefundedAmount, ref currencyRate) : 0M,
                     PaymentDateUtc = paid ? o.PaidDateUtc : null,
                     CustomerEmail = customerEmail,
                     BillTo = await GetAddressDataAsync(billingAddress),
@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
                 newOrder.CustomerNotes = settings.CustomerNotesSource switch
                 {
-                    CustomerNotesSource.CustomerVisibleOrderNotes => GetCombinedOrderNotes(GetNotValidatedOrderNotes(internalNotes.Where(n => n.DisplayToCustomer))),
+                    CustomerNotesSource.CustomerVisibleOrderNotes => GetCombinedOrderNotes(GetNonShipStationOrderNotes(internalNotes.Where(n => n.DisplayToCustomer))),
                     CustomerNotesSource.CheckoutAttribute => Truncate(await GetCheckoutAttributesAsync(settings.CustomerNotesCheckoutAttributeId, o.CheckoutAttributesXml), 1000),
                     _ => string.Empty,
                 };
@@ -110,7 +110,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
 
                 if (settings.IncludeAdminNotesInInternalNotes)
                 {
-                    notes.AddRange(GetNotValidatedOrderNotes(internalNotes.Where(n => !n.DisplayToCustomer)));
+                    notes.AddRange(GetNonShipStationOrderNotes(internalNotes.Where(n => !n.DisplayToCustomer)));
                 }
 
                 newOrder.InternalNotes = GetCombinedOrderNotes(notes);
@@ -171,7 +171,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                         ImageUrl = await GetProductImageUrlAsync(product, item.AttributesXml, o.StoreId,
                             storeUrl),
                         Quantity = item.Quantity,
-                        UnitPrice = ConvertToPrimaryExchangeRate(item.UnitPriceExclTax, ref currencyRate),
+                        UnitPrice = ConvertToOrderCurrency(item.UnitPriceExclTax, ref currencyRate),
                         Weight = itemWeight > 0 ? Math.Round(itemWeight * context.ShippingBaseWeightOut, 2, MidpointRounding.AwayFromZero) : 0,
                         Upc = settings.IncludeUpc ? Truncate(productAttributeCombination?.Gtin ?? product.Gtin, 50) : string.Empty,
                         Location = settings.IncludeWarehouseLocation ? Truncate(warehouseName, 50) : string.Empty,
@@ -181,7 +181,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
                     newOrder.Items.Add(newItem);
                 }
 
-                var adjustments = await GetOrderItemsDataAsync(context, o, currencyRate);
+                var adjustments = await GetAdjustmentItemsAsync(context, o, currencyRate);
 
                 foreach (var adjustment in adjustments)
                 {

@@ -104,11 +104,11 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     }
 
     /// <summary>
-    /// Get product order dates
+    /// Get the last modified date of each order
     /// </summary>
     /// <param name="orders">Collection of orders</param>
     /// <returns>Collection pair of order Id and date</returns>
-    private async Task<Dictionary<int, DateTime>> GetProductOrderDatesAsync(IList<Order> orders)
+    private async Task<Dictionary<int, DateTime>> GetOrderLastModifiedDatesAsync(IList<Order> orders)
     {
         var result = orders.ToDictionary(o => o.Id, o => o.PaidDateUtc.HasValue && o.PaidDateUtc.Value > o.CreatedOnUtc
                 ? o.PaidDateUtc.Value : o.CreatedOnUtc);

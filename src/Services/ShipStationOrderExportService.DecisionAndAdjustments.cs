@@ -120,16 +120,16 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     }
 
     /// <summary>
-    /// Gets order items data
+    /// Gets the adjustment items of an order
     /// </summary>
     /// <param name="context">Export context</param>
     /// <param name="order">Order</param>
     /// <param name="currencyRate">Currency rate</param>
     /// <returns>
     /// A task that represents the asynchronous operation
-    /// The task result contains the list of order items
+    /// The task result contains the list of adjustment items
     /// </returns>
-    private async Task<IList<ShipStationOrderItemData>> GetOrderItemsDataAsync(OrderExportContext context, Order order,
+    private async Task<IList<ShipStationOrderItemData>> GetAdjustmentItemsAsync(OrderExportContext context, Order order,
         decimal currencyRate)
     {
         var items = new List<ShipStationOrderItemData>();

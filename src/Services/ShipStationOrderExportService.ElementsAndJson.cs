@@ -95,7 +95,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// </summary>
     /// <param name="orderNotes">The order notes.</param>
     /// <returns>The order notes.</returns>
-    private static IEnumerable<string> GetNotValidatedOrderNotes(IEnumerable<OrderNote> orderNotes)
+    private static IEnumerable<string> GetNonShipStationOrderNotes(IEnumerable<OrderNote> orderNotes)
     {
         return orderNotes.Select(note => note.Note ?? string.Empty).Where(note => !ShipStationNoteRegex.IsMatch(note));
     }

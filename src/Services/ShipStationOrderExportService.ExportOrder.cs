@@ -49,7 +49,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
         {
             var shipStationOrdersData = await ConvertOrders(new List<Order> { order }, settings, false);
 
-            var payload = GetOrderJson(shipStationOrdersData.First(), await GetStoreIdAsync(settings, order.StoreId));
+            var payload = GetOrderJson(shipStationOrdersData.First(), await GetShipStationStoreIdAsync(settings, order.StoreId));
 
             var apiResponse = await _shipStationApiClient.SendAsync(HttpMethod.Post, ShipStationApiVersion.V1,
                 "/orders/createorder", payload, settings, ShipStationApiCallPriority.Interactive);

@@ -104,7 +104,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             Products = productsList,
             Addresses = addresses,
             Customers = customersList,
-            OrderLastModifiedDate = await GetProductOrderDatesAsync(orders),
+            OrderLastModifiedDate = await GetOrderLastModifiedDatesAsync(orders),
             OrderNotes = orderNotesLookup,
             OrderDiscounts = orderDiscountsLookup,
             GiftCardUsageHistoriesByOrder = orderGiftCardsLookup,

@@ -70,7 +70,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
             ? (await ConvertOrders(new List<Order> { order }, settings, false)).First()
             : orderData;
 
-        var shipStationStoreId = await GetStoreIdAsync(settings, order.StoreId);
+        var shipStationStoreId = await GetShipStationStoreIdAsync(settings, order.StoreId);
 
         var preview = new ShipStationExportPreview
         {
@@ -158,7 +158,7 @@ public partial class ShipStationOrderExportService : IShipStationOrderExportServ
     /// <summary>
     /// Converts an amount from the primary currency to the order currency at the given rate.
     /// </summary>
-    private static decimal ConvertToPrimaryExchangeRate(decimal amount, ref decimal currencyRate)
+    private static decimal ConvertToOrderCurrency(decimal amount, ref decimal currencyRate)
         => Math.Round(amount * currencyRate, 2, MidpointRounding.AwayFromZero);
 
     /// <summary>

@@ -85,7 +85,7 @@ namespace MelveVo.Plugin.Shipping.ShipStation.Services
             return friendly;
         }
 
-        private async Task<int?> GetStoreIdAsync(ShipStationConnectorSettings settings, int nopStoreId)
+        private async Task<int?> GetShipStationStoreIdAsync(ShipStationConnectorSettings settings, int nopStoreId)
         {
             if (string.IsNullOrEmpty(settings.ApiKey) || string.IsNullOrEmpty(settings.ApiSecret))
                 return null;
